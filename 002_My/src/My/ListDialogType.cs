@@ -1,0 +1,13 @@
+namespace My
+{
+    /// <summary>
+    /// Kind of list dialog form being shown.
+    /// </summary>
+    public enum ListDialogType
+    {
+        New,
+        Edit,
+        Disp,
+        Error
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.WebPartPages;
+using System.Web.UI;
+
+namespace NorraNo.Layouts.NorraNo
+{
+    public partial class PageWorkflowParametersWeb : LayoutsPageBase
+    {
+        /// <summary>
+        /// Bound by ID to the user control declared in this page's markup.
+        /// </summary>
+        protected UserControl UserControlMain1;
+
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+        }
+    }
+}
