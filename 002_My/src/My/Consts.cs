@@ -338,6 +338,11 @@ namespace My
                     "HybridUser"
                 };
 
+        /// <summary>
+        /// Names of the initiation parameters that hold people.
+        /// </summary>
+        public static readonly string[] mUserNames = { "Approvers", "Reviewers", "CC" };
+
         public static readonly String mInstallerFullRemovingKeyName = "harepoint_installer_removedata_" + Consts.mInstallerApplicationIdName;
         public static readonly string mInstallerFullRemovingKeyValue = "remove";
     }

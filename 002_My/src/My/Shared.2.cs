@@ -228,7 +228,8 @@ namespace My
 			// AllowUnsafeUpdates is set on the web, although the deletions go through the job
 			// definitions of spWebApplication.
 			spWeb.AllowUnsafeUpdates = true;
-			foreach (var spJobDefinition in (from it in GetJobs(spWebApplication) where names.Contains(it.Name) select it).ToArray())
+			// Null names means both of this solution's jobs, the ones GetJobs returns.
+			foreach (var spJobDefinition in (from it in GetJobs(spWebApplication) where names == null || names.Contains(it.Name) select it).ToArray())
 			{
 				spJobDefinition.Delete();
 			}
@@ -342,6 +343,19 @@ namespace My
 					ListsRecreate(spWeb, valuesList, activatedApplicationVersionChanged);
 					GetSiteAndWeb(spSite.ID, spWeb.ID, out spSite, out spWeb);
 					Array.ForEach(GetListItems(GetTasksList(spWeb, listsLevel)), it => ListTasksItemMenuItemsRecreate(spSite, spWeb, listsLevel, it));
+					// The tasks list's menu: on each item Run now, and Enable or Disable by the
+					// item's content type set above; on the list a link to the settings page.
+					var spListTasks = GetTasksList(spWeb, listsLevel);
+					var urlPageMain = "{SiteUrl}/_layouts/15/NorraNo/" + Consts.mPageMain(listsLevel);
+					MenuItemInstallUninstall(spWeb, Enum.GetValues(typeof(ListTasksMenuItems)).Cast<ListTasksMenuItems>().Select(it => new SPUserCustomActionParam
+					{
+						Name = Consts.mListTasksItemMenuItemDescription(listsLevel) + it, Title = ToString(it).Replace("_", " "), Location = "EditControlBlock",
+						RegistrationType = it == ListTasksMenuItems.Run_now ? SPUserCustomActionRegistrationType.List : SPUserCustomActionRegistrationType.ContentType,
+						RegistrationId = it == ListTasksMenuItems.Run_now ? ToString(spListTasks.ID) : ToString(spListTasks.ContentTypes.Cast<SPContentType>().Single(e => e.Name == ToString(it)).Id),
+						Url = urlPageMain + "?" + Consts.PageParametersNames.mMenuParamAction + "=" + it + "&" + Consts.PageParametersNames.mMenuParamListGuid + "={ListId}&" +
+							Consts.PageParametersNames.mMenuParamListItemId + "={ItemId}&" + Consts.PageParametersNames.mMenuParamSourceUrl + "={Source}"
+					}).Concat(new[] { new SPUserCustomActionParam { Name = Consts.mListTasksMenuItemDescription(listsLevel), Title = "Settings", Location = "Microsoft.SharePoint.StandardMenu", Group = "SettingsMenu",
+						RegistrationType = SPUserCustomActionRegistrationType.List, RegistrationId = ToString(spListTasks.ID), Url = urlPageMain } }).ToArray(), true);
 					// The version is stored last, so a failure earlier in this block leaves the
 					// old value, and the next activation sees the upgrade again.
 					ListPropertiesSetProperty(spWeb, listsLevel, "activatedApplicationVersion", Consts.ApplicationVersion.ToString());

@@ -14,7 +14,7 @@ namespace My
         #region TryParse
 
         //http://stackoverflow.com/questions/2961656/generic-tryparse
-        public static T? TryParse<T>(string val) where T : struct
+        public static T? TryParse<T>(this string val) where T : struct
         {
             //enum - gets first match or null but doesn't throw exception
             val = My.Shared.ToString(val);
@@ -486,6 +486,24 @@ namespace My
                     LogOSWriteError("Can't set previous list items values to new list." + Environment.NewLine + "listTitle=" + listTitle + Environment.NewLine + "listTemplateName=" + listTemplateName, spWeb, ex);
                 }
             }
+        }
+
+        /// <summary>
+        /// The field's value on the first item, as the item holds it, so that it can be written
+        /// back to an item of a list with the same field.
+        /// </summary>
+        public static object GetListItemValue(SPListItem[] spListItems, string fieldName, SPWeb spWeb)
+        {
+            return spListItems.Select(it => it[fieldName]).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Adds one item with these field values to the list titled listTitles[0] on the web.
+        /// </summary>
+        public static void DataBind(string[] listTitles, ValuesGroup<string, object>[] fields, SPWeb spWeb, bool isUpdate)
+        {
+            SPList spList = GetList(spWeb, listTitles[0]);
+            Threading.List.ItemAdd(ref spList, fields);
         }
 
         public static void ListsAdd(SPWeb spWeb, ValuesGroup<string, string, Guid>[] pairsListTitleListTemplateNameFeatureGuid)

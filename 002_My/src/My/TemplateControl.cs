@@ -11,7 +11,7 @@ namespace My
     {
         Control[] mControls;
 
-        public TemplateControl(Control[] controls)
+        public TemplateControl(params Control[] controls)
         {
             mControls = controls;
         }

@@ -59,7 +59,7 @@ namespace My
             /// Reopens site, web and list by GUID on each pass so a retry after a save conflict
             /// works on fresh objects; spList is replaced with the reopened list.
             /// </summary>
-            public static SPListItem ItemAdd(ref SPList spList, ValuesGroup<string, object>[] fields)
+            public static SPListItem ItemAdd(ref SPList spList, params ValuesGroup<string, object>[] fields)
             {
                 Guid spSiteGuid = spList.ParentWeb.Site.ID;
                 Guid spWebGuid = spList.ParentWeb.ID;
@@ -117,7 +117,7 @@ namespace My
             /// Reloads the item by ID on each pass; if it has been deleted the loop ends and
             /// spListItem is left null for the caller.
             /// </summary>
-            public static void ItemUpdate(ref SPListItem spListItem, ValuesGroup<string, object>[] fields)
+            public static void ItemUpdate(ref SPListItem spListItem, params ValuesGroup<string, object>[] fields)
             {
                 Guid spSiteGuid = spListItem.ParentList.ParentWeb.Site.ID;
                 Guid spWebGuid = spListItem.ParentList.ParentWeb.ID;

@@ -1,6 +1,6 @@
 using Microsoft.SharePoint;
 using My;
-using My.Consts;
+using static My.Consts;
 using System;
 using System.Collections.Generic;
 using System.Linq;

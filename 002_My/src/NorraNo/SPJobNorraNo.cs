@@ -78,7 +78,7 @@ namespace NorraNo
                             // A slot is skipped unless its last status is Starting or Restarted. A
                             // status with no value is always skipped.
                             if (
-                                (!My.LogEvent.Starting.Equals(runStatusWithTime) || !runStatusWithTime.HasValue) &&
+                                (!My.LogEvent.Started.Equals(runStatusWithTime) || !runStatusWithTime.HasValue) &&
                                 (!My.LogEvent.Restarted.Equals(runStatusWithTime) || !runStatusWithTime.HasValue))
                             {
                                 continue;
@@ -267,7 +267,7 @@ namespace NorraNo
                 // Catch-up is skipped while the slot's last status is Starting or Restarted, so a
                 // run that is still going is not started twice.
                 if (
-                    (!My.LogEvent.Starting.Equals(runStatusWithTimeLast) || !runStatusWithTimeLast.HasValue) &&
+                    (!My.LogEvent.Started.Equals(runStatusWithTimeLast) || !runStatusWithTimeLast.HasValue) &&
                     (!My.LogEvent.Restarted.Equals(runStatusWithTimeLast) || !runStatusWithTimeLast.HasValue))
                 {
                     bool isNextStatementJump = false;
@@ -514,7 +514,7 @@ namespace NorraNo
                     SPListItem spListItemLogTaskStarted;
                     try
                     {
-                        var logEvent = (startStepIndex < 0 ? My.LogEvent.Starting : My.LogEvent.Restarted);
+                        var logEvent = (startStepIndex < 0 ? My.LogEvent.Started : My.LogEvent.Restarted);
                         // The slot's status is set to Starting or Restarted before any workflow
                         // starts. That status blocks catch-up in CheckForRunTask and is what
                         // first-start recovery looks for.

@@ -119,7 +119,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 {
                     switch (returnOptions)
                     {
-                        case My.ListTasksMenuItems.Run:
+                        case My.ListTasksMenuItems.Run_now:
                             SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString<object>(listItem["Title"]), null, null);
                             break;
                         case My.ListTasksMenuItems.Enable:

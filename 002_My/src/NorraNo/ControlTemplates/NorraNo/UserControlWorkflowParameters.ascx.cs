@@ -16,7 +16,7 @@ using Microsoft.SharePoint.Security;
 
 namespace NorraNo.ControlTemplates.NorraNo
 {
-    public class UserControlWorkflowParameters : global::NorraNo.My.UserControlWithCheckRightsAndAdditionalProperties
+    public class UserControlWorkflowParameters : global::My.UserControlWithCheckRightsAndAdditionalProperties
     {
         protected Table Table1;
         protected Table tblPageItems;
@@ -47,7 +47,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         /// <summary>
         /// Each getter sits at the same index as its entry in mWorkflowParameterInfos.
         /// </summary>
-        Func<global::NorraNo.My.ValuesGroup<string, string>>[] mWorkflowParametersGetValues;
+        Func<global::My.ValuesGroup<string, string>>[] mWorkflowParametersGetValues;
 
         /// <summary>
         /// The controls are rebuilt on every request, postbacks included, so the closures hold live
@@ -58,7 +58,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         {
             var mSelectedWorkflowInfo = UserControlNewItemCurrent.mSelectedWorkflowInfo;
 
-            mWorkflowParametersGetValues = new Func<global::NorraNo.My.ValuesGroup<string, string>>[mWorkflowParameterInfos.Length];
+            mWorkflowParametersGetValues = new Func<global::My.ValuesGroup<string, string>>[mWorkflowParameterInfos.Length];
 
             // Separating controls to panels by input form sections
             var lstTableRows = new List<TableRow>();
@@ -96,7 +96,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                             tmp4.SelectedIndex = ind2;
               
                             lstControls = new[] { tmp4 };
-                            mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string> { mVal1 = "", mVal2 = tmp4.SelectedItem == null ? "" : tmp4.SelectedItem.Text };
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string> { mVal1 = "", mVal2 = tmp4.SelectedItem == null ? "" : tmp4.SelectedItem.Text };
                             
                             break;
 
@@ -115,7 +115,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                             tmp.UpdateEntities(tmp.ResolveAccountsByArrKeys(My.Shared.ConvertXmlAccountsInfoToAccountIds(workflowParameterValue.mVal2)));
 
                             lstControls = new PeopleEditor[] { tmp };
-                            mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                             {
                                 mVal1 = "",
                                 mVal2 = My.Shared.ConvertAccountEntitiesToXmlAccountsInfo(tmp.ResolvedEntities.Cast<PickerEntity>().ToArray())
@@ -133,13 +133,13 @@ namespace NorraNo.ControlTemplates.NorraNo
                             doc.LoadXml("<tmp " + workflowParameterValue.mVal1 + "></tmp>");
                             var valueDescription = doc.ChildNodes[0].Attributes.Cast<XmlAttribute>().Select(it => it.Name).Contains("Description") ? doc.ChildNodes[0].Attributes["Description"].Value : "";
 
-                            tmp2.UrlValue = new global::NorraNo.My.ValuesGroup<string, string>
+                            tmp2.UrlValue = new global::My.ValuesGroup<string, string>
                             {
                                 mVal1 = valueDescription,
                                 mVal2 = workflowParameterValue.mVal2
                             };
                             lstControls = new[] { tmp2 };
-                            mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                             {
                                 // Written back in the same attribute form. The escaping keeps
                                 // quotes and angle brackets in the description from breaking the
@@ -165,14 +165,14 @@ namespace NorraNo.ControlTemplates.NorraNo
                                 doc2.LoadXml("<tmp xmlns:d=\"http://schemas.microsoft.com/office/infopath/2009/WSSList/dataFields\" xmlns:pc=\"http://schemas.microsoft.com/office/infopath/2007/PartnerControls\" >" + workflowParameterValue.mVal2 + "</tmp>");
                                 // Assignee is read as InnerXml so its markup survives, while
                                 // AssignmentType is read as plain text.
-                                tmp3.AssigmentStageValues = doc2.ChildNodes[0].ChildNodes.Cast<XmlNode>().Select(it => new { it, assigneeValue = it.ChildNodes.Cast<XmlNode>().Where(it2 => it2.Name == "d:Assignee").Select(it2 => it2.InnerXml).FirstOrDefault() }).Select(it => new { it, assigmentTypeValue = it.it.ChildNodes.Cast<XmlNode>().Where(it2 => it2.Name == "d:AssignmentType").Select(it2 => it2.InnerText).FirstOrDefault() }).Select(it => new global::NorraNo.My.ValuesGroup<string, string>
+                                tmp3.AssigmentStageValues = doc2.ChildNodes[0].ChildNodes.Cast<XmlNode>().Select(it => new { it, assigneeValue = it.ChildNodes.Cast<XmlNode>().Where(it2 => it2.Name == "d:Assignee").Select(it2 => it2.InnerXml).FirstOrDefault() }).Select(it => new { it, assigmentTypeValue = it.it.ChildNodes.Cast<XmlNode>().Where(it2 => it2.Name == "d:AssignmentType").Select(it2 => it2.InnerText).FirstOrDefault() }).Select(it => new global::My.ValuesGroup<string, string>
                                 {
                                     mVal1 = it.it.assigneeValue,
                                     mVal2 = it.assigmentTypeValue
                                 }).ToArray();
                             }
                             lstControls = new[] { tmp3 };
-                            mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                             {
                                 mVal1 = "",
                                 mVal2 = My.Shared.ArrayToString(tmp3.AssigmentStageValues.Select(it => "<d:Assignment><d:Assignee>" + it.mVal1 + "</d:Assignee><d:Stage>0</d:Stage><d:AssignmentType>" + System.Security.SecurityElement.Escape(it.mVal2) + "</d:AssignmentType></d:Assignment>").ToArray(), "")
@@ -188,7 +188,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                                 Text = workflowParameterValue.mVal2
                             };
                             lstControls = new[] { tmp5 };
-                            mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                             {
                                 mVal1 = "",
                                 mVal2 = tmp5.Text
@@ -204,7 +204,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                         Text = workflowParameterValue.mVal2
                     };
                     lstControls = new[] { tmp };
-                    mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                    mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                     {
                         mVal1 = "",
                         mVal2 = My.Shared.ToString(My.Shared.TryParse<Double>(tmp.Text))
@@ -218,7 +218,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                         Checked = workflowParameterValue.mVal2 == "1"
                     };
                     lstControls = new[] { tmp };
-                    mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                    mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                     {
                         mVal1 = "",
                         mVal2 = tmp.Checked ? "1" : "0"
@@ -262,7 +262,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     }
 
                     lstControls = new Control[] { tmp1, checkBox2, tmp3 };
-                    mWorkflowParametersGetValues[ind] = () => new global::NorraNo.My.ValuesGroup<string, string>
+                    mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                     {
                         mVal1 = "",
                         mVal2 = tmp1.Checked ? "[today]" : SPUtility.CreateISO8601DateTimeFromSystemDateTime(tmp3.SelectedDate)
@@ -294,7 +294,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             this.UserControlNewItemCurrent.mWorkflowParamValues = mWorkflowParameterInfos.Select((p, ind2) => ind2)
                 .Select(ind => new { ind, workflowParameter = mWorkflowParameterInfos[ind] })
                 .Select(@as => new { @as, selectedValue = mWorkflowParametersGetValues[@as.ind]() })
-                .Select(by => new global::NorraNo.My.ValuesGroup<string, global::NorraNo.My.ValuesGroup<string, string>> { mVal1 = by.@as.workflowParameter.mName, mVal2 = by.selectedValue })
+                .Select(by => new global::My.ValuesGroup<string, global::My.ValuesGroup<string, string>> { mVal1 = by.@as.workflowParameter.mName, mVal2 = by.selectedValue })
                 .ToDictionary(p => p.mVal1, el => el.mVal2);
             // The event data is built from the dictionary just assigned, so it must run after the
             // line above.

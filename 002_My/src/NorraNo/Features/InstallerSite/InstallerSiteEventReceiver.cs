@@ -91,7 +91,7 @@ namespace NorraNo.Features.InstallerSite
                         Shared.SafeControlRegisterInstallOrUninstall(new[] { spWebApplication }, new[] { typeof(NorraNo.WebParts.NorraNoWebPart.NorraNoWebPart) }, isActivate, out var spErroredWebApplications);
                         if (spErroredWebApplications.Length > 0)
                         {
-                            Shared.LogOSWriteError($"Can't register/unregister web part on web applications: {Shared.ArrayToString(spErroredWebApplications.Select(it => $"\"{Shared.GetWebApplicationUrl(it)}\"").ToArray(), ", ")}.", spWeb);
+                            Shared.LogOSWriteError($"Can't register/unregister web part on web applications: {Shared.ArrayToString(spErroredWebApplications.Select(it => $"\"{Shared.GetWebApplicationUrl(it)}\"").ToArray(), ", ")}.", spWeb, null);
                         }
                     }
                 }
