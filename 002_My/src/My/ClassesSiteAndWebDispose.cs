@@ -13,7 +13,7 @@ namespace My
     /// </summary>
     public static class SiteAndWebDispose
     {
-        private static Dictionary<int, SiteAndWebDisposeThread> mSitesAndWebsInThreads = new Dictionary<int, SiteAndWebDisposeThread>();
+        private static System.Collections.Concurrent.ConcurrentDictionary<int, SiteAndWebDisposeThread> mSitesAndWebsInThreads = new System.Collections.Concurrent.ConcurrentDictionary<int, SiteAndWebDisposeThread>();
 
         private static SiteAndWebDisposeThread SiteAndWebDisposeThreadCurrentThread
         {

@@ -33,13 +33,13 @@ namespace My
                 // message to show in the catch below.
                 logMsg = logMsg + "spWebTaskLogsProperties=" + TryGetValue(() => GetWebAbsoluteUrl(spWebTaskLogsProperties)) + Environment.NewLine + "listsLevel=" + listsLevel + Environment.NewLine;
 
-                // The guid pairing is crossed: Web level checks the site-scoped feature on the
-                // site collection, other levels check the web-scoped feature on the web.
-                Guid featureGuid = (listsLevel == ListsLevel.Web ? Consts.mFeatureSiteGuid : Consts.mFeatureWebGuid);
+                // Site level checks the site-scoped feature on the site collection, Web level
+                // the web-scoped feature on the web.
+                Guid featureGuid = (listsLevel == ListsLevel.Site ? Consts.mFeatureSiteGuid : Consts.mFeatureWebGuid);
 
                 // The web qualifies only when its feature is active and the tasks list for this
                 // level exists.
-                bool retVal = ((listsLevel == ListsLevel.Web ? IsFeatureActivated(spWebTaskLogsProperties.Site, featureGuid) : IsFeatureActivated(spWebTaskLogsProperties, featureGuid)) && !(GetTasksList(spWebTaskLogsProperties, listsLevel) == null));
+                bool retVal = ((listsLevel == ListsLevel.Site ? IsFeatureActivated(spWebTaskLogsProperties.Site, featureGuid) : IsFeatureActivated(spWebTaskLogsProperties, featureGuid)) && !(GetTasksList(spWebTaskLogsProperties, listsLevel) == null));
 
                 return retVal;
             }
@@ -83,11 +83,10 @@ namespace My
         /// </summary>
         public static LogEvent? GetRunStatusLast(SPListItem spListItemTask)
         {
-            // The sort is ascending and nulls sort first, so this returns the status with the
-            // earliest time, or of a slot never run, not the latest one; an empty schedule gives
-            // null.
+            // The sort is descending and nulls sort last, so this returns the status with the
+            // latest time; an empty schedule gives null.
             var runStatus = GetRunStatusesWithTimes(spListItemTask)
-                .OrderBy(it => it.mVal2)
+                .OrderByDescending(it => it.mVal2)
                 .Select(it => it.mVal1)
                 .FirstOrDefault();
             return runStatus;

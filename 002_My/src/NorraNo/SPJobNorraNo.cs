@@ -400,7 +400,7 @@ namespace NorraNo
                         // alwaysRunLastVersion is set or the field is empty.
                         if (spWorkflowAssociationGuid.HasValue && workflowAssociationInfo == null && alwaysRunLastVersion)
                         {
-                            workflowAssociationInfo = My.Shared.GetWorkflowAssociationLatestVersion(spWebTaskLogsProperties, spWorkflowAssociationGuid.Value);
+                            workflowAssociationInfo = My.Shared.GetWorkflowAssociationLatestVersion(spWebWorkflowExecute, spWorkflowAssociationGuid.Value);
                         }
                         if (workflowAssociationInfo == null)
                         {
@@ -986,9 +986,9 @@ namespace NorraNo
 
                 var allWorkflows = My.Shared.GetWorkflows(spSite, spWebWorkflowExecute, workflowAssociationInfo);
 
-                // This orders by ascending creation time, so it picks the earliest existing
-                // instance as the baseline and not the newest one.
-                var dateTimeLastWorkflow = allWorkflows.OrderBy(it => it.Created).Select(it => (DateTime?)it.Created).FirstOrDefault();
+                // This orders by descending creation time, so it picks the newest existing
+                // instance as the baseline.
+                var dateTimeLastWorkflow = allWorkflows.OrderByDescending(it => it.Created).Select(it => (DateTime?)it.Created).FirstOrDefault();
                 var lastWorkflowsStatusUrls = allWorkflows.Where(it => (it.Created == dateTimeLastWorkflow)).Select(it => My.Shared.GetWorkflowStatusUrlAbsolute(it)).ToArray();
 
                 var thrRefreshLogItemStartedLinkCancelTrigger = new My.ValuesGroup<Boolean, object>();
