@@ -214,14 +214,15 @@ namespace Microsoft.SharePoint.Administration
         public SPSchedule Schedule { get; set; }
         public object Parent { get; private set; }
 
+        // As in SharePoint, a job is listed by its parent only: a web application's jobs are not
+        // among the timer service's (which holds the parentless, farm-wide ones).
         IEnumerable<List<SPJobDefinition>> Registries()
         {
             if (Parent is SPWebApplication wa) yield return wa.Jobs;
-            var ts = (Parent as SPWebApplication)?.Farm?.TimerService ?? SPFarm.Local?.TimerService;
-            if (ts != null) yield return ts.Jobs;
+            else if (SPFarm.Local?.TimerService != null) yield return SPFarm.Local.TimerService.Jobs;
         }
 
-        /// <summary>Registers the job in its web application and in the timer service, replacing one of the same name.</summary>
+        /// <summary>Registers the job with its parent, replacing one of the same name.</summary>
         public void Update()
         {
             foreach (var r in Registries())

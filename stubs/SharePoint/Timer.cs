@@ -27,12 +27,12 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>Runs every enabled job of the farm's timer service whose schedule is due at now.</summary>
+        /// <summary>Runs every enabled job of the farm's web applications and timer service whose schedule is due at now.</summary>
         public static void RunDueJobs(DateTime now)
         {
             var farm = SPFarm.Local;
             if (farm == null) return;
-            foreach (var job in farm.TimerService.JobDefinitions.Cast<SPJobDefinition>().ToArray())
+            foreach (var job in farm.WebApps.SelectMany(w => w.JobDefinitions.Cast<SPJobDefinition>()).Concat(farm.TimerService.JobDefinitions.Cast<SPJobDefinition>()).ToArray())
             {
                 if (job.IsDisabled || job.Schedule == null) continue;
                 lock (sync)
