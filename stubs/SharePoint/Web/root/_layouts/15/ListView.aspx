@@ -1,0 +1,3 @@
+<%-- Stand-in for a page SharePoint 2013 serves itself, which can't be had here. --%>
+<%@ Page Language="C#" Inherits="Microsoft.SharePoint.WebHost.ListViewPage, Microsoft.SharePoint" MasterPageFile="~/_layouts/15/application.master" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server"><asp:Literal ID="Body" runat="server" /></asp:Content>
