@@ -20,7 +20,24 @@ public abstract class WebSite : IDisposable
 {
     public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
     static readonly string Src = Path.Combine(Repo, "002_My", "src", "NorraNo");
-    public const string Root = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e01", Docs = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e02", Approval = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e03";
+    public const string Root = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e01", Docs = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e02", Approval = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e03",
+        Review = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e04", Current = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e05";
+
+    /// <summary>The declarative Review workflow's configuration: an initiation field of each type the parameters dialog edits.</summary>
+    const string ReviewConfig = @"<WorkflowConfig><Template Name=""Review"" /><Initiation><Fields>
+        <Field Name=""Comment"" Type=""Note""><Default>Please review</Default></Field>
+        <Field Name=""Days"" Type=""Number""><Default>3</Default></Field>
+        <Field Name=""Urgent"" Type=""Boolean""><Default>1</Default></Field>
+        <Field Name=""Due"" Type=""DateTime""><Default>2027-01-15T08:00:00Z</Default></Field>
+        <Field Name=""Outcome"" Type=""Choice"" Format=""Dropdown""><CHOICES><CHOICE DisplayName=""Approve it"">approve</CHOICE><CHOICE DisplayName=""Reject it"">reject</CHOICE></CHOICES><Default>approve</Default></Field>
+        <Field Name=""Reviewers"" Type=""UserMulti"" UserSelectionScope=""PeopleOnly"" />
+        <Field Name=""Link"" Type=""URL""><Default>http://example.org/</Default></Field>
+        <Field Name=""Stages"" Type=""HybridUser"" Format=""Dropdown""><CHOICES><CHOICE DisplayName=""One by one"">Serial</CHOICE><CHOICE DisplayName=""All at once"">Parallel</CHOICE></CHOICES></Field>
+        </Fields><Parameters>
+        <Parameter Name=""Comment"" Type=""System.String"" /><Parameter Name=""Days"" Type=""System.Double"" /><Parameter Name=""Urgent"" Type=""System.Boolean"" />
+        <Parameter Name=""Due"" Type=""System.DateTime"" /><Parameter Name=""Outcome"" Type=""System.String"" /><Parameter Name=""Reviewers"" Type=""System.String"" />
+        <Parameter Name=""Link"" Type=""System.String"" /><Parameter Name=""Stages"" Type=""System.String"" />
+        </Parameters></Initiation></WorkflowConfig>";
     public readonly string Url;
     readonly string dir = Path.Combine(Path.GetTempPath(), "websites", Guid.NewGuid().ToString("N"));
     readonly Process fastcgi;
@@ -80,6 +97,22 @@ public abstract class WebSite : IDisposable
         "triggersType", periodicity, "triggersList", Shared.ConvertToDateScheduleString(new DateTime(year, 1, 1), false), "createdTime", "2026-01-01T00:00:00",
         "runStatusesWithTimes", lastStatus == null ? "" : lastStatus + "<;;>" + new DateTime(2026, 1, 1).Ticks);
 
+    /// <summary>The Team web's lists whose Card content type has the Triage workflow (Open: the view without the Done item), and a Web-level task
+    /// of it as the task form saves one: Triage on the Issues list's Open view, items by a query, every 2 days at two times.</summary>
+    public const string Team = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e11", Issues = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e12", Triage = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e13",
+        Open = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e14", TriageQuery = "<Where><Neq><FieldRef Name=\"Title\"/><Value Type=\"Text\">Printer</Value></Neq></Where>";
+
+    static XElement Board(string id, string title, string triage, string open) => X("List", "id", id, "title", title, "contentTypesEnabled", "true",
+        X("ContentType", "id", "0x0100A1", "name", "Card", X("WorkflowAssociation", "id", triage, "name", "Triage", "allowManual", "true")),
+        X("View", "title", "All", "default", "true"), X("View", "id", open, "title", "Open", XElement.Parse("<Query><Where><Neq><FieldRef Name='Title'/><Value Type='Text'>Done</Value></Neq></Where></Query>")),
+        X("Item", "Title", "Printer"), X("Item", "Title", "Laptop"), X("Item", "Title", "Done"));
+
+    static XElement TriageTask() => X("Item", "Title", "Triage issues", "enabled", "True", "webGuid", Team, "webName", "Team", "workFlowGuid", Triage, "workFlowName", "Triage",
+        "listGuid", Issues, "listName", "Issues", "listViewGuid", Open, "listItems", Shared.ConvertFromSelectedItems(ListItemsType.CamlQuery, "", TriageQuery),
+        "triggersType", "Day", "recurs", "2", "triggersList", Shared.ConvertToScheduleDateTimes(new[] { new DateTime(2026, 1, 1, 8, 30, 0), new DateTime(2026, 1, 1, 17, 0, 0) }
+            .Select(t => Shared.ConvertToDateScheduleString(t, false)).ToArray()), "triggersDescription", "At 08:30, 17:00 every 2 days",
+        "eventData", "<Data>triage</Data>", "userToRun", @"i:0#.w|dom\admin", "createdTime", "2026-01-01T00:00:00", "alwaysRunLastVersion", "True", "runParallel", "False");
+
     static XElement Log(DateTime at, string description) => X("Item", "dateTime", at.ToString("s"), "dateTimeTicks", at.Ticks.ToString(),
         "taskName", "Approve drafts", "event", "http://127.0.0.1/, Task completed", "description", description);
 
@@ -96,31 +129,40 @@ public abstract class WebSite : IDisposable
         X("Server", "name", "localhost", "services", "Web Timer"),
         X("Solution", "id", Consts.mApplicationSolutionId.ToString(), "name", "norrano.wsp", "features", Path.Combine(Src, "Features")),
         X("WebApplication", "url", url, X("Site", "id", Guid.NewGuid().ToString(), "url", "/",
-            X("User", "id", "1", "login", @"i:0#.w|dom\admin", "name", "Admin", "siteAdmin", "true"),
+            X("User", "id", "1", "login", @"i:0#.w|dom\admin", "name", "Admin", "siteAdmin", "true"), X("User", "id", "2", "login", @"i:0#.w|dom\ann", "name", "Ann"),
             X("Feature", "id", Consts.mFeatureSiteGuid.ToString()),
             X("Web", "id", Root, "url", "/", "title", "Root", X("Feature", "id", Consts.mFeatureWebGuid.ToString()),
                 X("List", "id", Docs, "title", "Documents", X("WorkflowAssociation", "id", Approval, "name", "Approval", "allowManual", "true"),
-                    X("Item", "Title", "Budget"), X("Item", "Title", "Travel policy")),
+                    X("WorkflowAssociation", "id", Review, "name", "Review", "allowManual", "true", "declarative", "true"),
+                    X("View", "id", Current, "title", "Current", "default", "true", XElement.Parse("<Query><Where><Neq><FieldRef Name='Title'/><Value Type='Text'>Old minutes</Value></Neq></Where></Query>")),
+                    X("Item", "Title", "Budget"), X("Item", "Title", "Travel policy"), X("Item", "Title", "Old minutes")),
+                new XElement("File", new XAttribute("url", "Workflows/Review/Review.xoml.wfconfig.xml"), ReviewConfig),
                 OldLists(ListsLevel.Site, "Detailed<;>14<;>500", "5", "200",
                     new[] { Task("Approve drafts", true, "Completed"), Task("Daily report", false, "Error"), Task("Weekly digest", true, null) }
                         .Concat(dueTask ? new[] { Task("Every minute", true, null, "Minute", 2026) } : new XElement[0]),
                     Enumerable.Range(1, 12).Select(i => Log(DateTime.Today.AddMinutes(i), "line " + i))
                         .Concat(Enumerable.Range(1, 3).Select(i => Log(DateTime.Today.AddDays(-1).AddMinutes(i), "yesterday " + i)))),
-                X("Web", "id", Guid.NewGuid().ToString(), "url", "/team", "title", "Team", X("Feature", "id", Consts.mFeatureWebGuid.ToString()),
-                    OldLists(ListsLevel.Web, "Minimal<;>7<;>300", "3", "50", Task("Weekly digest", true, null), null)),
+                X("Web", "id", Team, "url", "/team", "title", "Team", X("Feature", "id", Consts.mFeatureWebGuid.ToString()),
+                    OldLists(ListsLevel.Web, "Minimal<;>7<;>300", "3", "50", new[] { Task("Weekly digest", true, null), TriageTask() }, null),
+                    Board(Issues, "Issues", Triage, Open), Board(Guid.NewGuid().ToString(), "Requests", Guid.NewGuid().ToString(), Guid.NewGuid().ToString())),
                 X("Web", "id", Guid.NewGuid().ToString(), "url", "/ops", "title", "Ops", X("Feature", "id", Consts.mFeatureWebGuid.ToString()))))));
 
     /// <summary>GETs a url of the site (following redirects) as a browser does coming from referer.</summary>
     public string Get(string path, string referer = null) => Send(new HttpRequestMessage(HttpMethod.Get, path.StartsWith("http") ? path : Url + path), referer);
 
-    /// <summary>Posts the page's form back with its fields as the page shows them, changed by the given (name, value) pairs, as a click
+    /// <summary>Posts the page's form back with its fields as the page shows them (as a browser does: checked boxes, selected options, text areas; no disabled field), changed by the given (name, value) pairs, as a click
     /// on the submit button target does (or, for another control, its postback: __EVENTTARGET). Names are matched by their last part.</summary>
     public string Post(string path, string page, string target, params (string name, string value)[] changes)
     {
-        var fields = Regex.Matches(page, "<input [^>]*>").Cast<Match>().Select(m => m.Value).Where(i => !i.Contains("type=\"submit\""))
-            .Select(i => (name: Attr(i, "name"), value: Attr(i, "value")))
-            .Concat(Regex.Matches(page, "<select name=\"([^\"]*)\".*?</select>", RegexOptions.Singleline).Cast<Match>()
-                .Select(m => (name: m.Groups[1].Value, value: Attr(Regex.Matches(m.Value, "<option[^>]*>").Cast<Match>().OrderBy(o => !o.Value.Contains("selected")).First().Value, "value"))))
+        var fields = Regex.Matches(page, "<input(?: [a-z]+=\"[^\"]*\")* ?/?>").Cast<Match>().Select(m => m.Value)
+            .Where(i => !i.Contains("type=\"submit\"") && !i.Contains("disabled=") && (!Regex.IsMatch(i, "type=\"(checkbox|radio)\"") || i.Contains("checked=")))
+            .Select(i => (name: Attr(i, "name"), value: Attr(i, "value") ?? (i.Contains("type=\"checkbox\"") ? "on" : null)))
+            .Concat(Regex.Matches(page, "<select name=\"([^\"]*)\"([^>]*)>(.*?)</select>", RegexOptions.Singleline).Cast<Match>().Where(m => !m.Groups[2].Value.Contains("disabled="))
+                .Select(m => (m, options: Regex.Matches(m.Groups[3].Value, "<option(?: [a-z]+=\"[^\"]*\")*>").Cast<Match>().Select(o => o.Value).ToArray()))
+                .Select(s => (name: s.m.Groups[1].Value, value: Attr(s.options.FirstOrDefault(o => o.Contains("selected=")) ?? (s.m.Groups[2].Value.Contains("size=") ? "" : s.options.FirstOrDefault() ?? ""), "value")))
+                .Where(s => s.value != null))
+            .Concat(Regex.Matches(page, "<textarea( [^>]*)>\r?\n?(.*?)</textarea>", RegexOptions.Singleline).Cast<Match>().Where(m => !m.Groups[1].Value.Contains("disabled="))
+                .Select(m => (name: Attr(m.Groups[1].Value, "name"), value: WebUtility.HtmlDecode(m.Groups[2].Value))))
             .Where(f => f.name != null).ToList();
         if (target != null) changes = changes.Concat(new[] { page.Contains("type=\"submit\" name=\"" + Name(page, target) + "\"") ? (target, "") : ("__EVENTTARGET", Name(page, target)) }).ToArray();
         foreach (var c in changes)

@@ -26,7 +26,8 @@ namespace Microsoft.SharePoint
             XElement root;
             try { root = XElement.Parse("<Query>" + (query?.Query ?? "") + "</Query>"); }
             catch (XmlException ex) { throw new SPException("Cannot complete this action. Please try again. " + ex.Message, ex); }
-            if (root.Elements().Count() == 1 && root.Elements().First().Name == "Query") root = root.Elements().First();
+            // A query written with its ViewFields and Query elements: the fields returned are all of them anyway.
+            if (root.Element("Query") != null && root.Elements().All(e => e.Name == "Query" || e.Name == "ViewFields")) root = root.Element("Query");
             var folder = "";
             if (query?.Folder != null)
             {

@@ -100,7 +100,8 @@ namespace Microsoft.SharePoint
                     });
                 }
                 foreach (var c in meta?.Element("ContentTypes")?.Elements() ?? Enumerable.Empty<XElement>())
-                    list.ContentTypes.Add(new CtData { Id = new SPContentTypeId((string)c.Attribute("ID")), Name = (string)c.Attribute("Name") ?? (c.Name == "ContentTypeRef" ? "Item" : "") });
+                    // As in SharePoint, a list's content type is a child of the one the schema names: its id gets "00" and a new guid.
+                    list.ContentTypes.Add(new CtData { Id = new SPContentTypeId((string)c.Attribute("ID") + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant()), Name = (string)c.Attribute("Name") ?? (c.Name == "ContentTypeRef" ? "Item" : "") });
                 if (list.ContentTypes.Count == 0) list.ContentTypes.Add(new CtData { Id = new SPContentTypeId("0x01"), Name = "Item" });
                 list.ContentTypesEnabled = Store.Bool((string)schema.Attribute("EnableContentTypes"));
                 foreach (var v in meta?.Element("Views")?.Elements("View") ?? Enumerable.Empty<XElement>())

@@ -14,7 +14,11 @@ namespace Microsoft.SharePoint.WebControls
 {
     public enum SPControlMode { Invalid = 0, Display = 1, Edit = 2, New = 3 }
 
-    public class LayoutsPageBase : Page { }
+    /// <summary>An application page. Its HTML is written without indenting tabs: Mono's writer would put them into the text of a text area.</summary>
+    public class LayoutsPageBase : Page
+    {
+        protected override HtmlTextWriter CreateHtmlTextWriter(System.IO.TextWriter tw) => new HtmlTextWriter(tw, "");
+    }
 
     /// <summary>A section of an input form: its title and its input controls, instantiated from the templates at Init
     /// (controls of markup templates are bound to the fields of the page or user control that declares them).</summary>
@@ -96,7 +100,8 @@ namespace Microsoft.SharePoint.WebControls
         public Hashtable EntityData { get; } = new Hashtable();
     }
 
-    /// <summary>A text area of comma separated accounts, resolved against the current web's users (login or name).</summary>
+    /// <summary>A text area of comma separated accounts, resolved against the current web's users (login or name): a posted
+    /// account that resolves becomes its login; one that does not stays as typed and is reported in ErrorMessage.</summary>
     public class PeopleEditor : WebControl, IPostBackDataHandler
     {
         public string ErrorMessage { get { Resolve(); return errorMessage; } }
@@ -111,10 +116,12 @@ namespace Microsoft.SharePoint.WebControls
 
         PickerEntity[] Resolve()
         {
-            var list = ResolveAccountsByArrKeys(CommaSeparatedAccounts.Split(',', ';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray()).Cast<PickerEntity>().ToArray();
+            var list = ResolveAccountsByArrKeys(Keys(CommaSeparatedAccounts)).Cast<PickerEntity>().ToArray();
             errorMessage = list.All(p => p.IsResolved) ? "" : "No exact match was found.";
             return list;
         }
+
+        static string[] Keys(string accounts) => accounts.Split(',', ';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
 
         public ArrayList ResolveAccountsByArrKeys(string[] arrStrKeys)
         {
@@ -152,7 +159,7 @@ namespace Microsoft.SharePoint.WebControls
 
         public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
-            CommaSeparatedAccounts = postCollection[postDataKey] ?? "";
+            UpdateEntities(ResolveAccountsByArrKeys(Keys(postCollection[postDataKey] ?? "")));
             return false;
         }
 
@@ -232,7 +239,29 @@ namespace Microsoft.SharePoint.WebControls
 
 namespace Microsoft.SharePoint.WebPartPages
 {
-    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart { }
+    /// <summary>Renders its content only (no chrome; Mono's WebPart does not implement the panel attributes), unless hidden.</summary>
+    public class WebPart : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        protected override void Render(HtmlTextWriter writer) { if (!Hidden) RenderChildren(writer); }
+    }
 
+#pragma warning disable CS0436 // WebPartManager and WebPartCollection below stand in for System.Web's on purpose
+    /// <summary>Holds the web parts of a form page as its children.</summary>
     public class SPWebPartManager : System.Web.UI.WebControls.WebParts.WebPartManager { }
+}
+
+// Mono's System.Web has WebPart but no WebPartManager or WebPartCollection, so a SPWebPartManager derived from the
+// framework's class (as the reference assemblies have it) would not load under Mono. This assembly defines the two,
+// with only what the code reaches through SPWebPartManager: its web parts. The project never names them itself.
+namespace System.Web.UI.WebControls.WebParts
+{
+    public class WebPartManager : Control
+    {
+        public WebPartCollection WebParts => new WebPartCollection(Controls.OfType<WebPart>());
+    }
+
+    public sealed class WebPartCollection : ReadOnlyCollectionBase
+    {
+        internal WebPartCollection(System.Collections.Generic.IEnumerable<WebPart> parts) => InnerList.AddRange(parts.ToArray());
+    }
 }

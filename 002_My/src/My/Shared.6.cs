@@ -345,9 +345,14 @@ namespace My
                                                               attributesNames = xmlNodeParameter.Attributes.Cast<XmlAttribute>().Select(it2 => it2.Name).ToArray(),
                                                           })
                                           .Where(e => e.attributesNames.Contains("Name") && e.attributesNames.Contains("Type"))
+                                          // The Field of the same Name under Initiation/Fields, where there is one, gives the type, default,
+                                          // choices and people settings; the Parameter's Type stays the value type.
+                                          .Select(e => new { valueType = e.xmlNodeParameter.Attributes["Type"].Value, xmlNodeParameter = xmlNodesFields.Where(it => it.Attributes != null && it.Attributes["Name"] != null && it.Attributes["Name"].Value == e.xmlNodeParameter.Attributes["Name"].Value).FirstOrDefault() ?? e.xmlNodeParameter })
+                                          .Select(e => new { e.valueType, e.xmlNodeParameter, attributesNames = e.xmlNodeParameter.Attributes.Cast<XmlAttribute>().Select(it2 => it2.Name).ToArray() })
                                           .Select(e => new
                                                            {
                                                                e.xmlNodeParameter,
+                                                               e.valueType,
                                                                pair2 = new
                                                                            {
                                                                                    type = e.attributesNames.Contains("List") ? "l" : (e.attributesNames.Contains("Type") ? e.xmlNodeParameter.Attributes["Type"].Value : (e.attributesNames.Contains("Name") && Consts.mUserNames.Contains(e.xmlNodeParameter.Attributes["Name"].Value) ? "s" : null)),
@@ -363,7 +368,7 @@ namespace My
                                                          {
                                                                  mName = e.xmlNodeParameter.Attributes["Name"].Value,
                                                                  mType = e.pair2.type,
-                                                                 mValueType = e.xmlNodeParameter.Attributes["Type"].Value,
+                                                                 mValueType = e.valueType,
                                                                  mDefaultValue = new ValuesGroup<string,string>() { mVal1 = "", mVal2 = e.pair2.defaultValue },
                                                                  mChoices = e.pair2.choices,
                                                                  mSharepointPeopleGroupId = e.pair2.sharepointPeopleGroupId,

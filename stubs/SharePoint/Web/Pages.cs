@@ -96,11 +96,11 @@ namespace Microsoft.SharePoint.WebHost
         }
     }
 
-    /// <summary>&lt;web&gt;/&lt;list url&gt;/NewForm.aspx, EditForm.aspx?ID=, DispForm.aspx?ID=: the web parts the list's schema puts on that form.
-    /// (Mono's System.Web has no WebPartManager, so they are plain children of the Parts placeholder.)</summary>
+    /// <summary>&lt;web&gt;/&lt;list url&gt;/NewForm.aspx, EditForm.aspx?ID=, DispForm.aspx?ID=: the web parts the list's schema puts on that form,
+    /// children of the page's web part manager.</summary>
     public class ListFormPage : WebControls.LayoutsPageBase
     {
-        protected PlaceHolder Parts;
+        protected WebPartPages.SPWebPartManager Parts;
 
         protected override void OnInit(EventArgs e)
         {
@@ -113,7 +113,7 @@ namespace Microsoft.SharePoint.WebHost
         }
     }
 
-    /// <summary>_layouts/15/WrkStat.aspx?List={id}&amp;WorkflowInstanceID={id}: a workflow instance's association, start time and state.</summary>
+    /// <summary>_layouts/15/WrkStat.aspx?List={id}&amp;WorkflowInstanceID={id}: a workflow instance's association, start time, state and the event data it was started with.</summary>
     public class WorkflowStatusPage : StandInPage
     {
         protected override string Html()
@@ -125,8 +125,8 @@ namespace Microsoft.SharePoint.WebHost
             if (wf == null) return "<p>The workflow instance does not exist.</p>";
             var assocs = list == null ? Web.WorkflowAssociations.Cast<SPWorkflowAssociation>()
                 : list.WorkflowAssociations.Cast<SPWorkflowAssociation>().Concat(list.ContentTypes.Cast<SPContentType>().SelectMany(c => c.WorkflowAssociations.Cast<SPWorkflowAssociation>()));
-            return Table(new[] { "Workflow", "Item", "Started", "Status" }, new[] { new[] {
-                H(assocs.FirstOrDefault(a => a.Id == wf.AssociationId)?.Name), list == null ? "" : H(list.Title + " #" + wf.ItemId), H(wf.Created), H(wf.InternalState) } });
+            return Table(new[] { "Workflow", "Item", "Started", "Status", "Event data" }, new[] { new[] {
+                H(assocs.FirstOrDefault(a => a.Id == wf.AssociationId)?.Name), list == null ? "" : H(list.Title + " #" + wf.ItemId), H(wf.Created), H(wf.InternalState), H(wf.EventData) } });
         }
     }
 

@@ -96,7 +96,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                             tmp4.SelectedIndex = ind2;
               
                             lstControls = new[] { tmp4 };
-                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string> { mVal1 = "", mVal2 = tmp4.SelectedItem == null ? "" : tmp4.SelectedItem.Text };
+                            mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string> { mVal1 = "", mVal2 = tmp4.SelectedItem == null ? "" : tmp4.SelectedItem.Value };
                             
                             break;
 
@@ -228,12 +228,14 @@ namespace NorraNo.ControlTemplates.NorraNo
                 {
                     var tmp1 = new RadioButton
                     {
+                        ID = "rbnToday",
                         CssClass = "ms-input",
                         GroupName = "grp" + ind,
                         Text = "Today"
                     };
                     var checkBox2 = new RadioButton
                     {
+                        ID = "rbnSelectedDate",
                         CssClass = "ms-input",
                         GroupName = "grp" + ind,
                         Text = "Selected date and time"

@@ -1203,6 +1203,11 @@ namespace NorraNo.ControlTemplates.NorraNo
                     {
                         this.btnFieldInsert_Click(My.Shared.TryParse<int>(eventParameters[0]));
                     }
+                    else if (eventTarget == "__Page" && eventParameters.Length == 1 && eventArgument == this.btnListItemOneSelect.ID)
+                    {
+                        // The item chosen in the PageListItems dialog.
+                        this.mSelectedListItemId = My.Shared.TryParse<int>(eventParameters[0]);
+                    }
                 }
             }
         }
@@ -1319,11 +1324,11 @@ namespace NorraNo.ControlTemplates.NorraNo
                 return;
             }
 
-            // Only the name seen at load is checked for a duplicate. In edit mode a rename to an
+            // New mode checks the typed name for a duplicate. In edit mode a rename to an
             // existing name is not checked here.
             if (this.mListDialogType == My.ListDialogType.New)
             {
-                if (spListItemExist != null)
+                if (My.Shared.GetTaskListItem(this.mSPWebCurrent, this.mListsLevel, this.txtTaskName.Text) != null)
                 {
                     this.lblTxtTaskNameError.Text = "Task with that name already exists.";
                     return;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
@@ -10,12 +11,20 @@ namespace NorraNo.Layouts.NorraNo
 {
     public partial class PageListItemsSite : LayoutsPageBase
     {
+        protected Table tblItems;
+
         /// <summary>
-        /// Nothing runs on load; this page does no work of its own in code-behind.
+        /// One row per item of the form's chosen list and view (the form's state comes as StaticVariablesGuid): a radio
+        /// button whose value is the item's ID, and the text the form shows for the item.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-
+            var form = global::NorraNo.ControlTemplates.NorraNo.UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
+            var list = form.mSelectedWeb.Lists[form.mSelectedListId.Value];
+            var fieldIds = My.Shared.GetShowedListFieldIds(list);
+            tblItems.Rows.AddRange(My.Shared.GetListItems(list, form.mSelectedListView, null).Select(it => new TableRow { Cells = {
+                new TableCell { Text = "<input type=\"radio\" name=\"" + My.Consts.PageParametersNames.mPageListItemsRadioButtonId + "\" value=\"" + it.ID + "\" />" },
+                new TableCell { Text = System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(it[fieldIds[0]])) } } }).ToArray());
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 
@@ -6,12 +8,20 @@ namespace NorraNo.Layouts.NorraNo
 {
     public partial class PageListItemsWeb : LayoutsPageBase
     {
+        protected Table tblItems;
+
         /// <summary>
-        /// Empty load handler; the page adds no code-behind logic.
+        /// One row per item of the form's chosen list and view (the form's state comes as StaticVariablesGuid): a radio
+        /// button whose value is the item's ID, and the text the form shows for the item.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-
+            var form = global::NorraNo.ControlTemplates.NorraNo.UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
+            var list = form.mSelectedWeb.Lists[form.mSelectedListId.Value];
+            var fieldIds = My.Shared.GetShowedListFieldIds(list);
+            tblItems.Rows.AddRange(My.Shared.GetListItems(list, form.mSelectedListView, null).Select(it => new TableRow { Cells = {
+                new TableCell { Text = "<input type=\"radio\" name=\"" + My.Consts.PageParametersNames.mPageListItemsRadioButtonId + "\" value=\"" + it.ID + "\" />" },
+                new TableCell { Text = System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(it[fieldIds[0]])) } } }).ToArray());
         }
     }
 }

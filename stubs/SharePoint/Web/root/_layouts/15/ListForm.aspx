@@ -1,3 +1,4 @@
 <%-- Stand-in for a page SharePoint 2013 serves itself, which can't be had here. --%>
 <%@ Page Language="C#" Inherits="Microsoft.SharePoint.WebHost.ListFormPage, Microsoft.SharePoint" MasterPageFile="~/_layouts/15/application.master" %>
-<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server"><asp:PlaceHolder ID="Parts" runat="server" /></asp:Content>
+<%@ Register TagPrefix="WebPartPages" Namespace="Microsoft.SharePoint.WebPartPages" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server"><WebPartPages:SPWebPartManager ID="Parts" runat="server" /></asp:Content>

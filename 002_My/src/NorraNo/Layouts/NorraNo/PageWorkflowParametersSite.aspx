@@ -1,0 +1,7 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="PageWorkflowParametersSite.aspx.cs" Inherits="NorraNo.Layouts.NorraNo.PageWorkflowParametersSite, NorraNo" MasterPageFile="~/_layouts/15/application.master" %>
+<%@ Register TagPrefix="NorraNo" TagName="UserControlWorkflowParameters" Src="~/_controltemplates/15/NorraNo/UserControlWorkflowParameters.ascx" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitle" runat="server">Workflow parameters</asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderPageTitleInTitleArea" runat="server">Workflow parameters</asp:Content>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+    <NorraNo:UserControlWorkflowParameters ID="UserControlMain1" runat="server" />
+</asp:Content>
