@@ -19,7 +19,12 @@ namespace NorraNo.Layouts.NorraNo
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            var form = global::NorraNo.ControlTemplates.NorraNo.UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
+            FillItems(tblItems, Request);
+        }
+
+        internal static void FillItems(Table tblItems, System.Web.HttpRequest request)
+        {
+            var form = global::NorraNo.ControlTemplates.NorraNo.UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
             var list = form.mSelectedWeb.Lists[form.mSelectedListId.Value];
             var fieldIds = My.Shared.GetShowedListFieldIds(list);
             tblItems.Rows.AddRange(My.Shared.GetListItems(list, form.mSelectedListView, null).Select(it => new TableRow { Cells = {

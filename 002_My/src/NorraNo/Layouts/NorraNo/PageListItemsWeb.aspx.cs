@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
@@ -11,17 +10,11 @@ namespace NorraNo.Layouts.NorraNo
         protected Table tblItems;
 
         /// <summary>
-        /// One row per item of the form's chosen list and view (the form's state comes as StaticVariablesGuid): a radio
-        /// button whose value is the item's ID, and the text the form shows for the item.
+        /// Lists the items as the site-level page does.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
-            var form = global::NorraNo.ControlTemplates.NorraNo.UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
-            var list = form.mSelectedWeb.Lists[form.mSelectedListId.Value];
-            var fieldIds = My.Shared.GetShowedListFieldIds(list);
-            tblItems.Rows.AddRange(My.Shared.GetListItems(list, form.mSelectedListView, null).Select(it => new TableRow { Cells = {
-                new TableCell { Text = "<input type=\"radio\" name=\"" + My.Consts.PageParametersNames.mPageListItemsRadioButtonId + "\" value=\"" + it.ID + "\" />" },
-                new TableCell { Text = System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(it[fieldIds[0]])) } } }).ToArray());
+            PageListItemsSite.FillItems(tblItems, Request);
         }
     }
 }
