@@ -84,11 +84,9 @@ namespace Microsoft.SharePoint.Administration
         public SPJobDefinitionCollection JobDefinitions { get { lock (Jobs) return new SPJobDefinitionCollection(Jobs.ToList()); } }
     }
 
-    public class SPServiceCollection : IEnumerable
+    public class SPServiceCollection : StandInCollection<SPService>
     {
-        readonly List<SPService> items;
-        internal SPServiceCollection(List<SPService> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPServiceCollection(List<SPService> items) : base(items) { }
     }
 
     public class SPServiceInstance
@@ -97,11 +95,9 @@ namespace Microsoft.SharePoint.Administration
         public SPServer Server { get; internal set; }
     }
 
-    public class SPServiceInstanceDependencyCollection : IEnumerable
+    public class SPServiceInstanceDependencyCollection : StandInCollection<SPServiceInstance>
     {
-        readonly List<SPServiceInstance> items;
-        internal SPServiceInstanceDependencyCollection(List<SPServiceInstance> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPServiceInstanceDependencyCollection(List<SPServiceInstance> items) : base(items) { }
     }
 
     public class SPTimerService : SPService { internal SPTimerService() { } }
@@ -119,12 +115,10 @@ namespace Microsoft.SharePoint.Administration
         public void ApplyWebConfigModifications() { }
     }
 
-    public class SPWebApplicationCollection : IEnumerable<SPWebApplication>
+    public class SPWebApplicationCollection : StandInCollection<SPWebApplication>, IEnumerable<SPWebApplication>
     {
-        readonly List<SPWebApplication> items;
-        internal SPWebApplicationCollection(List<SPWebApplication> items) { this.items = items; }
-        public IEnumerator<SPWebApplication> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+        internal SPWebApplicationCollection(List<SPWebApplication> items) : base(items) { }
+        public new IEnumerator<SPWebApplication> GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     public enum SPUrlZone { Default = 0, Intranet = 1, Internet = 2, Custom = 3, Extranet = 4 }
@@ -188,12 +182,10 @@ namespace Microsoft.SharePoint.Administration
         public Collection<SPWebApplication> DeployedWebApplications => new Collection<SPWebApplication>(Farm.WebApps.ToList());
     }
 
-    public class SPSolutionCollection : IEnumerable
+    public class SPSolutionCollection : StandInCollection<SPSolution>
     {
-        readonly List<SPSolution> items;
-        internal SPSolutionCollection(List<SPSolution> items) { this.items = items; }
-        public SPSolution this[Guid id] => items.FirstOrDefault(s => s.Id == id);
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPSolutionCollection(List<SPSolution> items) : base(items) { }
+        public SPSolution this[Guid id] => Items.FirstOrDefault(s => s.Id == id);
     }
 
     public enum SPJobLockType { None = 0, ContentDatabase = 1, Job = 2 }
@@ -239,11 +231,9 @@ namespace Microsoft.SharePoint.Administration
         protected virtual bool HasAdditionalUpdateAccess() => false;
     }
 
-    public class SPJobDefinitionCollection : IEnumerable
+    public class SPJobDefinitionCollection : StandInCollection<SPJobDefinition>
     {
-        readonly List<SPJobDefinition> items;
-        internal SPJobDefinitionCollection(List<SPJobDefinition> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPJobDefinitionCollection(List<SPJobDefinition> items) : base(items) { }
     }
 
     public abstract class SPSchedule

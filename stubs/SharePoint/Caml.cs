@@ -153,10 +153,7 @@ namespace Microsoft.SharePoint
                     cmp = ib.CompareTo(b);
                     break;
                 default:
-                    var sv = itemValue.ToString();
-                    if (op == "Contains") return sv.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
-                    if (op == "BeginsWith") return sv.StartsWith(text, StringComparison.OrdinalIgnoreCase);
-                    cmp = string.Compare(sv, text, StringComparison.OrdinalIgnoreCase);
+                    cmp = string.Compare(itemValue.ToString(), text, StringComparison.OrdinalIgnoreCase);
                     break;
             }
             switch (op)

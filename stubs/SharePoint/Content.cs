@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -18,6 +19,14 @@ namespace Microsoft.SharePoint
         public SPException() { }
         public SPException(string message) : base(message) { }
         public SPException(string message, Exception innerException) : base(message, innerException) { }
+    }
+
+    /// <summary>Stand-in helper: a collection over a list of the content, enumerating a snapshot of it (callers may delete while enumerating).</summary>
+    public abstract class StandInCollection<T> : IEnumerable
+    {
+        internal readonly List<T> Items;
+        internal StandInCollection(List<T> items) { Items = items; }
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     public class SPSite : IDisposable
@@ -146,11 +155,9 @@ namespace Microsoft.SharePoint
         public SPUserToken UserToken => new SPUserToken(this);
     }
 
-    public class SPUserCollection : IEnumerable
+    public class SPUserCollection : StandInCollection<SPUser>
     {
-        readonly List<SPUser> items;
-        internal SPUserCollection(List<SPUser> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.ToList().GetEnumerator();
+        internal SPUserCollection(List<SPUser> items) : base(items) { }
     }
 
     /// <summary>
@@ -187,7 +194,7 @@ namespace Microsoft.SharePoint
     {
         internal SPRegionalSettings() { }
         public SPTimeZone TimeZone => new SPTimeZone();
-        public bool Time24 => true;
+        public bool Time24 => !CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains("h");
     }
 
     public class SPTimeZone
@@ -278,11 +285,9 @@ namespace Microsoft.SharePoint
             new SPFileCollection(FilePaths.Where(p => p.IndexOf('/', Prefix.Length) < 0).Select(p => new SPFile(Web.Data, p)).ToList());
     }
 
-    public class SPFolderCollection : IEnumerable
+    public class SPFolderCollection : StandInCollection<SPFolder>
     {
-        readonly List<SPFolder> items;
-        internal SPFolderCollection(List<SPFolder> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPFolderCollection(List<SPFolder> items) : base(items) { }
     }
 
     public class SPFile
@@ -294,10 +299,8 @@ namespace Microsoft.SharePoint
         public Stream OpenBinaryStream() { lock (Store.Sync) return new MemoryStream(web.Files[path], false); }
     }
 
-    public class SPFileCollection : IEnumerable
+    public class SPFileCollection : StandInCollection<SPFile>
     {
-        readonly List<SPFile> items;
-        internal SPFileCollection(List<SPFile> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPFileCollection(List<SPFile> items) : base(items) { }
     }
 }

@@ -314,16 +314,7 @@ namespace Microsoft.SharePoint
                 var l = Store.NewList(web, (string)lx.Attribute("title"), (string)lx.Attribute("url") ?? "Lists/" + (string)lx.Attribute("title"));
                 if (lx.Attribute("id") != null) l.Id = Store.ParseGuid((string)lx.Attribute("id"));
                 l.ContentTypesEnabled = Store.Bool((string)lx.Attribute("contentTypesEnabled"));
-                foreach (var f in lx.Elements("Field"))
-                {
-                    var name = (string)f.Attribute("name");
-                    Store.AddField(l, new FieldData
-                    {
-                        Id = f.Attribute("id") != null ? Store.ParseGuid((string)f.Attribute("id")) : Guid.NewGuid(),
-                        InternalName = name, StaticName = name, Title = (string)f.Attribute("displayName") ?? name, Type = (string)f.Attribute("type") ?? "Text",
-                        Required = Store.Bool((string)f.Attribute("required")), Hidden = Store.Bool((string)f.Attribute("hidden")), ReadOnly = Store.Bool((string)f.Attribute("readOnly")),
-                    });
-                }
+                foreach (var f in lx.Elements("Field")) Store.AddField(l, ReadField(f, true));
                 foreach (var c in lx.Elements("ContentType"))
                 {
                     var ct = new CtData { Id = new SPContentTypeId((string)c.Attribute("id")), Name = (string)c.Attribute("name") };
@@ -331,17 +322,7 @@ namespace Microsoft.SharePoint
                     l.ContentTypes.Add(ct);
                 }
                 if (l.ContentTypes.Count == 0) l.ContentTypes.Add(new CtData { Id = new SPContentTypeId("0x01"), Name = "Item" });
-                foreach (var v in lx.Elements("View"))
-                {
-                    var vd = new ViewData
-                    {
-                        Id = v.Attribute("id") != null ? Store.ParseGuid((string)v.Attribute("id")) : Guid.NewGuid(), Title = (string)v.Attribute("title"),
-                        DefaultView = Store.Bool((string)v.Attribute("default")), Hidden = Store.Bool((string)v.Attribute("hidden")),
-                        RowLimit = (uint?)v.Attribute("rowLimit") ?? 30, Query = Inner(v.Element("Query")),
-                    };
-                    vd.ViewFields.AddRange(v.Elements("ViewFields").Elements("FieldRef").Select(e => (string)e.Attribute("Name")));
-                    l.Views.Add(vd);
-                }
+                l.Views.AddRange(lx.Elements("View").Select(v => ReadView(v, true)));
                 l.Assocs.AddRange(lx.Elements("WorkflowAssociation").Select(Assoc));
                 FillList(l, lx);
             }
@@ -370,6 +351,34 @@ namespace Microsoft.SharePoint
                     item.Values[f?.InternalName ?? a.Name.LocalName] = Store.FromText(f, a.Value);
                 }
             }
+        }
+
+        /// <summary>A Field element of a schema.xml, or (farm) of the farm file, which names the attributes in camelCase and has no StaticName or Default.</summary>
+        public static FieldData ReadField(XElement f, bool farm)
+        {
+            string A(string schemaName, string farmName) => (string)f.Attribute(farm ? farmName : schemaName);
+            var name = A("Name", "name") ?? A("StaticName", "name");
+            return new FieldData
+            {
+                Id = A("ID", "id") != null ? Store.ParseGuid(A("ID", "id")) : Guid.NewGuid(),
+                InternalName = name, StaticName = A("StaticName", "name") ?? name, Title = A("DisplayName", "displayName") ?? name, Type = A("Type", "type") ?? "Text",
+                Required = Store.Bool(A("Required", "required")), Hidden = Store.Bool(A("Hidden", "hidden")), ReadOnly = Store.Bool(A("ReadOnly", "readOnly")),
+                Default = farm ? null : (string)f.Element("Default"),
+            };
+        }
+
+        /// <summary>A View element of a schema.xml, or (farm) of the farm file, which has its own attribute names, an id and the row limit as an attribute.</summary>
+        public static ViewData ReadView(XElement v, bool farm)
+        {
+            string A(string schemaName, string farmName) => (string)v.Attribute(farm ? farmName : schemaName);
+            var vd = new ViewData
+            {
+                Title = A("DisplayName", "title") ?? (farm ? null : ""), DefaultView = Store.Bool(A("DefaultView", "default")), Hidden = Store.Bool(A("Hidden", "hidden")),
+                Query = Inner(v.Element("Query")), RowLimit = (farm ? (uint?)v.Attribute("rowLimit") : uint.TryParse((string)v.Element("RowLimit"), out var rl) ? rl : (uint?)null) ?? 30,
+            };
+            if (farm && v.Attribute("id") != null) vd.Id = Store.ParseGuid((string)v.Attribute("id"));
+            vd.ViewFields.AddRange(v.Elements("ViewFields").Elements("FieldRef").Select(e => (string)e.Attribute("Name")));
+            return vd;
         }
 
         public static string Inner(XElement e) => e == null ? "" : string.Concat(e.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)));

@@ -88,32 +88,13 @@ namespace Microsoft.SharePoint
                     throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site. Please choose another title.");
                 var list = Store.NewList(web, title, "Lists/" + title);
                 list.Description = description;
-                foreach (var f in meta?.Element("Fields")?.Elements("Field") ?? Enumerable.Empty<XElement>())
-                {
-                    var name = (string)f.Attribute("Name") ?? (string)f.Attribute("StaticName");
-                    Store.AddField(list, new FieldData
-                    {
-                        Id = f.Attribute("ID") != null ? Store.ParseGuid((string)f.Attribute("ID")) : Guid.NewGuid(),
-                        InternalName = name, StaticName = (string)f.Attribute("StaticName") ?? name, Title = (string)f.Attribute("DisplayName") ?? name,
-                        Type = (string)f.Attribute("Type") ?? "Text", Required = Store.Bool((string)f.Attribute("Required")),
-                        Hidden = Store.Bool((string)f.Attribute("Hidden")), ReadOnly = Store.Bool((string)f.Attribute("ReadOnly")), Default = (string)f.Element("Default"),
-                    });
-                }
+                foreach (var f in meta?.Element("Fields")?.Elements("Field") ?? Enumerable.Empty<XElement>()) Store.AddField(list, FarmLoader.ReadField(f, false));
                 foreach (var c in meta?.Element("ContentTypes")?.Elements() ?? Enumerable.Empty<XElement>())
                     // As in SharePoint, a list's content type is a child of the one the schema names: its id gets "00" and a new guid.
                     list.ContentTypes.Add(new CtData { Id = new SPContentTypeId((string)c.Attribute("ID") + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant()), Name = (string)c.Attribute("Name") ?? (c.Name == "ContentTypeRef" ? "Item" : "") });
                 if (list.ContentTypes.Count == 0) list.ContentTypes.Add(new CtData { Id = new SPContentTypeId("0x01"), Name = "Item" });
                 list.ContentTypesEnabled = Store.Bool((string)schema.Attribute("EnableContentTypes"));
-                foreach (var v in meta?.Element("Views")?.Elements("View") ?? Enumerable.Empty<XElement>())
-                {
-                    var vd = new ViewData
-                    {
-                        Title = (string)v.Attribute("DisplayName") ?? "", DefaultView = Store.Bool((string)v.Attribute("DefaultView")), Hidden = Store.Bool((string)v.Attribute("Hidden")),
-                        Query = FarmLoader.Inner(v.Element("Query")), RowLimit = uint.TryParse((string)v.Element("RowLimit"), out var rl) ? rl : 30,
-                    };
-                    vd.ViewFields.AddRange(v.Elements("ViewFields").Elements("FieldRef").Select(e => (string)e.Attribute("Name")));
-                    list.Views.Add(vd);
-                }
+                list.Views.AddRange((meta?.Element("Views")?.Elements("View") ?? Enumerable.Empty<XElement>()).Select(v => FarmLoader.ReadView(v, false)));
                 foreach (var form in meta?.Element("Forms")?.Elements("Form") ?? Enumerable.Empty<XElement>())
                 {
                     var types = new List<string>();

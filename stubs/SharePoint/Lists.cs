@@ -31,6 +31,13 @@ namespace Microsoft.SharePoint
         /// <summary>The items the query's CAML selects (SPException for a malformed query).</summary>
         public SPListItemCollection GetItems(SPQuery query) => new SPListItemCollection(this, Caml.Select(this, query));
 
+        /// <summary>The items the view (null: none) selects, at most its row limit (0: all).</summary>
+        internal IEnumerable<SPListItem> ViewItems(SPView view)
+        {
+            var items = GetItems(new SPQuery { Query = view?.Query }).Cast<SPListItem>();
+            return view?.Data.RowLimit > 0 ? items.Take((int)view.Data.RowLimit) : items;
+        }
+
         public void Update() { }
     }
 
@@ -220,11 +227,9 @@ namespace Microsoft.SharePoint
         public SPWorkflowAssociationCollection WorkflowAssociations => new SPWorkflowAssociationCollection(data.Assocs);
     }
 
-    public class SPContentTypeCollection : IEnumerable
+    public class SPContentTypeCollection : StandInCollection<SPContentType>
     {
-        readonly List<SPContentType> items;
-        internal SPContentTypeCollection(List<SPContentType> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPContentTypeCollection(List<SPContentType> items) : base(items) { }
     }
 
     public class SPView

@@ -204,8 +204,7 @@ namespace Microsoft.SharePoint.WebControls
             var list = web.Lists[listId];
             var view = Guid.TryParse(ViewId, out var viewId) ? list.Views[viewId] : list.DefaultView;
             var fields = view?.ViewFields.ToStringCollection().Cast<string>().ToArray() ?? new[] { "Title" };
-            var items = list.GetItems(new SPQuery { Query = view?.Query }).Cast<SPListItem>();
-            if (view?.Data.RowLimit > 0) items = items.Take((int)view.Data.RowLimit);
+            var items = list.ViewItems(view);
             writer.AddAttribute(HtmlTextWriterAttribute.Class, "ms-listviewtable");
             writer.RenderBeginTag(HtmlTextWriterTag.Table);
             writer.RenderBeginTag(HtmlTextWriterTag.Tr);
@@ -223,16 +222,20 @@ namespace Microsoft.SharePoint.WebControls
                 {
                     writer.RenderBeginTag(HtmlTextWriterTag.Td);
                     var fd = list.Data.Field(f);
-                    var value = fd == null ? null : item.Get(fd);
-                    var url = fd?.Type == "URL" && value != null ? new SPFieldUrlValue(value.ToString()) : null;
-                    if (url != null) { writer.AddAttribute(HtmlTextWriterAttribute.Href, url.Url); writer.RenderBeginTag(HtmlTextWriterTag.A); }
-                    writer.WriteEncodedText(url != null ? url.Description : Convert.ToString(value, CultureInfo.CurrentCulture));
-                    if (url != null) writer.RenderEndTag();
+                    writer.Write(CellHtml(fd, fd == null ? null : item.Get(fd)));
                     writer.RenderEndTag();
                 }
                 writer.RenderEndTag();
             }
             writer.RenderEndTag();
+        }
+
+        /// <summary>A cell's HTML: the value's text; a URL field's value as a link.</summary>
+        internal static string CellHtml(FieldData f, object v)
+        {
+            string H(object o) => HttpUtility.HtmlEncode(Convert.ToString(o, CultureInfo.CurrentCulture));
+            var url = f?.Type == "URL" && v != null ? new SPFieldUrlValue(v.ToString()) : null;
+            return url == null ? H(v) : "<a href=\"" + H(url.Url) + "\">" + H(url.Description) + "</a>";
         }
     }
 }

@@ -2,7 +2,6 @@
 // from the farm file and workflow instances that StartWorkflow records (no workflow engine runs:
 // an instance ends Completed, or stays Running|Faulting where the association is marked faulting).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -35,11 +34,9 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowTemplate BaseTemplate { get; internal set; }
     }
 
-    public class SPWorkflowAssociationCollection : IEnumerable
+    public class SPWorkflowAssociationCollection : StandInCollection<SPWorkflowAssociation>
     {
-        readonly List<SPWorkflowAssociation> items;
-        internal SPWorkflowAssociationCollection(List<SPWorkflowAssociation> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.ToList().GetEnumerator();
+        internal SPWorkflowAssociationCollection(List<SPWorkflowAssociation> items) : base(items) { }
     }
 
     public class SPWorkflow
@@ -59,11 +56,9 @@ namespace Microsoft.SharePoint.Workflow
         public string EventData { get; internal set; }
     }
 
-    public class SPWorkflowCollection : IEnumerable
+    public class SPWorkflowCollection : StandInCollection<SPWorkflow>
     {
-        readonly List<SPWorkflow> items;
-        internal SPWorkflowCollection(List<SPWorkflow> items) { this.items = items; }
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
+        internal SPWorkflowCollection(List<SPWorkflow> items) : base(items) { }
     }
 
     public class SPWorkflowManager : IDisposable

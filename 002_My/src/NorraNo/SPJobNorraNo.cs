@@ -75,7 +75,7 @@ namespace NorraNo
                         for (int i = 0; i < runStatusesWithTimes.Length; i++)
                         {
                             var runStatusWithTime = runStatusesWithTimes[i].mVal1;
-                            // A slot is skipped unless its last status is Starting or Restarted. A
+                            // A slot is skipped unless its last status is Started or Restarted. A
                             // status with no value is always skipped.
                             if (
                                 (!My.LogEvent.Started.Equals(runStatusWithTime) || !runStatusWithTime.HasValue) &&
@@ -84,7 +84,7 @@ namespace NorraNo
                                 continue;
                             }
 
-                            // At first start, a Starting or Restarted status cannot belong to a
+                            // At first start, a Started or Restarted status cannot belong to a
                             // thread in this process, so the slot is marked as a timer error
                             // rather than left looking as if it were running.
                             My.Shared.SetRunStatusWithTime(spWebTaskLogsProperties, listsLevel, ref spListItemTask, i, My.LogEvent.Error, "SharePoint Timer error occured (" + DateTime.Now + ")");
@@ -264,7 +264,7 @@ namespace NorraNo
                 var timeSpanYearCheck = My.Shared.TimeSpanYear(dateTimeLastRun ?? dateTimeCreated, dateTimeNow);
                 check = false;
                 var runStatusWithTimeLast = My.Shared.GetRunStatusWithTime(spListHarePointWorkflowSchedulerItem, scheduleTimeIndexTmp).mVal1;
-                // Catch-up is skipped while the slot's last status is Starting or Restarted, so a
+                // Catch-up is skipped while the slot's last status is Started or Restarted, so a
                 // run that is still going is not started twice.
                 if (
                     (!My.LogEvent.Started.Equals(runStatusWithTimeLast) || !runStatusWithTimeLast.HasValue) &&
@@ -515,7 +515,7 @@ namespace NorraNo
                     try
                     {
                         var logEvent = (startStepIndex < 0 ? My.LogEvent.Started : My.LogEvent.Restarted);
-                        // The slot's status is set to Starting or Restarted before any workflow
+                        // The slot's status is set to Started or Restarted before any workflow
                         // starts. That status blocks catch-up in CheckForRunTask and is what
                         // first-start recovery looks for.
                         My.Shared.SetRunStatusWithTime(spWebTaskLogsProperties, listsLevel, ref spListItemTask, scheduleTimeIndex, logEvent, logEvent.ToString() + " (" + DateTime.Now + ")");

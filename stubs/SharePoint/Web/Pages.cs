@@ -46,14 +46,13 @@ namespace Microsoft.SharePoint.WebHost
             var list = (SPList)Context.Items[RequestModule.ListKey];
             var view = list.DefaultView;
             var fields = view.ViewFields.ToStringCollection().Cast<string>().DefaultIfEmpty("Title").Select(list.Data.Field).Where(f => f != null).ToArray();
-            var items = list.GetItems(new SPQuery { Query = view.Query }).Cast<SPListItem>();
-            if (view.Data.RowLimit > 0) items = items.Take((int)view.Data.RowLimit);
+            var items = list.ViewItems(view);
             var actions = Actions(Web).OrderBy(a => a.Sequence).ToArray();
             var listActions = actions.Where(a => a.Location != "EditControlBlock" && Registered(a, list, null)).Select(a => Link(a, list, null));
             Title = list.Title;
             return "<h2>" + H(list.Title) + "</h2><p><a href=\"NewForm.aspx\">New item</a> " + string.Join(" ", listActions) + "</p>"
                 + Table(fields.Select(f => f.Title).Concat(new[] { "" }), items.Select(item => fields.Select(f =>
-                    f.InternalName == "Title" || f.InternalName == "LinkTitle" ? "<a href=\"DispForm.aspx?ID=" + item.ID + "\">" + H(item.Get(f)) + "</a>" : Value(f, item.Get(f)))
+                    f.InternalName == "Title" || f.InternalName == "LinkTitle" ? "<a href=\"DispForm.aspx?ID=" + item.ID + "\">" + H(item.Get(f)) + "</a>" : WebControls.ListView.CellHtml(f, item.Get(f)))
                     .Concat(new[] { "<span class=\"ms-ecb\">" + string.Join(" | ", actions.Where(a => a.Location == "EditControlBlock" && Registered(a, list, item)).Select(a => Link(a, list, item))) + "</span>" })));
         }
 
@@ -87,12 +86,6 @@ namespace Microsoft.SharePoint.WebHost
                 .Replace("{SiteUrl}", Web.Url).Replace("{ListId}", list.ID.ToString("B")).Replace("{ItemId}", item?.ID.ToString(CultureInfo.InvariantCulture) ?? "")
                 .Replace("{Source}", HttpUtility.UrlEncode(Request.Url.AbsoluteUri));
             return "<a href=\"" + H(url) + "\">" + H(a.Title) + "</a>";
-        }
-
-        static string Value(FieldData f, object v)
-        {
-            var url = f.Type == "URL" && v != null ? new SPFieldUrlValue(v.ToString()) : null;
-            return url == null ? H(v) : "<a href=\"" + H(url.Url) + "\">" + H(url.Description) + "</a>";
         }
     }
 

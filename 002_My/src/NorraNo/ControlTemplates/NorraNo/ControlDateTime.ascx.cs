@@ -46,7 +46,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         public bool IsLastDaySelected
         {
-            get { EnsureItems(); return DaysVisible && cmbDay.SelectedValue == mLastDayValue; }
+            get { return DaysVisible && cmbDay.SelectedValue == mLastDayValue; }
         }
 
         private int SelectedDay
@@ -58,7 +58,6 @@ namespace NorraNo.ControlTemplates.NorraNo
         {
             get
             {
-                EnsureItems();
                 DateTime date = DateVisible ? crlDate.SelectedDate.Date : DateTime.Today;
                 int month = MonthVisible ? int.Parse(cmbMonth.SelectedValue) : date.Month;
                 int day = DaysVisible ? Math.Min(SelectedDay, DateTime.DaysInMonth(date.Year, month)) : date.Day;
@@ -81,7 +80,6 @@ namespace NorraNo.ControlTemplates.NorraNo
         /// </summary>
         public bool CheckValues()
         {
-            EnsureItems();
             bool isValid = !(MonthVisible && DaysVisible) || IsLastDaySelected || SelectedDay <= DateTime.DaysInMonth(2000, int.Parse(cmbMonth.SelectedValue));
             lblError.Text = isValid ? "" : "The month has no such day.";
             return isValid;

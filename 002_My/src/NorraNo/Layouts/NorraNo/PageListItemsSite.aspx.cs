@@ -29,7 +29,7 @@ namespace NorraNo.Layouts.NorraNo
             var fieldIds = My.Shared.GetShowedListFieldIds(list);
             tblItems.Rows.AddRange(My.Shared.GetListItems(list, form.mSelectedListView, null).Select(it => new TableRow { Cells = {
                 new TableCell { Text = "<input type=\"radio\" name=\"" + My.Consts.PageParametersNames.mPageListItemsRadioButtonId + "\" value=\"" + it.ID + "\" />" },
-                new TableCell { Text = System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(it[fieldIds[0]])) } } }).ToArray());
+                new TableCell { Text = System.Web.HttpUtility.HtmlEncode(fieldIds.Length == 0 ? it.ID.ToString() : My.Shared.ToString(it[fieldIds[0]])) } } }).ToArray());
         }
     }
 }
