@@ -10,7 +10,7 @@ using Xunit;
 // The site-collection and web features activated and deactivated through the stand-in, which calls
 // the solution's receivers; results read back through the object model.
 [Collection("mlstadm")]
-public class FeatureTests : IDisposable
+public class FeatureTests : FarmTest
 {
     static readonly Guid Site1 = new Guid("11111111-0000-0000-0000-000000000001"), Site2 = new Guid("11111111-0000-0000-0000-000000000002"),
         Root = new Guid("22222222-0000-0000-0000-000000000001"), Sub = new Guid("22222222-0000-0000-0000-000000000002"), Root2 = new Guid("22222222-0000-0000-0000-000000000003");
@@ -26,22 +26,15 @@ public class FeatureTests : IDisposable
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
     }
 
-    readonly string oldFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
-
-    public void Dispose() => Environment.SetEnvironmentVariable("SHAREPOINT_FARM", oldFarm);
-
     // A web application with two site collections, the first with a subweb; the solution's features
     // come from the project folder. site1Features: farm-file activations on the first site collection.
     static void Farm(string site1Features = "")
     {
-        string solution = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_My/src/NorraNo"));
-        string file = Path.GetTempFileName();
-        File.WriteAllText(file, $@"<Farm><Server name=""localhost"" services=""Web Timer"" /><Solution id=""{Guid.NewGuid()}"" name=""s.wsp"" features=""{solution}"" />
+        UseFarm($@"<Farm><Server name=""localhost"" services=""Web Timer"" /><Solution id=""{Guid.NewGuid()}"" name=""s.wsp"" features=""{Solution}"" />
   <WebApplication url=""http://127.0.0.1:8080"">
     <Site id=""{Site1}"" url=""/"">{site1Features}<Web id=""{Root}"" url=""/"" title=""Root""><Web id=""{Sub}"" url=""/sub"" title=""Sub"" /></Web></Site>
     <Site id=""{Site2}"" url=""/sites/two""><Web id=""{Root2}"" url=""/"" title=""Two"" /></Site>
   </WebApplication></Farm>");
-        Environment.SetEnvironmentVariable("SHAREPOINT_FARM", file);
     }
 
     static SPWeb Web(Guid site, Guid web) => new SPSite(site).OpenWeb(web);

@@ -16,7 +16,7 @@ using Xunit;
 // "Docs" list with list workflows, a site workflow, and the scheduler's lists filled with task items
 // in the task form's formats. Results are read back from the lists and the workflow instances.
 [Collection("mlstadm")]
-public class JobTests : IDisposable
+public class JobTests : FarmTest
 {
     static readonly Guid ListFlow = new Guid("33333333-0000-0000-0000-000000000001"), FaultyFlow = new Guid("33333333-0000-0000-0000-000000000002"),
         SiteFlow = new Guid("33333333-0000-0000-0000-000000000003"), Docs = new Guid("44444444-0000-0000-0000-000000000001"), OpenView = new Guid("55555555-0000-0000-0000-000000000001");
@@ -24,14 +24,10 @@ public class JobTests : IDisposable
     // Fresh ids per test: the job keeps its first-pass flags per web for the life of the process.
     readonly Guid site = Guid.NewGuid(), web = Guid.NewGuid(), sub = Guid.NewGuid();
     readonly DateTime now = DateTime.Now;
-    readonly string oldFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
-
-    public void Dispose() => Environment.SetEnvironmentVariable("SHAREPOINT_FARM", oldFarm);
 
     // rootLists go into the root web; subLists, when given, into a subweb with the web feature.
     void Farm(XElement[] rootLists, params XElement[] subLists)
     {
-        string solution = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_My/src/NorraNo"));
         XElement rootWeb = XElement.Parse($@"<Web id=""{web}"" url=""/"" title=""Root"">
               <WorkflowAssociation id=""{SiteFlow}"" name=""Site flow"" allowManual=""true"" />
               <List id=""{Docs}"" title=""Docs""><Field name=""Status"" />
@@ -43,13 +39,11 @@ public class JobTests : IDisposable
         rootWeb.Add(rootLists);
         if (subLists.Length > 0)
             rootWeb.Add(new XElement("Web", new XAttribute("id", sub), new XAttribute("url", "/sub"), new XElement("Feature", new XAttribute("id", Consts.mFeatureWebGuid)), subLists));
-        string file = Path.GetTempFileName();
-        new XElement("Farm", new XElement("Server", new XAttribute("name", "localhost"), new XAttribute("services", "Web Timer")),
-            new XElement("Solution", new XAttribute("id", Guid.NewGuid()), new XAttribute("name", "s.wsp"), new XAttribute("features", solution)),
+        UseFarm(new XElement("Farm", new XElement("Server", new XAttribute("name", "localhost"), new XAttribute("services", "Web Timer")),
+            new XElement("Solution", new XAttribute("id", Guid.NewGuid()), new XAttribute("name", "s.wsp"), new XAttribute("features", Solution)),
             new XElement("WebApplication", new XAttribute("url", Root), new XElement("Site", new XAttribute("id", site), new XAttribute("url", "/"),
                 new XElement("User", new XAttribute("id", 1), new XAttribute("login", @"dom\admin"), new XAttribute("current", true)),
-                new XElement("Feature", new XAttribute("id", Consts.mFeatureSiteGuid)), rootWeb))).Save(file);
-        Environment.SetEnvironmentVariable("SHAREPOINT_FARM", file);
+                new XElement("Feature", new XAttribute("id", Consts.mFeatureSiteGuid)), rootWeb))).ToString());
     }
 
     static XElement List(string template, string title, params object[] items) => new XElement("List", new XAttribute("template", template), new XAttribute("title", title), items);

@@ -112,22 +112,16 @@ public class RulesTests
 
 // A task item's run statuses, one per schedule time, kept in the item (a farm file: global state).
 [Collection("mlstadm")]
-public class RunStatusRulesTests : IDisposable
+public class RunStatusRulesTests : FarmTest
 {
-    readonly string oldFarm = Environment.GetEnvironmentVariable("SHAREPOINT_FARM");
-
-    public void Dispose() => Environment.SetEnvironmentVariable("SHAREPOINT_FARM", oldFarm);
-
     static string Schedule(int count) => Shared.ConvertToScheduleDateTimes(Enumerable.Range(0, count).Select(i => Shared.ConvertToDateScheduleString(new DateTime(2024, 1, 1, i, 0, 0), false)).ToArray());
 
     [Fact]
     public void RunStatusesFollowTheScheduleTimesAndResetWhenTheirCountChanges()
     {
-        string file = Path.GetTempFileName();
-        File.WriteAllText(file, $@"<Farm><Server name=""localhost"" services=""Web Timer"" /><WebApplication url=""http://127.0.0.1:8080""><Site id=""{Guid.NewGuid()}"" url=""/"">
+        UseFarm($@"<Farm><Server name=""localhost"" services=""Web Timer"" /><WebApplication url=""http://127.0.0.1:8080""><Site id=""{Guid.NewGuid()}"" url=""/"">
   <Web id=""{Guid.NewGuid()}"" url=""/"" title=""Root""><List title=""Tasks""><Field name=""triggersList"" type=""Note"" /><Field name=""runStatusesWithTimes"" type=""Note"" />
   <Field name=""runStatusLinkToLog"" type=""URL"" /><Item Title=""t"" /></List></Web></Site></WebApplication></Farm>");
-        Environment.SetEnvironmentVariable("SHAREPOINT_FARM", file);
         SPWeb web = new SPSite("http://127.0.0.1:8080").RootWeb;
         SPListItem task = web.Lists.TryGetList("Tasks").Items.Cast<SPListItem>().Single();
         Threading.List.ItemUpdate(ref task, new ValuesGroup<string, object> { mVal1 = "triggersList", mVal2 = Schedule(2) });
