@@ -58,13 +58,13 @@ public class DialogTests : IClassFixture<WebSiteA>
         var page = site.Post(Form, site.Get(Form), "cmbWorkFlowAssociations", ("txtTaskName", "Review all"), ("cmbWorkFlowAssociations", "Review"));
         var url = DialogUrl("PageWorkflowParametersSite.aspx", page);
         var dialog = site.Get(url);
-        var shown = new[] { "Please review", "3", "checked", "Selected date and time 2027-01-15 00:00 08 00", "Approve it", "", "http://example.org/", "" };
+        var shown = new[] { "Please review", "3", "checked", "Selected date and time 2027-01-15 08 00", "Approve it", "", "http://example.org/", "" };
         Assert.Equal(shown, Editors(dialog));
 
         dialog = site.Post(url, dialog, "btnAdd", ("crlPeopleEditor", "Ann"), ("cmbAssignmentType", "Parallel"));
         Assert.Equal(shown.Take(7).Append("i:0#.w|dom\\ann All at once All at once: i:0#.w|dom\\ann"), Editors(dialog));
         dialog = site.Post(url, dialog, "btnSave", (Editor(dialog, "Comment"), "Check the totals"), (Editor(dialog, "Days"), "5"), (Editor(dialog, "Urgent"), ""),
-            (Editor(dialog, "Due", 2), "2027-03-01 00:00"), (Editor(dialog, "Due", 3), "9"), (Editor(dialog, "Due", 4), "30"), (Editor(dialog, "Outcome"), "reject"),
+            (Editor(dialog, "Due", 2), "2027-03-01"), (Editor(dialog, "Due", 3), "9"), (Editor(dialog, "Due", 4), "30"), (Editor(dialog, "Outcome"), "reject"),
             (Editor(dialog, "Reviewers"), "Ann"), (Editor(dialog, "Link"), "Spec"), (Editor(dialog, "Link", 1), "http://example.org/spec"));
         Assert.Contains("window.frameElement.commitPopup();", dialog);
         site.Post(Form, site.Post(Form, page, null, ("__EVENTTARGET", "__Page"), ("__EVENTARGUMENT", "")), "btnSave");
@@ -80,7 +80,7 @@ public class DialogTests : IClassFixture<WebSiteA>
         });
 
         var edit = site.Get(Tasks + "/" + WebSite.Links(site.Get(Tasks + "/AllItems.aspx"), "Review all").First(l => l.StartsWith("DispForm")).Replace("DispForm", "EditForm"));
-        Assert.Equal(new[] { "Check the totals", "5", "", "Selected date and time 2027-03-01 00:00 09 30", "Reject it", "i:0#.w|dom\\ann", "Spec http://example.org/spec", "All at once: i:0#.w|dom\\ann" },
+        Assert.Equal(new[] { "Check the totals", "5", "", "Selected date and time 2027-03-01 09 30", "Reject it", "i:0#.w|dom\\ann", "Spec http://example.org/spec", "All at once: i:0#.w|dom\\ann" },
             Editors(site.Get(DialogUrl("PageWorkflowParametersSite.aspx", edit))));
     }
 }

@@ -31,10 +31,10 @@ namespace Microsoft.SharePoint
         /// <summary>The items the query's CAML selects (SPException for a malformed query).</summary>
         public SPListItemCollection GetItems(SPQuery query) => new SPListItemCollection(this, Caml.Select(this, query));
 
-        /// <summary>The items the view (null: none) selects, at most its row limit (0: all).</summary>
-        internal IEnumerable<SPListItem> ViewItems(SPView view)
+        /// <summary>The items the view (null: none) selects after the first skip ones, at most its row limit (0: all).</summary>
+        internal IEnumerable<SPListItem> ViewItems(SPView view, int skip = 0)
         {
-            var items = GetItems(new SPQuery { Query = view?.Query }).Cast<SPListItem>();
+            var items = GetItems(new SPQuery { Query = view?.Query }).Cast<SPListItem>().Skip(skip);
             return view?.Data.RowLimit > 0 ? items.Take((int)view.Data.RowLimit) : items;
         }
 

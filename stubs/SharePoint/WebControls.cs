@@ -62,12 +62,13 @@ namespace Microsoft.SharePoint.WebControls
         protected override HtmlTextWriterTag TagKey => HtmlTextWriterTag.Unknown;
     }
 
-    /// <summary>A date and time text box ("yyyy-MM-dd HH:mm"); a changed date raises DateChanged (posting back at once with AutoPostBack).</summary>
+    /// <summary>A date and time text box ("yyyy-MM-dd HH:mm", or "yyyy-MM-dd" with DateOnly); a changed date raises DateChanged (posting back at once with AutoPostBack).</summary>
     public class DateTimeControl : WebControl, IPostBackDataHandler
     {
-        const string Format = "yyyy-MM-dd HH:mm";
+        string Format => DateOnly ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm";
         public DateTime SelectedDate { get => ViewState["d"] is DateTime d ? d : DateTime.Now; set => ViewState["d"] = value; }
         public bool AutoPostBack { get; set; }
+        public bool DateOnly { get; set; }
         public event EventHandler DateChanged;
 
         protected override void Render(HtmlTextWriter writer)
@@ -83,7 +84,9 @@ namespace Microsoft.SharePoint.WebControls
 
         public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
         {
-            if (!DateTime.TryParse(postCollection[postDataKey], CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) || d == SelectedDate) return false;
+            if (!DateTime.TryParse(postCollection[postDataKey], CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+                || (DateOnly ? d.Date == SelectedDate.Date : d == SelectedDate)) return false;
+            if (DateOnly) d = d.Date;
             SelectedDate = d;
             return true;
         }
@@ -191,11 +194,15 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>A table of the items a view of a list of the current web selects (view fields as columns, at most its row limit; 0: all).</summary>
-    public class ListView : Control
+    /// <summary>A table of the items a view of a list of the current web selects (view fields as columns, at most its row limit; 0: all).
+    /// A paged view shows one page and Previous / Next links that post back; the page starts again at the first when the list or view changes.</summary>
+    public class ListView : Control, IPostBackEventHandler
     {
-        public string ListId { get => ViewState["l"] as string; set => ViewState["l"] = value; }
-        public string ViewId { get => ViewState["v"] as string; set => ViewState["v"] = value; }
+        public string ListId { get => ViewState["l"] as string; set { if (value != ListId) PageIndex = 0; ViewState["l"] = value; } }
+        public string ViewId { get => ViewState["v"] as string; set { if (value != ViewId) PageIndex = 0; ViewState["v"] = value; } }
+        int PageIndex { get => ViewState["p"] as int? ?? 0; set => ViewState["p"] = value; }
+
+        public void RaisePostBackEvent(string eventArgument) => PageIndex = Math.Max(0, PageIndex + (eventArgument == "next" ? 1 : -1));
 
         protected override void Render(HtmlTextWriter writer)
         {
@@ -204,7 +211,8 @@ namespace Microsoft.SharePoint.WebControls
             var list = web.Lists[listId];
             var view = Guid.TryParse(ViewId, out var viewId) ? list.Views[viewId] : list.DefaultView;
             var fields = view?.ViewFields.ToStringCollection().Cast<string>().ToArray() ?? new[] { "Title" };
-            var items = list.ViewItems(view);
+            var limit = view?.Data.Paged == true ? (int)view.Data.RowLimit : 0;
+            var items = list.ViewItems(view, PageIndex * limit);
             writer.AddAttribute(HtmlTextWriterAttribute.Class, "ms-listviewtable");
             writer.RenderBeginTag(HtmlTextWriterTag.Table);
             writer.RenderBeginTag(HtmlTextWriterTag.Tr);
@@ -228,6 +236,17 @@ namespace Microsoft.SharePoint.WebControls
                 writer.RenderEndTag();
             }
             writer.RenderEndTag();
+            if (limit > 0 && PageIndex > 0) PagingLink(writer, "previous", "Previous");
+            if (limit > 0 && list.ViewItems(view, (PageIndex + 1) * limit).Any()) PagingLink(writer, "next", "Next");
+        }
+
+        void PagingLink(HtmlTextWriter writer, string argument, string text)
+        {
+            writer.AddAttribute(HtmlTextWriterAttribute.Href, Page.ClientScript.GetPostBackClientHyperlink(this, argument));
+            writer.RenderBeginTag(HtmlTextWriterTag.A);
+            writer.WriteEncodedText(text);
+            writer.RenderEndTag();
+            writer.Write(" ");
         }
 
         /// <summary>A cell's HTML: the value's text; a URL field's value as a link.</summary>

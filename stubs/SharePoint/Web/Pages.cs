@@ -1,5 +1,5 @@
 // Stand-in for the pages SharePoint 2013 itself serves, which can't be had here: the list view
-// (items of the default view, each with the menu of the custom actions registered for it), the
+// (items of the default view, each with the menu of Edit Item and the custom actions registered for it), the
 // workflow status page, the feature page and the timer-job page. Their .aspx files in the web
 // root only name these classes and the master page.
 using System;
@@ -53,7 +53,7 @@ namespace Microsoft.SharePoint.WebHost
             return "<h2>" + H(list.Title) + "</h2><p><a href=\"NewForm.aspx\">New item</a> " + string.Join(" ", listActions) + "</p>"
                 + Table(fields.Select(f => f.Title).Concat(new[] { "" }), items.Select(item => fields.Select(f =>
                     f.InternalName == "Title" || f.InternalName == "LinkTitle" ? "<a href=\"DispForm.aspx?ID=" + item.ID + "\">" + H(item.Get(f)) + "</a>" : WebControls.ListView.CellHtml(f, item.Get(f)))
-                    .Concat(new[] { "<span class=\"ms-ecb\">" + string.Join(" | ", actions.Where(a => a.Location == "EditControlBlock" && Registered(a, list, item)).Select(a => Link(a, list, item))) + "</span>" })));
+                    .Concat(new[] { "<span class=\"ms-ecb\">" + string.Join(" | ", new[] { "<a href=\"EditForm.aspx?ID=" + item.ID + "\">Edit Item</a>" }.Concat(actions.Where(a => a.Location == "EditControlBlock" && Registered(a, list, item)).Select(a => Link(a, list, item)))) + "</span>" })));
         }
 
         /// <summary>The web's custom actions, and those of site collection features (kept on the root web).</summary>

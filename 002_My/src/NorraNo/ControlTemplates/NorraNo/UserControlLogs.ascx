@@ -5,9 +5,9 @@
         <asp:Table ID="Table1" runat="server">
             <asp:TableRow>
                 <asp:TableCell><asp:Label ID="Label1" runat="server" Text="From:" /></asp:TableCell>
-                <asp:TableCell><SharePoint:DateTimeControl ID="dtpFilterDateFrom" runat="server" AutoPostBack="true" OnDateChanged="FilterChanged" /></asp:TableCell>
+                <asp:TableCell><SharePoint:DateTimeControl ID="dtpFilterDateFrom" runat="server" DateOnly="true" AutoPostBack="true" OnDateChanged="FilterChanged" /></asp:TableCell>
                 <asp:TableCell><asp:Label ID="Label5" runat="server" Text="To:" /></asp:TableCell>
-                <asp:TableCell><SharePoint:DateTimeControl ID="dtpFilterDateTo" runat="server" AutoPostBack="true" OnDateChanged="FilterChanged" /></asp:TableCell>
+                <asp:TableCell><SharePoint:DateTimeControl ID="dtpFilterDateTo" runat="server" DateOnly="true" AutoPostBack="true" OnDateChanged="FilterChanged" /></asp:TableCell>
                 <asp:TableCell><asp:Label ID="Label4" runat="server" Text="Items per page:" /></asp:TableCell>
                 <asp:TableCell><asp:DropDownList ID="cmbItemsPerPage" runat="server" AutoPostBack="true" OnSelectedIndexChanged="FilterChanged" /></asp:TableCell>
             </asp:TableRow>
