@@ -140,8 +140,8 @@ public abstract class WebSite : IDisposable
                 OldLists(ListsLevel.Site, "Detailed<;>14<;>500", "5", "200",
                     new[] { Task("Approve drafts", true, "Completed"), Task("Daily report", false, "Error"), Task("Weekly digest", true, null) }
                         .Concat(dueTask ? new[] { Task("Every minute", true, null, "Minute", 2026) } : new XElement[0]),
-                    Enumerable.Range(1, 12).Select(i => Log(DateTime.Today.AddMinutes(i), "line " + i))
-                        .Concat(Enumerable.Range(1, 3).Select(i => Log(DateTime.Today.AddDays(-1).AddMinutes(i), "yesterday " + i)))),
+                    Enumerable.Range(1, 12).Select(i => Log(DateTime.Today.AddSeconds(i), "line " + i))
+                        .Concat(Enumerable.Range(1, 3).Select(i => Log(DateTime.Today.AddDays(-1).AddSeconds(i), "yesterday " + i)))),
                 X("Web", "id", Team, "url", "/team", "title", "Team", X("Feature", "id", Consts.mFeatureWebGuid.ToString()),
                     OldLists(ListsLevel.Web, "Minimal<;>7<;>300", "3", "50", new[] { Task("Weekly digest", true, null), TriageTask() }, null),
                     Board(Issues, "Issues", Triage, Open), Board(Guid.NewGuid().ToString(), "Requests", Guid.NewGuid().ToString(), Guid.NewGuid().ToString())),
