@@ -65,20 +65,14 @@ public class MlstadmTests
     }
 
     [Fact]
-    public void CopyAppBinContentStartsThisExecutableOnTheWebServer()
+    public void CopyAppBinContentStartsStsadmOnTheWebServerAndFailsWhereItIsMissing()
     {
-        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mlstadm.exe");   // the built exe, not xunit's shadow copy
-        ProcessStartInfo start = new ProcessStartInfo("mono", $"\"{exe}\" -o mlstcopyappbincontent") { UseShellExecute = false, RedirectStandardOutput = true };
-        start.EnvironmentVariables["SHAREPOINT_FARM"] = Farm("localhost");
-        using (Process mlstadm = Process.Start(start))
-        {
-            string output = mlstadm.StandardOutput.ReadToEnd();
-            mlstadm.WaitForExit();
+        var (code, output) = Main(Farm("localhost"), "-o", "mlstcopyappbincontent");
 
-            // The started copy shares the console; it is this executable with "-o copyappbincontent", which prints the usage.
-            Assert.Equal(Lines("", $"Executing \"{exe} -o copyappbincontent\" on server localhost...", "Command started successfully...", "", "Operation completed successfully") + Usage, output);
-            Assert.Equal(0, mlstadm.ExitCode);
-        }
+        // SharePoint's stsadm, which does the copying, is not installed on this machine: its start fails with "path not found".
+        const string command = @"""C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\15\BIN\stsadm.exe"" -o copyappbincontent";
+        Assert.Equal(Lines("", $"Executing \"{command}\" on server localhost...", "Command started with errors (Error code: 9)...", "", "Operation completed with errors"), output);
+        Assert.Equal(-1, code);
     }
 
     [Fact]

@@ -26,6 +26,10 @@ namespace Microsoft.SharePoint.Utilities
                 CultureInfo.InvariantCulture, DateTimeStyles.None);
 
         public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtIn) => dtIn.ToString(Iso, CultureInfo.InvariantCulture);
+
+        /// <summary>The path under that version's SharePoint folder as a Windows server has it; nothing is installed there on this machine.</summary>
+        public static string GetVersionedGenericSetupPath(string path, int desiredVersion) =>
+            @"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\" + desiredVersion + @"\" + path;
     }
 }
 

@@ -8,7 +8,7 @@ namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus { Stopped = 1, StopPending = 3, Running = 4 }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         static readonly Dictionary<string, ServiceControllerStatus> table = new Dictionary<string, ServiceControllerStatus>(StringComparer.OrdinalIgnoreCase);
         readonly string name, machineName;
@@ -25,6 +25,9 @@ namespace System.ServiceProcess
         public void Stop() => Set(ServiceControllerStatus.Stopped);
 
         public void Start() => Set(ServiceControllerStatus.Running);
+
+        /// <summary>No handle is held here.</summary>
+        public void Dispose() { }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
         {

@@ -11,8 +11,8 @@ using Microsoft.SharePoint.Utilities;
 namespace PelriRia.SharePoint.Statistics.mlstadm
 {
     /// <summary>
-    /// Stsadm command that starts a copy of this executable on every web server in the farm through
-    /// WMI, so each server runs the copyappbincontent operation locally.
+    /// Stsadm command that starts stsadm on every web server in the farm through WMI, so each
+    /// server runs the copyappbincontent operation locally.
     /// </summary>
     public class MLCopyAppBinContent : Microsoft.SharePoint.StsAdmin.ISPStsadmCommand
     {
@@ -42,9 +42,10 @@ namespace PelriRia.SharePoint.Statistics.mlstadm
            
             bool someserversconfigurationfailed = false;
 
-            // The remote command line reuses this executable's local path, so the same file must
-            // exist at the same path on every target server.
-            string commandtorun = String.Format("{0} -o copyappbincontent", Assembly.GetEntryAssembly().Location);
+            // The remote command line names stsadm by its local path in the SharePoint installation,
+            // so the same file must exist at the same path on every target server; the path is
+            // quoted, as it holds spaces.
+            string commandtorun = String.Format("\"{0}\" -o copyappbincontent", SPUtility.GetVersionedGenericSetupPath(@"BIN\stsadm.exe", 15));
 
             // One failing server does not stop the loop; the failure is recorded and the remaining
             // servers are still tried.
@@ -85,8 +86,8 @@ namespace PelriRia.SharePoint.Statistics.mlstadm
         }
 
         /// <summary>
-        /// Starts the process asynchronously; it does not wait for the remote command to finish,
-        /// and a nonzero WMI return value is only printed, never counted as a failure.
+        /// Starts the process asynchronously; it does not wait for the remote command to finish. A
+        /// nonzero or missing WMI return value is thrown, so the caller counts a failed server.
         /// </summary>
         private void CreateRemoteProcess(string computerName, string remoteCommand)
         {
@@ -119,12 +120,12 @@ namespace PelriRia.SharePoint.Statistics.mlstadm
                 }
                 else
                 {
-                    Console.WriteLine("Command started with errors (Error code: {0})...", returnValue);
+                    throw new Exception(String.Format("Command started with errors (Error code: {0})...", returnValue));
                 }
             }
             else
             {
-                Console.WriteLine("Command started with errors (Error code not available)...");
+                throw new Exception("Command started with errors (Error code not available)...");
             }
 
         }

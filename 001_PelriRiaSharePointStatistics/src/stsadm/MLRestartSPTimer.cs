@@ -48,41 +48,43 @@ namespace PelriRia.SharePoint.Statistics.stsadm
                 {
                     string instanceServerName = instance.Server.DisplayName;
 
-                    ServiceController timerSVC = new ServiceController(timerServiceName, instanceServerName);
-
-                    Console.WriteLine("Restarting SharePoint 2010 Timer service on server {0}...", instanceServerName);
-                    Console.WriteLine("The SharePoint 2010 Timer service is stopping.");
-
-                    // Stop is only requested from a running or pending state; calling Stop on a
-                    // stopped service would throw.
-                    if ((timerSVC.Status != ServiceControllerStatus.Stopped) && 
-                        (timerSVC.Status != ServiceControllerStatus.StopPending))
+                    // The controller holds service handles, so it is disposed after each server.
+                    using (ServiceController timerSVC = new ServiceController(timerServiceName, instanceServerName))
                     {
-                        timerSVC.Stop();
-                        // WaitForStatus has no timeout here, so a service that never reaches
-                        // Stopped blocks the whole run.
-                        timerSVC.WaitForStatus(ServiceControllerStatus.Stopped);
-                    }
+                        Console.WriteLine("Restarting SharePoint 2010 Timer service on server {0}...", instanceServerName);
+                        Console.WriteLine("The SharePoint 2010 Timer service is stopping.");
 
-                    Console.WriteLine("The SharePoint 2010 Timer service was stopped successfully.");
-                    // A one second pause between the stop and the start.
-                    Thread.Sleep(1000);
+                        // Stop is only requested from a running or pending state; calling Stop on a
+                        // stopped service would throw.
+                        if ((timerSVC.Status != ServiceControllerStatus.Stopped) && 
+                            (timerSVC.Status != ServiceControllerStatus.StopPending))
+                        {
+                            timerSVC.Stop();
+                            // WaitForStatus has no timeout here, so a service that never reaches
+                            // Stopped blocks the whole run.
+                            timerSVC.WaitForStatus(ServiceControllerStatus.Stopped);
+                        }
+
+                        Console.WriteLine("The SharePoint 2010 Timer service was stopped successfully.");
+                        // A one second pause between the stop and the start.
+                        Thread.Sleep(1000);
 
 
-                    Console.WriteLine("The SharePoint 2010 Timer service is starting.");
+                        Console.WriteLine("The SharePoint 2010 Timer service is starting.");
 
-                    // The cached status is still the one read before Stop, so it is still running
-                    // if Stop was issued; the start is then skipped, even though the message below
-                    // says the service was started.
-                    if ((timerSVC.Status == ServiceControllerStatus.Stopped) ||
-                        (timerSVC.Status == ServiceControllerStatus.StopPending))
-                    {
-                        timerSVC.Start();
-                        timerSVC.WaitForStatus(ServiceControllerStatus.Running);
-                    }
+                        // The cached status is still the one read before Stop, so it is still running
+                        // if Stop was issued; the start is then skipped, even though the message below
+                        // says the service was started.
+                        if ((timerSVC.Status == ServiceControllerStatus.Stopped) ||
+                            (timerSVC.Status == ServiceControllerStatus.StopPending))
+                        {
+                            timerSVC.Start();
+                            timerSVC.WaitForStatus(ServiceControllerStatus.Running);
+                        }
                  
                     
-                    Console.WriteLine("The SharePoint 2010 Timer service was started successfully.");
+                        Console.WriteLine("The SharePoint 2010 Timer service was started successfully.");
+                    }
                 }
                 catch (Exception exc)
                 {
