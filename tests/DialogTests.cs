@@ -12,7 +12,8 @@ public class DialogTests : IClassFixture<WebSiteA>
     public DialogTests(WebSiteA site) { this.site = site; }
 
     static readonly string Tasks = Consts.ListTasks.mPath(ListsLevel.Site), Form = Tasks + "/NewForm.aspx";
-    const string Layouts = "/_layouts/15/NorraNo/", Ann = "<pc:Person><pc:DisplayName>Ann</pc:DisplayName><pc:AccountId>i:0#.w|dom\\ann</pc:AccountId><pc:AccountType>User</pc:AccountType></pc:Person>";
+    const string Layouts = "/_layouts/15/NorraNo/", Ann = "<pc:Person><pc:DisplayName>Ann</pc:DisplayName><pc:AccountId>i:0#.w|dom\\ann</pc:AccountId><pc:AccountType>User</pc:AccountType></pc:Person>",
+        RnD = "<pc:Person><pc:DisplayName>R&amp;D</pc:DisplayName><pc:AccountId>i:0#.w|dom\\rnd</pc:AccountId><pc:AccountType>User</pc:AccountType></pc:Person>";
 
     static string DialogUrl(string page, string form) => Layouts + page + "?StaticVariablesGuid=" + WebSite.Field(form, "hidStaticVariablesGuid") + "&IsDlg=1";
 
@@ -43,13 +44,13 @@ public class DialogTests : IClassFixture<WebSiteA>
 
         // The form's script: the page the item button opens, and the event its OK posts back with the item's ID in place of {0}.
         var script = Regex.Match(page, "NorraNoShowDialog\\(\"(\\w+\\.aspx)\", function \\(id\\) \\{ eval\\('__doPostBack\\(\"__Page\", \"([^\"]*)\\{0\\}\"\\);'").Groups;
-        var items = Regex.Matches(site.Get(DialogUrl(script[1].Value, page)), "name=\"radioButtonId\" value=\"(\\d+)\" /></td><td>([^<]*)<").Cast<Match>().ToDictionary(m => m.Groups[2].Value, m => m.Groups[1].Value);
-        Assert.Equal(new[] { "Budget", "Travel policy" }, items.Keys);
-        page = site.Post(Form, page, null, ("__EVENTTARGET", "__Page"), ("__EVENTARGUMENT", script[2].Value + items["Travel policy"]));
-        Assert.Equal("Travel policy", WebSite.Field(page, "lblListItemOne"));
+        var items = Regex.Matches(site.Get(DialogUrl(script[1].Value, page)), "name=\"radioButtonId\" value=\"(\\d+)\" /></td><td>([^<]*)<").Cast<Match>().ToDictionary(m => WebUtility.HtmlDecode(m.Groups[2].Value), m => m.Groups[1].Value);
+        Assert.Equal(new[] { "Budget", "Travel & policy" }, items.Keys);
+        page = site.Post(Form, page, null, ("__EVENTTARGET", "__Page"), ("__EVENTARGUMENT", script[2].Value + items["Travel & policy"]));
+        Assert.Contains("lblListItemOne\">Travel &amp; policy</span>", page);
 
         site.Post(Form, page, "btnSave");
-        Assert.Equal("Documents #" + items["Travel policy"], WebSite.Rows(Run("One item").Single())[0][1]);
+        Assert.Equal("Documents #" + items["Travel & policy"], WebSite.Rows(Run("One item").Single())[0][1]);
     }
 
     [Fact]
@@ -65,7 +66,7 @@ public class DialogTests : IClassFixture<WebSiteA>
         Assert.Equal(shown.Take(7).Append("i:0#.w|dom\\ann All at once All at once: i:0#.w|dom\\ann"), Editors(dialog));
         dialog = site.Post(url, dialog, "btnSave", (Editor(dialog, "Comment"), "Check the totals"), (Editor(dialog, "Days"), "5"), (Editor(dialog, "Urgent"), ""),
             (Editor(dialog, "Due", 2), "2027-03-01"), (Editor(dialog, "Due", 3), "9"), (Editor(dialog, "Due", 4), "30"), (Editor(dialog, "Outcome"), "reject"),
-            (Editor(dialog, "Reviewers"), "Ann"), (Editor(dialog, "Link"), "Spec"), (Editor(dialog, "Link", 1), "http://example.org/spec"));
+            (Editor(dialog, "Reviewers"), "R&D"), (Editor(dialog, "Link"), "Spec"), (Editor(dialog, "Link", 1), "http://example.org/spec"));
         Assert.Contains("window.frameElement.commitPopup();", dialog);
         site.Post(Form, site.Post(Form, page, null, ("__EVENTTARGET", "__Page"), ("__EVENTARGUMENT", "")), "btnSave");
 
@@ -75,12 +76,12 @@ public class DialogTests : IClassFixture<WebSiteA>
         {
             Assert.StartsWith("<dfs:myFields ", data);
             Assert.Equal(new[] { " <d:Comment>Check the totals</d:Comment>", " <d:Days>5</d:Days>", " <d:Urgent>0</d:Urgent>", " <d:Due>2027-03-01T09:30:00Z</d:Due>", " <d:Outcome>reject</d:Outcome>",
-                " <d:Reviewers>" + Ann + "</d:Reviewers>", " <d:Link Description=\"Spec\">http://example.org/spec</d:Link>",
+                " <d:Reviewers>" + RnD + "</d:Reviewers>", " <d:Link Description=\"Spec\">http://example.org/spec</d:Link>",
                 " <d:Stages><d:Assignment><d:Assignee>" + Ann + "</d:Assignee><d:Stage>0</d:Stage><d:AssignmentType>Parallel</d:AssignmentType></d:Assignment></d:Stages>" }, data.Split('\n').Skip(1).Take(8));
         });
 
         var edit = site.Get(Tasks + "/" + WebSite.Links(site.Get(Tasks + "/AllItems.aspx"), "Review all").First(l => l.StartsWith("DispForm")).Replace("DispForm", "EditForm"));
-        Assert.Equal(new[] { "Check the totals", "5", "", "Selected date and time 2027-03-01 09 30", "Reject it", "i:0#.w|dom\\ann", "Spec http://example.org/spec", "All at once: i:0#.w|dom\\ann" },
+        Assert.Equal(new[] { "Check the totals", "5", "", "Selected date and time 2027-03-01 09 30", "Reject it", "i:0#.w|dom\\rnd", "Spec http://example.org/spec", "All at once: i:0#.w|dom\\ann" },
             Editors(site.Get(DialogUrl("PageWorkflowParametersSite.aspx", edit))));
     }
 }

@@ -107,8 +107,9 @@ public class FormTests : IClassFixture<WebSiteA>
 
         page = site.Post(url, page, "btnDeleteTime", ("lstTimes", Value(page, "lstTimes", "17:00")));
         const string query = "<Where><Eq><FieldRef Name=\"Title\"/><Value Type=\"Text\">Laptop</Value></Eq></Where>";
-        var list = site.Post(url, page, "btnSave", ("txtTaskName", "Triage laptops"), ("txtRecurTimes", "3"), ("txtListItemsByQuery", query), ("crlPeopleEditor", "Ann"));
-        Assert.Equal(new[] { "Triage laptops", "True", "Team", "Triage", "Issues", "At 08:30 every 3 days" }, Row(list, "Triage laptops").Take(6));
+        var list = site.Post(url, page, "btnSave", ("txtTaskName", "Triage <laptops>"), ("txtRecurTimes", "3"), ("txtListItemsByQuery", query), ("crlPeopleEditor", "Ann"));
+        Assert.Equal(new[] { "Triage <laptops>", "True", "Team", "Triage", "Issues", "At 08:30 every 3 days" }, Row(list, "Triage <laptops>").Take(6));
+        Assert.Contains("lblDispTaskName\">Triage &lt;laptops&gt;</span>", site.Get(WebTasks + "/DispForm.aspx?ID=2"));
         page = site.Get(url);
         Assert.Equal((query, @"i:0#.w|dom\ann"), (Text(page, "txtListItemsByQuery"), Text(page, "crlPeopleEditor")));
         Assert.Equal(new[] { "08:30" }, Options(page, "lstTimes"));

@@ -152,6 +152,18 @@ public class JobTests : FarmTest
     }
 
     [Fact]
+    public void ARunResumedOnAnItemNoLongerThereIsSkippedAndClearsItsProgress()
+    {
+        Farm(new[] { Tasks(Task("gone", ListFlow, Periodicity.Minute, now.AddHours(1), Shared.ConvertFromSelectedItems(ListItemsType.One, "9", ""),
+            "workflowInProgressInfo", Shared.ConvertToWorkflowInProgressInfo(0, 0))) });
+
+        Pass();
+
+        Until(() => Shared.ToString(TaskItem("gone")["workflowInProgressInfo"]) == "", "progress info not cleared");
+        Assert.Equal((0, 0), (Runs("gone").Length, Logs("gone").Length));
+    }
+
+    [Fact]
     public void DisabledAndNotYetDueTasksDoNotRunAndAOneTimeTaskRunsOnce()
     {
         Farm(new[] { Tasks(

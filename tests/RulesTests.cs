@@ -76,6 +76,21 @@ public class RulesTests
     }
 
     [Fact]
+    public void MonthAndYearSpansCountFromTheStartDay()
+    {
+        Assert.Equal(1, Shared.TimeSpanMonth(new DateTime(2024, 1, 31), new DateTime(2024, 3, 30)));
+        Assert.Equal(3, Shared.TimeSpanYear(new DateTime(2024, 2, 29), new DateTime(2028, 2, 28, 12, 0, 0)));
+    }
+
+    [Fact]
+    public void CaretAtTheStartAndBlocksOfNoSizeHoldAtTheirEdges()
+    {
+        Assert.Equal(new[] { 0, 0 }, new[] { "ab\r\nc", "" }.Select(text => Shared.ConvertFromCaretPositionJava(text, 0)));
+        Assert.Empty(Shared.SplitElements(new int[0], 0));
+        Assert.Equal(new[] { new[] { 1, 2, 3 } }, Shared.SplitElements(new[] { 1, 2, 3 }, 0));
+    }
+
+    [Fact]
     public void TryParseNumbersInAnyCultureHexAndGroupSeparators()
     {
         Assert.Equal((int?)-12, "-12".TryParse<int>());

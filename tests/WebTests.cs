@@ -63,6 +63,8 @@ public class WebTests : IClassFixture<WebSiteA>
         Assert.Equal(listUrl, site.LastUrl);
         Assert.Contains("Weekly digest", WebSite.Until(() => site.Get("/team/_layouts/15/NorraNo/PageLogsWeb.aspx"), "Weekly digest"));
 
+        site.Get(WebSite.Links(list, "Weekly digest").Single(l => l.Contains("CustomAction=Disable")), "http://other.example/");
+        Assert.Equal("True", WebSite.Rows(site.Get(listUrl)).Single(r => r[0] == "Weekly digest")[1]);
         list = Click("Disable");
         Assert.Equal(listUrl, site.LastUrl);
         Assert.Equal("False", WebSite.Rows(list).Single(r => r[0] == "Weekly digest")[1]);

@@ -23,8 +23,9 @@ public abstract class WebSite : IDisposable
     public const string Root = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e01", Docs = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e02", Approval = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e03",
         Review = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e04", Current = "8b0a4a55-4c6c-4d0e-9d2a-7d0f7a1c3e05";
 
-    /// <summary>The declarative Review workflow's configuration: an initiation field of each type the parameters dialog edits.</summary>
-    const string ReviewConfig = @"<WorkflowConfig><Template Name=""Review"" /><Initiation><Fields>
+    /// <summary>The declarative Review workflow's configuration: an initiation field of each type the parameters dialog edits. It starts with
+    /// a byte order mark, as an editor saves UTF-8.</summary>
+    const string ReviewConfig = "\uFEFF" + @"<WorkflowConfig><Template Name=""Review"" /><Initiation><Fields>
         <Field Name=""Comment"" Type=""Note""><Default>Please review</Default></Field>
         <Field Name=""Days"" Type=""Number""><Default>3</Default></Field>
         <Field Name=""Urgent"" Type=""Boolean""><Default>1</Default></Field>
@@ -130,12 +131,13 @@ public abstract class WebSite : IDisposable
         X("Solution", "id", Consts.mApplicationSolutionId.ToString(), "name", "norrano.wsp", "features", Path.Combine(Src, "Features")),
         X("WebApplication", "url", url, X("Site", "id", Guid.NewGuid().ToString(), "url", "/",
             X("User", "id", "1", "login", @"i:0#.w|dom\admin", "name", "Admin", "siteAdmin", "true"), X("User", "id", "2", "login", @"i:0#.w|dom\ann", "name", "Ann"),
+            X("User", "id", "3", "login", @"i:0#.w|dom\rnd", "name", "R&D"),
             X("Feature", "id", Consts.mFeatureSiteGuid.ToString()),
             X("Web", "id", Root, "url", "/", "title", "Root", X("Feature", "id", Consts.mFeatureWebGuid.ToString()),
                 X("List", "id", Docs, "title", "Documents", X("WorkflowAssociation", "id", Approval, "name", "Approval", "allowManual", "true"),
                     X("WorkflowAssociation", "id", Review, "name", "Review", "allowManual", "true", "declarative", "true"),
                     X("View", "id", Current, "title", "Current", "default", "true", XElement.Parse("<Query><Where><Neq><FieldRef Name='Title'/><Value Type='Text'>Old minutes</Value></Neq></Where></Query>")),
-                    X("Item", "Title", "Budget"), X("Item", "Title", "Travel policy"), X("Item", "Title", "Old minutes")),
+                    X("Item", "Title", "Budget"), X("Item", "Title", "Travel & policy"), X("Item", "Title", "Old minutes")),
                 new XElement("File", new XAttribute("url", "Workflows/Review/Review.xoml.wfconfig.xml"), ReviewConfig),
                 OldLists(ListsLevel.Site, "Detailed<;>14<;>500", "5", "200",
                     new[] { Task("Approve drafts", true, "Completed"), Task("Daily report", false, "Error"), Task("Weekly digest", true, null) }

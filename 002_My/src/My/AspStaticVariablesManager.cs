@@ -8,12 +8,13 @@ namespace My
 {
     /// <summary>
     /// Holds control instances in memory under a GUID whose string is kept in view state, so a
-    /// postback can find the instance registered by an earlier request.
+    /// postback can find the instance registered by an earlier request, until RemoveVariables.
+    /// Requests of several threads share one manager.
     /// </summary>
     public class AspStaticVariablesManager<T> where T : Control
     {
         private string mViewStateParameterName;
-        private Dictionary<Guid, T> mStaticVariables = new Dictionary<Guid, T>();    
+        private System.Collections.Concurrent.ConcurrentDictionary<Guid, T> mStaticVariables = new System.Collections.Concurrent.ConcurrentDictionary<Guid, T>();
 
         public void SetVariables(StateBag viewState, T thisControl)
         {
@@ -25,6 +26,14 @@ namespace My
             // Stored in "N" format: 32 hex digits, no dashes.
             viewState[mViewStateParameterName] = variablesGuidString;
             mStaticVariables[variablesGuid] = thisControl;
+        }
+
+        /// <summary>
+        /// Forgets the instance registered for this view state, once its form is done.
+        /// </summary>
+        public void RemoveVariables(StateBag viewState)
+        {
+            mStaticVariables.TryRemove(GetVariablesGuid(viewState).TryParse<Guid>() ?? Guid.Empty, out _);
         }
 
         public T GetVariables(StateBag viewState)
@@ -41,7 +50,7 @@ namespace My
 
         public T GetVariables(Guid variablesGuid)
         {
-            return !mStaticVariables.Keys.Contains(variablesGuid) ? null : mStaticVariables[variablesGuid];
+            return !mStaticVariables.TryGetValue(variablesGuid, out T variables) ? null : variables;
         }
 
         public string GetVariablesGuid(StateBag viewState)

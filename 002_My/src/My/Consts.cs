@@ -223,7 +223,7 @@ namespace My
                 { "CBF97833-C73A-4BAF-9ED3-D47B3CFF51BE", "SharePoint Server 2013 Preview" },
                 { "B7D84C2B-0754-49E4-B7BE-7EE321DCE0A9", "SharePoint Server 2013 Enterprise" },
                 { "298A586A-E3C1-42F0-AFE0-4BCFDC2E7CD0", "SharePoint Server 2013 Enterprise Preview" },
-                { "D6B57A0D-AE69-4A3E-B031-1F993EE52EDC ", "Microsoft Office Web Apps Server 2013" },
+                { "D6B57A0D-AE69-4A3E-B031-1F993EE52EDC", "Microsoft Office Web Apps Server 2013" },
                 { "9FF54EBC-8C12-47D7-854F-3865D4BE8118", "SharePoint Foundation 2013" },
                 { "CCD2BE5B-DCB6-4FBE-8087-3E5C82244473", "SharePoint Foundation 2013 Preview" }
             };

@@ -13,8 +13,8 @@ namespace My
 	{
 		public static string ConvertAccountEntitiesToXmlAccountsInfo(PickerEntity[] accounts)
 		{
-			// Display names and account values are inserted without XML escaping, and the
-			// fragments are joined with no separator.
+			// Display names and account values are XML-escaped, and the fragments are joined with
+			// no separator.
 			return ArrayToString(
 				(from pickerEntity in accounts select new { pickerEntity, displayName = pickerEntity.DisplayText })
 					.Select(e => new { ato = e, name = ToString(e.pickerEntity.EntityData["AccountName"]) })
@@ -22,9 +22,9 @@ namespace My
 					.Select(e =>
 						String.Format(
 							"<pc:Person><pc:DisplayName>{0}</pc:DisplayName><pc:AccountId>{1}</pc:AccountId><pc:AccountType>{2}</pc:AccountType></pc:Person>",
-							e.atp.ato.displayName,
-							e.atp.name,
-							e.principalType
+							System.Security.SecurityElement.Escape(e.atp.ato.displayName),
+							System.Security.SecurityElement.Escape(e.atp.name),
+							System.Security.SecurityElement.Escape(e.principalType)
 						)).ToArray(), "");
 		}
 
@@ -441,8 +441,8 @@ namespace My
 			SPWebApplication spWebApplication = (SPWebApplication)thisJob.Parent;
 			SPSite[] spSites = GetSitesOfWebApplications(new[] { spWebApplication });
 			SPSite[] spSitesWithActivatedFeature = (from spSite in spSites where IsFeatureActivated(spSite, Consts.mFeatureSiteGuid) select spSite).ToArray();
-			// A web is added for disposal only after all of its site's webs have run without
-			// throwing.
+			// A site's webs are added for disposal only after all of them have run without
+			// throwing; the sites and those webs are disposed at the end.
 			List<SPWeb> spWebsForDispose = new List<SPWeb>();
 			Array.ForEach(spSitesWithActivatedFeature, delegate(SPSite spSite)
 			{
@@ -470,13 +470,14 @@ namespace My
 							funcExecuteWeb(spSite, spWeb, listsLevel);
 						}
 					});
-					spWebsForDispose.AddRange(valuesListWorked.Select(it => it.mVal1).ToArray());
+					spWebsForDispose.AddRange(valuesList.Select(it => it.mVal1).ToArray());
 				}
 				catch (Exception exception)
 				{
 					LogOSWriteError("Execute site.", exception);
 				}
 			});
+			DisposeSiteAndWebs(spSites, spWebsForDispose.ToArray());
 		}
 	}
 }

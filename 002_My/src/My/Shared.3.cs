@@ -318,12 +318,13 @@ namespace My
                 {
                     try
                     {
-                        // An activation error is swallowed, so the site stays without the feature
-                        // and no error reaches the caller.
+                        // An activation error reaches the caller, the earlier activation being
+                        // already removed.
                         spSite.Features.Add(featureGuid);
                     }
                     catch
                     {
+                        throw;
                     }
                 }
             });
@@ -349,6 +350,8 @@ namespace My
                     }
                     catch
                     {
+                        // As on a site, an activation error reaches the caller.
+                        throw;
                     }
                 }
             });
@@ -589,8 +592,8 @@ namespace My
                 ret = ret.Trim();
                 return ret;
             };
-            // A null key in AllKeys makes the key cleanup throw.
-            var retVal = httpRequest.Params.AllKeys.Select(key => new
+            // A bare token without "=" has a null key; it names no parameter and is skipped.
+            var retVal = httpRequest.Params.AllKeys.Where(key => key != null).Select(key => new
             {
                 key,
                 val = httpRequest.Params[key]

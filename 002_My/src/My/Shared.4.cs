@@ -624,7 +624,9 @@ namespace My
                 spWebApplications
                 .Select(it => it.Sites.Cast<SPSite>().ToArray())
                 .SelectMany(it => it)
-                .Select(it => GetSite(it.ID))
+                // Each enumerated site is a new object, closed once its ID has opened the one
+                // returned.
+                .Select(it => { using (it) return GetSite(it.ID); })
                 .ToArray();
         }
 

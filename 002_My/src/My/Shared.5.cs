@@ -156,8 +156,9 @@ namespace My
 
         public static T[][] SplitElements<T>(T[] elements, int blockSizeParam)
         {
-            // A block size of zero or less means a single block holding all elements.
-            var blockSize = blockSizeParam <= 0 ? elements.Length : blockSizeParam;
+            // A block size of zero or less means a single block holding all elements (none when
+            // there are no elements).
+            var blockSize = blockSizeParam <= 0 ? Math.Max(elements.Length, 1) : blockSizeParam;
 
             decimal decResult = (decimal)elements.Length / (decimal)blockSize;
             // This is the ceiling of the count over the block size: 10 elements in blocks of 3
@@ -330,9 +331,11 @@ namespace My
                             // entry ends with the application version.
                             if (System.Diagnostics.EventLog.SourceExists("HarePoint Workflow Scheduler"))
                             {
-                                System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
-                                eventLog.Source = "HarePoint Workflow Scheduler";
-                                eventLog.WriteEntry(message + Environment.NewLine + "---" + Environment.NewLine + "version: " + Consts.ApplicationVersion.ToString(), eventType);
+                                using (System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog())
+                                {
+                                    eventLog.Source = "HarePoint Workflow Scheduler";
+                                    eventLog.WriteEntry(message + Environment.NewLine + "---" + Environment.NewLine + "version: " + Consts.ApplicationVersion.ToString(), eventType);
+                                }
                             }
                         }
                         catch { }

@@ -2,6 +2,7 @@ namespace My
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Text;
     using System.Xml;
@@ -172,12 +173,15 @@ namespace My
                             if (spFile.Exists)
                             {
                                 // проверка соответство по имени
-                                var stream = spFile.OpenBinaryStream();
-                                var data = new byte[stream.Length];
-                                stream.Read(data, 0, (int)stream.Length);
-                                // The bytes are decoded with the system's default code page before
-                                // parsing.
-                                var workflowConfigXml = Encoding.Default.GetString(data);
+                                byte[] data;
+                                using (var stream = spFile.OpenBinaryStream())
+                                {
+                                    data = new byte[stream.Length];
+                                    stream.Read(data, 0, (int)stream.Length);
+                                }
+                                // The bytes are decoded as UTF-8, or as their byte order mark
+                                // says, before parsing.
+                                var workflowConfigXml = new StreamReader(new MemoryStream(data), Encoding.UTF8, true).ReadToEnd();
                                 var xmlDocument = new XmlDocument();
                                 // With no resolver, external DTDs and entities in the stored file
                                 // are not fetched.

@@ -195,16 +195,15 @@ namespace My
         /// <returns></returns>
         public static int ConvertFromCaretPositionJava(string text, int javaCaretPosition)
         {
-            // The loop body always runs once, so text must not be empty. It advances until
-            // javaCaretPosition non-'\r' characters are counted, or the end of text is reached.
-            // Example: "ab\r\nc" with 3 gives 4.
+            // It advances until javaCaretPosition non-'\r' characters are counted, or the end of
+            // text is reached; position 0 stays 0. Example: "ab\r\nc" with 3 gives 4.
             var i = 0;
             var count = 0;
-            do
+            while ((count < javaCaretPosition) && (i < text.Length))
             {
                 count += text[i] != '\r' ? 1 : 0;
                 i++;
-            } while ((count < javaCaretPosition) && (i < text.Length));
+            }
 
             return i;
         }

@@ -104,9 +104,8 @@ namespace My
 
             while (true)
             {
-                lower = lower.AddMonths(1);
-
-                if (lower > greater)
+                // Counted from the start each time, so a day the next month lacks does not drift.
+                if (lower.AddMonths(ret + 1) > greater)
                     break;
 
                 ret++;
@@ -121,9 +120,8 @@ namespace My
 
             while (true)
             {
-                lower = lower.AddYears(1);
-
-                if (lower > greater)
+                // Counted from the start each time, so a day the next year lacks does not drift.
+                if (lower.AddYears(ret + 1) > greater)
                     break;
 
                 ret++;
@@ -163,24 +161,31 @@ namespace My
                 LogOSWriteError("Can't open site with guid \"" + siteGuid + "\" in intranet zone.", err);
             }
 
-            try
+            // Each later attempt runs only when the ones before it opened nothing.
+            if (ret == null)
             {
-                ret = spUserToken == null
-                          ? new SPSite(siteGuid, SPUrlZone.Default)
-                          : new SPSite(siteGuid, SPUrlZone.Default, spUserToken);
-            }
-            catch (Exception err)
-            {
-                LogOSWriteError("Can't open site with guid \"" + siteGuid + "\" in default zone.", err);
+                try
+                {
+                    ret = spUserToken == null
+                              ? new SPSite(siteGuid, SPUrlZone.Default)
+                              : new SPSite(siteGuid, SPUrlZone.Default, spUserToken);
+                }
+                catch (Exception err)
+                {
+                    LogOSWriteError("Can't open site with guid \"" + siteGuid + "\" in default zone.", err);
+                }
             }
 
-            try
+            if (ret == null)
             {
-                ret = spUserToken == null ? new SPSite(siteGuid) : new SPSite(siteGuid, spUserToken);
-            }
-            catch (Exception err)
-            {
-                LogOSWriteError("Can't open site with guid \"" + siteGuid + "\".", err);
+                try
+                {
+                    ret = spUserToken == null ? new SPSite(siteGuid) : new SPSite(siteGuid, spUserToken);
+                }
+                catch (Exception err)
+                {
+                    LogOSWriteError("Can't open site with guid \"" + siteGuid + "\".", err);
+                }
             }
 
             SiteAndWebDispose.Add(ret);
@@ -364,7 +369,8 @@ namespace My
         #region refresh page
         public static void RefreshPage()
         {
-            HttpContext.Current.Response.Redirect(HttpContext.Current.Request.UrlReferrer.AbsoluteUri, endResponse: false);
+            // The page itself, as the postback that asks for the refresh requested it.
+            HttpContext.Current.Response.Redirect(HttpContext.Current.Request.RawUrl, endResponse: false);
         }
         #endregion
 

@@ -10,7 +10,7 @@ namespace My
         /// <summary>
         /// Retries codeToRun while it throws an SPException whose message contains "conflict",
         /// sleeping 100 ms each time; the eleventh conflict is returned instead of retried. Returns
-        /// null on success; any other SPException ends the loop and also returns null, and other
+        /// null on success; any other SPException ends the loop and is returned, and other
         /// exceptions propagate.
         /// </summary>
         public static Exception TryUpdate(Action codeToRun)
@@ -34,6 +34,7 @@ namespace My
                         }
                         continue;
                     }
+                    return ex;
                 }
                 break;
             }
@@ -41,7 +42,8 @@ namespace My
         }
 
         /// <summary>
-        /// Any conflict exception that outlasts the retries is discarded.
+        /// Any exception TryUpdate returns, such as a conflict that outlasts the retries, is
+        /// discarded.
         /// </summary>
         public static void Update(Microsoft.SharePoint.SPView spObject)
         {
@@ -78,10 +80,7 @@ namespace My
                         // added below.
                         if ((object)spListItem != null)
                         {
-                            if (!spList.Items.Cast<SPListItem>().Select(it => it.ID).Contains(spListItem.ID))
-                            {
-                                spListItem = spList.Items.Cast<SPListItem>().Where(it => it.ID == spListItem.ID).FirstOrDefault();
-                            }
+                            spListItem = spList.Items.Cast<SPListItem>().Where(it => it.ID == spListItem.ID).FirstOrDefault();
                         }
                         if ((object)spListItem == null)
                         {
@@ -95,8 +94,7 @@ namespace My
                         try
                         {
                             // Only a save conflict on the list update restarts the loop, with no
-                            // retry limit; other SPExceptions are swallowed and the item is
-                            // returned.
+                            // retry limit; other SPExceptions reach the caller.
                             spList.Update();
                         }
                         catch (SPException ex)
@@ -106,6 +104,7 @@ namespace My
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -147,12 +146,13 @@ namespace My
                         catch (SPException ex)
                         {
                             // A save conflict re-reads the item and reapplies every field, with no
-                            // retry limit; other SPExceptions are swallowed.
+                            // retry limit; other SPExceptions reach the caller.
                             if (ex.Message.ToLower().Contains("save conflict"))
                             {
                                 Thread.Sleep(100);
                                 continue;
                             }
+                            throw;
                         }
                     }
                     break;
@@ -200,13 +200,15 @@ namespace My
                             catch (SPException ex)
                             {
                                 // A save conflict abandons the remaining chunks and starts again
-                                // with freshly loaded site, web and list.
+                                // with freshly loaded site, web and list; other SPExceptions reach
+                                // the caller.
                                 if (ex.Message.ToLower().Contains("save conflict"))
                                 {
                                     Thread.Sleep(100);
                                     conflict = true;
                                     break;
                                 }
+                                throw;
                             }
                         }
                     }

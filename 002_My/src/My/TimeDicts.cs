@@ -112,7 +112,11 @@ namespace My
                     // A lowercase "h" in the short-time pattern means a 12-hour clock, and a
                     // missing value defaults to "h". Any registry failure also falls back to
                     // 12-hour.
-                    mHour12 = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, Environment.MachineName).OpenSubKey(@"Control Panel\International").GetValue("sShortTime", "h").ToString().Contains("h");
+                    using (var baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.CurrentUser, Environment.MachineName))
+                    using (var key = baseKey.OpenSubKey(@"Control Panel\International"))
+                    {
+                        mHour12 = key.GetValue("sShortTime", "h").ToString().Contains("h");
+                    }
                 }
                 catch
                 {

@@ -22,7 +22,9 @@ namespace My
             get
             {
                 SPWeb web = SPContext.Current.Web;
-                web.AllowUnsafeUpdates = true;
+                // A GET carries no form digest, so its updates need this; a postback's updates keep
+                // the digest check.
+                web.AllowUnsafeUpdates = Request.HttpMethod == "GET";
                 return web;
             }
         }

@@ -669,21 +669,23 @@ namespace NorraNo
 
                     My.Shared.LogOSWriteError("Task error." + Environment.NewLine + "taskName=" + taskName + Environment.NewLine + "listsLevel=" + listsLevel + Environment.NewLine, spWebWorkflowExecute, exception);
                 }
-
-                try
+                finally
                 {
-                	if (spListItemTask != null)
+                    try
                     {
-                        // Progress info is cleared after both success and failure, so a later
-                        // first start does not resume this run.
-                        My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = "workflowInProgressInfo", mVal2 = null } });
+                        if (spListItemTask != null)
+                        {
+                            // Progress info is cleared after success, failure and a skipped run,
+                            // so a later first start does not resume this run.
+                            My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = "workflowInProgressInfo", mVal2 = null } });
+                        }
                     }
+                    catch (Exception exception)
+                    {
+                        My.Shared.LogOSWriteError("Reset progress info.", exception);
+                    }
+                    My.SiteAndWebDispose.Dispose();
                 }
-                catch (Exception exception)
-                {
-                    My.Shared.LogOSWriteError("Reset progress info.", exception);
-                }
-                My.SiteAndWebDispose.Dispose();
             });
 
             thread.Start(thread);

@@ -106,9 +106,9 @@ namespace NorraNo.ControlTemplates.NorraNo
                 lblLogInfoLinesToday.Text = (from it in listLogs.Items.Cast<SPListItem>() where ((DateTime)it[My.Consts.ListLogs.mColumnDateTime]).Date == DateTime.Now.Date select it).Count().ToString();
             }
             // A custom menu action from the tasks list comes back through this page; it needs a
-            // referrer plus CustomAction and Source, and always ends in a redirect to the tasks
-            // list.
-            if (Request.UrlReferrer != null && pageParams.Keys.Contains("CustomAction") && pageParams.Keys.Contains("Source"))
+            // referrer from this site, so a link on another site does not run it, plus
+            // CustomAction and Source, and always ends in a redirect to the tasks list.
+            if (Request.UrlReferrer != null && Request.UrlReferrer.Authority == Request.Url.Authority && pageParams.Keys.Contains("CustomAction") && pageParams.Keys.Contains("Source"))
             {
                 var listsLevel = GetListsLevel(pageParams["Source"]);
                 var returnOptions = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams["CustomAction"]);

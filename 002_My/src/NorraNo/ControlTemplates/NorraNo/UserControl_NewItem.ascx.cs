@@ -263,15 +263,19 @@ namespace NorraNo.ControlTemplates.NorraNo
                     {
                         this.cmbSites.Items.AddRange(
                             this.mSPSiteCurrent.AllWebs.Cast<SPWeb>()
-                                .Select(it => new ListItem { Text = it.Title, Value = My.Shared.ToString(it.ID) })
+                                .Select(it => { using (it) return new ListItem { Text = it.Title, Value = My.Shared.ToString(it.ID) }; })
                                 .ToArray());
                     }
 
                     // Returns null when the selected value no longer matches any web. SelectedItem
                     // must not be null here, which holds once the list has at least one item,
-                    // because a DropDownList then selects the first one.
-                    return
-                        this.mSPSiteCurrent.AllWebs.Cast<SPWeb>().Where(it => it.ID == My.Shared.TryParse<Guid>(My.Shared.ToString(this.cmbSites.SelectedItem.Value))).FirstOrDefault();
+                    // because a DropDownList then selects the first one. Every web opened here
+                    // but the one returned is closed.
+                    var spWebs = this.mSPSiteCurrent.AllWebs.Cast<SPWeb>().ToArray();
+                    var spWebSelected =
+                        spWebs.Where(it => it.ID == My.Shared.TryParse<Guid>(My.Shared.ToString(this.cmbSites.SelectedItem.Value))).FirstOrDefault();
+                    My.Shared.DisposeObjects(spWebs.Where(it => it != spWebSelected).ToArray());
+                    return spWebSelected;
                 }
 
                 return this.mSPWebCurrent;
@@ -287,7 +291,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 {
                     // IndexOf returns -1 when the web is not in AllWebs, which leaves nothing
                     // selected.
-                    this.cmbSites.SelectedIndex = value == null ? -1 : this.mSPSiteCurrent.AllWebs.Cast<SPWeb>().Select(it => it.ID).ToList().IndexOf(value.ID);
+                    this.cmbSites.SelectedIndex = value == null ? -1 : this.mSPSiteCurrent.AllWebs.Cast<SPWeb>().Select(it => { using (it) return it.ID; }).ToList().IndexOf(value.ID);
                 }
 
                 this.cmbWorkFlowAssociations.Items.Clear();
@@ -615,9 +619,9 @@ namespace NorraNo.ControlTemplates.NorraNo
                 }
 
                 var conrolFieldType = (mSelectedList == null ? new Guid[0] : My.Shared.GetShowedListFieldIds(mSelectedList));
-                // Shows the value of the first displayed field of the list. It falls back to the
-                // numeric ID when the list has no such field.
-                this.lblListItemOne.Text = listItem == null ? "" : (conrolFieldType.Length == 0 ? listItem.ID.ToString() : My.Shared.ToString(listItem[conrolFieldType[0]]));
+                // Shows the value of the first displayed field of the list, HTML-encoded. It falls
+                // back to the numeric ID when the list has no such field.
+                this.lblListItemOne.Text = listItem == null ? "" : (conrolFieldType.Length == 0 ? listItem.ID.ToString() : System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(listItem[conrolFieldType[0]])));
             }
         }
 
@@ -1432,6 +1436,8 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         protected void btnCancel_Click(object sender, System.EventArgs e)
         {
+            // The form is done, so its variable set is let go.
+            UserControlNewItem.mStaticVariables.RemoveVariables(this.ViewState);
             My.Shared.RedirectToListTasks(this.mSPWebCurrent, this.mListsLevel, this.Context);
         }
 
@@ -1687,7 +1693,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         private void FillViewControlsInfo()
         {
-            this.lblDispTaskName.Text = this.txtTaskName.Text;
+            this.lblDispTaskName.Text = System.Web.HttpUtility.HtmlEncode(this.txtTaskName.Text);
             this.lblDispSites.Text = this.cmbSites.SelectedItem == null ? "" : this.cmbSites.SelectedItem.Text;
             this.lblDispWorkFlows.Text = this.cmbWorkFlowAssociations.SelectedItem == null ? "" : this.cmbWorkFlowAssociations.SelectedItem.Text;
             this.lblDispListViews.Text = this.cmbListViews.SelectedItem == null ? "" : this.cmbListViews.SelectedItem.Text;
@@ -1747,12 +1753,11 @@ namespace NorraNo.ControlTemplates.NorraNo
                 case My.Periodicity.Year:
                     monthDayPattern = ci.DateTimeFormat.MonthDayPattern;
                     // Builds "last day" text within the culture's month-day pattern. The text
-                    // before the first "d" stays as is, and the text after the last "d" is kept
-                    // except its final character.
+                    // before the first "d" stays as is, and so does the text after the last "d".
                     indexD0 = monthDayPattern.IndexOf("d");
                     indexD1 = monthDayPattern.LastIndexOf("d");
-                    p0 = monthDayPattern.Substring(indexD1, monthDayPattern.Length - indexD1 - 1);
-                    text = ((b ? d.ToString(monthDayPattern.Substring(0, indexD0)) + (indexD0 == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (p0 == "" ? "" : d.ToString(p0)) : d.ToString(monthDayPattern)) + " " + My.TimeDicts.GetTimeString(d.Hour, d.Minute));
+                    p0 = monthDayPattern.Substring(indexD1 + 1, monthDayPattern.Length - indexD1 - 1);
+                    text = ((b ? (indexD0 == 0 ? "" : d.ToString(monthDayPattern.Substring(0, indexD0))) + (indexD0 == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (p0 == "" ? "" : d.ToString(p0)) : d.ToString(monthDayPattern)) + " " + My.TimeDicts.GetTimeString(d.Hour, d.Minute));
                     break;
             }
 

@@ -158,11 +158,12 @@ namespace NorraNo.Features.InstallerSite
         }
 
         /// <summary>
-        /// Counts only other site collections in the same web application, compared by ID.
+        /// Counts only other site collections in the same web application, compared by ID. Each
+        /// enumerated site collection is closed once checked.
         /// </summary>
         private static bool IsOtherSitesFeatureActivated(SPWebApplication spWebApplication, SPSite spSite)
         {
-            return spWebApplication.Sites.Cast<SPSite>().Where(it => it.ID != spSite.ID && Shared.IsFeatureActivated(it, Consts.mFeatureSiteGuid)).Count() > 0;
+            return spWebApplication.Sites.Cast<SPSite>().Where(it => { using (it) return it.ID != spSite.ID && Shared.IsFeatureActivated(it, Consts.mFeatureSiteGuid); }).Count() > 0;
         }
     }
 }

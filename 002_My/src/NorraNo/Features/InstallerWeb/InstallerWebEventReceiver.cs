@@ -77,6 +77,9 @@ namespace NorraNo.Features.InstallerWeb
             {
                 My.Shared.LogOSWriteError("Delete web part from gallery.", spWeb, ex);
             }
+
+            // The sites and webs opened on the way, as the site collection feature does.
+            My.SiteAndWebDispose.Dispose();
         }
     }
 }
