@@ -442,7 +442,8 @@ namespace My
 			SPSite[] spSites = GetSitesOfWebApplications(new[] { spWebApplication });
 			SPSite[] spSitesWithActivatedFeature = (from spSite in spSites where IsFeatureActivated(spSite, Consts.mFeatureSiteGuid) select spSite).ToArray();
 			// A site's webs are added for disposal only after all of them have run without
-			// throwing; the sites and those webs are disposed at the end.
+			// throwing, and are disposed at the end; GetSite registered the sites with
+			// SiteAndWebDispose, which the job disposes.
 			List<SPWeb> spWebsForDispose = new List<SPWeb>();
 			Array.ForEach(spSitesWithActivatedFeature, delegate(SPSite spSite)
 			{
@@ -477,7 +478,7 @@ namespace My
 					LogOSWriteError("Execute site.", exception);
 				}
 			});
-			DisposeSiteAndWebs(spSites, spWebsForDispose.ToArray());
+			DisposeObjects(spWebsForDispose.ToArray());
 		}
 	}
 }

@@ -28,6 +28,8 @@ namespace NorraNo
             {
                 My.Shared.LogOSWriteError("Timer job logs clearing.", ex);
             }
+            // The sites this thread opened, as the scheduler job does.
+            My.SiteAndWebDispose.Dispose();
         }
 
         /// <summary>
