@@ -64,13 +64,15 @@ public class MlstadmTests
     }
 
     [Fact]
-    public void CopyAppBinContentStartsStsadmOnTheWebServerAndFailsWhereItIsMissing()
+    public void CopyAppBinContentStartsStsadmOnTheWebServersAndFailsOnTheUnreachableOne()
     {
-        var (code, output) = Main(Farm("localhost"), "-o", "mlstcopyappbincontent");
+        var (code, output) = Main(Farm("localhost", "sp02.invalid"), "-o", "mlstcopyappbincontent");
 
-        // SharePoint's stsadm, which does the copying, is not installed on this machine: its start fails with "path not found".
-        const string command = @"""C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\15\BIN\stsadm.exe"" -o copyappbincontent";
-        Assert.Equal(Lines("", $"Executing \"{command}\" on server localhost...", "Command started with errors (Error code: 9)...", "", "Operation completed with errors"), output);
+        // The build puts the stsadm stand-in under the SharePoint folder beside the binaries.
+        string command = $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "15", "BIN", "stsadm.exe")}\" -o copyappbincontent";
+        Assert.Equal(Lines("", $"Executing \"{command}\" on server localhost...", "Command started successfully...", "",
+            $"Executing \"{command}\" on server sp02.invalid...", "The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", "",
+            "Operation completed with errors"), output);
         Assert.Equal(-1, code);
     }
 

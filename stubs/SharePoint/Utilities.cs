@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Globalization;
+using System.IO;
 using System.Web;
 
 namespace Microsoft.SharePoint.Utilities
@@ -27,9 +28,9 @@ namespace Microsoft.SharePoint.Utilities
 
         public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtIn) => dtIn.ToString(Iso, CultureInfo.InvariantCulture);
 
-        /// <summary>The path under that version's SharePoint folder as a Windows server has it; nothing is installed there on this machine.</summary>
+        /// <summary>The path under that version's folder beside this assembly, where the build puts the stsadm stand-in.</summary>
         public static string GetVersionedGenericSetupPath(string path, int desiredVersion) =>
-            @"C:\Program Files\Common Files\Microsoft Shared\Web Server Extensions\" + desiredVersion + @"\" + path;
+            Path.Combine(Path.GetDirectoryName(new Uri(typeof(SPUtility).Assembly.CodeBase).LocalPath), desiredVersion.ToString(), path.Replace('\\', Path.DirectorySeparatorChar));
     }
 }
 
