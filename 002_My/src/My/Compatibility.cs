@@ -40,7 +40,7 @@ namespace My
                 new string[] { Consts.ListTasks.mTitle(it), Consts.ListLogs.mTitle(it), Consts.ListProperties.mTitle(it) }).
                 SelectMany(it => it).ToArray();
             string[] titles = Shared.GetLists(spWeb).Select(it => it.Title).ToArray();
-            string[] titlesToDelete = titles.Where(it => it.ToLower().StartsWith("HarePoint Workflow Scheduler".ToLower()) && !titlesNew.Contains(it)).ToArray();
+            string[] titlesToDelete = titles.Where(it => it.ToLower().StartsWith(Consts.mApplicationTitle.ToLower()) && !titlesNew.Contains(it)).ToArray();
             Shared.ListsDelete(spWeb, titlesToDelete);
         }
     }

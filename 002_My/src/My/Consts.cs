@@ -87,7 +87,7 @@ namespace My
 
             public static string mTitle(ListsLevel listsLevel)
             {
-                return "HarePoint Workflow Scheduler " + mPostFix + " " + listsLevel;
+                return Consts.mApplicationTitle + " " + mPostFix + " " + listsLevel;
             }
 
             public static string mPath(ListsLevel listsLevel)
@@ -150,7 +150,7 @@ namespace My
 
             public static string mTitle(ListsLevel listsLevel)
             {
-                return "HarePoint Workflow Scheduler " + mPostFix + " " + listsLevel;
+                return Consts.mApplicationTitle + " " + mPostFix + " " + listsLevel;
             }
 
             public static string mPath(ListsLevel listsLevel)
@@ -179,7 +179,7 @@ namespace My
 
             public static string mTitle(ListsLevel listsLevel)
             {
-                return "HarePoint Workflow Scheduler " + mPostFix + " " + listsLevel;
+                return Consts.mApplicationTitle + " " + mPostFix + " " + listsLevel;
             }
 
             public static string mPath(ListsLevel listsLevel)

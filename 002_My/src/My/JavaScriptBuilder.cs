@@ -89,7 +89,7 @@ namespace My
                    "            if (link.id.indexOf(buttonName) != -1)" +
                    "            {" +
                    "                link.onclick =" +
-                   "                    new Function(\"__doPostBack(\\\"__Page\\\", \\\"" + Shared.ConvertToClientControlEventArg("Ribbon", "\"+buttonName+\"", Convert.ToString(false)) + "\\\");return true;\");" +
+                   "                    new Function(\"__doPostBack(\\\"__Page\\\", \\\"" + Shared.ConvertToClientControlEventArg(Consts.mSenderRibbon, "\"+buttonName+\"", Convert.ToString(false)) + "\\\");return true;\");" +
                    "            }" +
                    "        }" +
                    "    }";

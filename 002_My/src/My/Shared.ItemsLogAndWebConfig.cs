@@ -269,8 +269,8 @@ namespace My
                         {
                             // Creating an event source needs administrative rights. Failures are
                             // ignored so that registration never breaks the caller.
-                            if (!System.Diagnostics.EventLog.SourceExists("HarePoint Workflow Scheduler"))
-                                System.Diagnostics.EventLog.CreateEventSource("HarePoint Workflow Scheduler", "Application");
+                            if (!System.Diagnostics.EventLog.SourceExists(Consts.mApplicationTitle))
+                                System.Diagnostics.EventLog.CreateEventSource(Consts.mApplicationTitle, Consts.mLogOSApplicationName);
                         }
                         catch { }
                     }
@@ -329,11 +329,11 @@ namespace My
                         {
                             // Without a registered source the message is silently dropped. Every
                             // entry ends with the application version.
-                            if (System.Diagnostics.EventLog.SourceExists("HarePoint Workflow Scheduler"))
+                            if (System.Diagnostics.EventLog.SourceExists(Consts.mApplicationTitle))
                             {
                                 using (System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog())
                                 {
-                                    eventLog.Source = "HarePoint Workflow Scheduler";
+                                    eventLog.Source = Consts.mApplicationTitle;
                                     eventLog.WriteEntry(message + Environment.NewLine + "---" + Environment.NewLine + "version: " + Consts.ApplicationVersion.ToString(), eventType);
                                 }
                             }

@@ -30,14 +30,14 @@ namespace My
 
 		public static string ConvertInstalledProductNamesToStringValue(string[] productNames)
 		{
-			return ArrayToString(productNames, "<;>");
+			return ArrayToString(productNames, Consts.mDelimiterL1);
 		}
 
 		public static string[] ConvertStringValueToInstalledProductNames(string stringValue)
 		{
 			// Empty entries are dropped, so an empty stored value yields an empty array rather
 			// than [""].
-			return stringValue.Split(new[] { "<;>" }, StringSplitOptions.RemoveEmptyEntries);
+			return stringValue.Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		public static void SetSettingsLogs(SPWeb spWeb, ListsLevel listsLevel, LogLevel? logLevel, int? maximumDays, int? maximumLines)
@@ -53,8 +53,8 @@ namespace My
 
 			// Stored as "level<;>days<;>lines"; for example Normal, 30, 1000 becomes
 			// "Normal<;>30<;>1000". GetSettingsLogs expects exactly three parts in that order.
-			ListPropertiesSetProperty(spWeb, listsLevel, "logsClearingParams",
-				ArrayToString(new[] { ToString(logLevel), ToString(maximumDays), ToString(maximumLines) }, "<;>"));
+			ListPropertiesSetProperty(spWeb, listsLevel, Consts.ListProperties.mValueLogsClearingParams,
+				ArrayToString(new[] { ToString(logLevel), ToString(maximumDays), ToString(maximumLines) }, Consts.mDelimiterL1));
 		}
 
 		public static void GetSettingsLogs(SPWeb spWeb, ListsLevel listsLevel, out LogLevel logLevel, out int maximumDays, out int maximumLines)
@@ -64,7 +64,7 @@ namespace My
 			maximumLines = 1000;
 			// An unset property reads as an empty string and splits into one part, so the defaults
 			// are kept. Each of the three parts falls back on its own when it fails to parse.
-			var strSettings = ListPropertiesGetProperty(spWeb, listsLevel, "logsClearingParams").Split(new[] { @"<;>" }, StringSplitOptions.None);
+			var strSettings = ListPropertiesGetProperty(spWeb, listsLevel, Consts.ListProperties.mValueLogsClearingParams).Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.None);
 			if (strSettings.Length == 3)
 			{
 				var logLevel1 = TryParse<LogLevel>(strSettings[0]);
@@ -91,7 +91,7 @@ namespace My
 			SPList spTasksList = GetTasksList(spWeb, listsLevel);
 			if (spTasksList == null)
 				return null;
-			return GetListItems(spTasksList).Where(it => ToString(it["Title"]) == taskName).FirstOrDefault();
+			return GetListItems(spTasksList).Where(it => ToString(it[Consts.ListTasks.mColumnTaskName]) == taskName).FirstOrDefault();
 		}
 
 		public static SPListItem GetTaskListItem(SPWeb spWeb, ListsLevel listsLevel, int spListItemId)
@@ -104,7 +104,7 @@ namespace My
 
 		public static string GetListName(System.Web.HttpRequest httpRequest)
 		{
-			var key = "URL";
+			var key = Consts.PageParametersNames.mListItemUrl;
 			if (!httpRequest.Params.AllKeys.ToList().Contains(key))
 				return null;
 			var path = ToString(httpRequest.Params[key]);
@@ -132,7 +132,7 @@ namespace My
 			var result =
 				(from it in spList.Fields.Cast<SPField>() where (!it.Hidden && it.Required) select it.Id).ToArray();
 			var result2 =
-				(from it in spList.Fields.Cast<SPField>() where (it.InternalName == "ID") select it.Id).ToArray();
+				(from it in spList.Fields.Cast<SPField>() where (it.InternalName == Consts.mListFieldIdName) select it.Id).ToArray();
 			// Falls back on the ID field only when no visible required field exists.
 			return result.Length > 0 ? result : result2;
 		}
@@ -192,12 +192,12 @@ namespace My
 										// and a disabled one gets "Enable", so the item menu
 										// offers the opposite action. The cast throws if "enabled"
 										// is null.
-										var tasksMenuItems = (bool)spListItem["enabled"] ? ListTasksMenuItems.Disable : ListTasksMenuItems.Enable;
+										var tasksMenuItems = (bool)spListItem[Consts.ListTasks.mColumnEnabled] ? ListTasksMenuItems.Disable : ListTasksMenuItems.Enable;
 										var spContentTypeName = ToString(tasksMenuItems);
 										var spContentType = (from it in spList.ContentTypes.Cast<SPContentType>() where it.Name == spContentTypeName select it).FirstOrDefault();
 										if (spContentType == null)
 											throw new Exception("spContentType == null");
-										Threading.List.ItemUpdate(ref spListItem, new ValuesGroup<string, object> { mVal1 = "ContentTypeId", mVal2 = spContentType.Id });
+										Threading.List.ItemUpdate(ref spListItem, new ValuesGroup<string, object> { mVal1 = Consts.mListItemColumnContentTypeId, mVal2 = spContentType.Id });
 									}
 									catch (Exception exception)
 									{
@@ -267,7 +267,7 @@ namespace My
 			SPListItem spListItem = ListPropertiesGetPropertyItem(spWeb, listsLevel, propertyName, true);
 			if (spListItem == null)
 				return false;
-			Threading.List.ItemUpdate(ref spListItem, new ValuesGroup<string, object> { mVal1 = "value", mVal2 = propertyValue });
+			Threading.List.ItemUpdate(ref spListItem, new ValuesGroup<string, object> { mVal1 = Consts.ListProperties.mColumnValue, mVal2 = propertyValue });
 			return true;
 		}
 
@@ -280,12 +280,12 @@ namespace My
 				return null;
 			// Keys are matched exactly. With duplicate keys the first item GetListItem finds is
 			// used.
-			SPListItem spListItem = GetListItem(GetListItems(spListProperties), it => ToString(it["key"]) == propertyName);
+			SPListItem spListItem = GetListItem(GetListItems(spListProperties), it => ToString(it[Consts.ListProperties.mColumnKey]) == propertyName);
 			if (spListItem == null)
 			{
 				if (isAddIfNoExists)
 				{
-					spListItem = Threading.List.ItemAdd(ref spListProperties, new ValuesGroup<string, object>() { mVal1 = "key", mVal2 = propertyName });
+					spListItem = Threading.List.ItemAdd(ref spListProperties, new ValuesGroup<string, object>() { mVal1 = Consts.ListProperties.mColumnKey, mVal2 = propertyName });
 				}
 			}
 			return spListItem;
@@ -294,7 +294,7 @@ namespace My
 		public static string ListPropertiesGetProperty(SPWeb spWeb, ListsLevel listsLevel, string propertyName)
 		{
 			SPListItem spListItem = ListPropertiesGetPropertyItem(spWeb, listsLevel, propertyName, false);
-			return ToString(spListItem == null ? null : spListItem["value"]);
+			return ToString(spListItem == null ? null : spListItem[Consts.ListProperties.mColumnValue]);
 		}
 		
 		public static void ListsRecreateAndSetProperties(SPSite spSite, SPWeb spWeb, ListsLevel listsLevel, bool isActivate)
@@ -330,7 +330,7 @@ namespace My
 			{
 				try
 				{
-					var activatedApplicationVersionCurrent = ListPropertiesGetProperty(spWeb, listsLevel, "activatedApplicationVersion");
+					var activatedApplicationVersionCurrent = ListPropertiesGetProperty(spWeb, listsLevel, Consts.ListProperties.mValueActivatedApplicationVersion);
 					var activatedApplicationVersion = TryParseClass<Version>(activatedApplicationVersionCurrent);
 					// The change flag is true only when a version was stored earlier and it is
 					// lower than the current one. A first activation with no stored value gives
@@ -358,7 +358,7 @@ namespace My
 						RegistrationType = SPUserCustomActionRegistrationType.List, RegistrationId = ToString(spListTasks.ID), Url = urlPageMain } }).ToArray(), true);
 					// The version is stored last, so a failure earlier in this block leaves the
 					// old value, and the next activation sees the upgrade again.
-					ListPropertiesSetProperty(spWeb, listsLevel, "activatedApplicationVersion", Consts.ApplicationVersion.ToString());
+					ListPropertiesSetProperty(spWeb, listsLevel, Consts.ListProperties.mValueActivatedApplicationVersion, Consts.ApplicationVersion.ToString());
 				}
 				catch (Exception exception)
 				{
@@ -379,10 +379,10 @@ namespace My
 								var tmpTasksList = GetTasksList(tmpWeb, listsLevel);
 								// SingleOrDefault throws if more than one field has StaticName
 								// "LinkTitle"; that throw is caught and logged below.
-								var tmpField = tmpTasksList.Fields.Cast<SPField>().SingleOrDefault(it => it.StaticName == "LinkTitle");
+								var tmpField = tmpTasksList.Fields.Cast<SPField>().SingleOrDefault(it => it.StaticName == Consts.mListColumnLinkTitle);
 								if (tmpField != null)
 								{
-									tmpField.Title = "Task Name";
+									tmpField.Title = Consts.ListTasks.mColumnDisplayNameTaskName;
 									tmpField.Update();
 								}
 							}
@@ -397,7 +397,7 @@ namespace My
 				}
 				try
 				{
-					ListPropertiesSetProperty(spWeb, listsLevel, "installedProductsNames", ConvertInstalledProductNamesToStringValue(GetSharepointProductsNames() ?? new string[0]));
+					ListPropertiesSetProperty(spWeb, listsLevel, Consts.ListProperties.mValueInstalledProductsNames, ConvertInstalledProductNamesToStringValue(GetSharepointProductsNames() ?? new string[0]));
 				}
 				catch (Exception exception)
 				{
@@ -412,7 +412,7 @@ namespace My
 						LogOSWriteError("List of properties not exists.", spWeb, null);
 					// On deactivation the timer version is cleared even when the properties list
 					// is missing; in that case the setter returns false without writing.
-					ListPropertiesSetProperty(spWeb, listsLevel, "timerStartedApplicationVersion", "");
+					ListPropertiesSetProperty(spWeb, listsLevel, Consts.ListProperties.mValueTimerStartedApplicationVersion, "");
 				}
 				catch (Exception exception)
 				{
@@ -458,7 +458,7 @@ namespace My
 					{
 						var spWeb = it.mVal1;
 						var listsLevel = it.mVal2;
-						var activatedApplicationVersion = TryParseClass<Version>(ListPropertiesGetProperty(spWeb, listsLevel, "activatedApplicationVersion"));
+						var activatedApplicationVersion = TryParseClass<Version>(ListPropertiesGetProperty(spWeb, listsLevel, Consts.ListProperties.mValueActivatedApplicationVersion));
 						// Version is a reference type, so != compares references and not values,
 						// unless TryParseClass or Consts.ApplicationVersion hand back the same
 						// instance. A web whose stored version is missing or unparsable yields

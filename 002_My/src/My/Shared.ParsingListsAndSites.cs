@@ -300,7 +300,7 @@ namespace My
                         // Only the display Title changes. StaticName stays "LinkTitle", so a later
                         // call finds the same field. SingleOrDefault throws if more than one field
                         // has that static name.
-                        SPField spField = spList.Fields.Cast<SPField>().SingleOrDefault(it => it.StaticName == "LinkTitle");
+                        SPField spField = spList.Fields.Cast<SPField>().SingleOrDefault(it => it.StaticName == Consts.mListColumnLinkTitle);
                         if (spField != null)
                         {
                             spField.Title = fieldTitleDestinationTitle;
@@ -417,7 +417,7 @@ namespace My
                     // Created, Author, Modified and Editor are added only when they were writable
                     // in the old list. The pairs below are drawn from the type's values, so these
                     // fields reach the snapshot only if the type names them too.
-                    string[] updatedFieldNames = publicValueTypeFieldNames.Concat(new string[] { "Created", "Author", "Modified", "Editor" }.Where(it => spListPreviousFieldNamesCanWrite.Contains(it))).ToArray();
+                    string[] updatedFieldNames = publicValueTypeFieldNames.Concat(new string[] { Consts.mListColumnItemCreated, Consts.mListColumnItemCreatedBy, Consts.mListColumnItemModified, Consts.mListColumnItemModifiedBy }.Where(it => spListPreviousFieldNamesCanWrite.Contains(it))).ToArray();
 
                     try
                     {

@@ -62,7 +62,7 @@ namespace My
 
         public static string GetWorkflowAssociationPropertiesEventDataXmlFromValues(SPWeb spWeb, ListsLevel listsLevel, WorkflowAssociationParameterInfo[] workflowParameterInfos, Dictionary<string, ValuesGroup<string, string>> workflowParamValues)
         {
-            string[] installedProductNames = ConvertStringValueToInstalledProductNames(ToString(ListPropertiesGetProperty(spWeb, listsLevel, "installedProductsNames")));
+            string[] installedProductNames = ConvertStringValueToInstalledProductNames(ToString(ListPropertiesGetProperty(spWeb, listsLevel, Consts.ListProperties.mValueInstalledProductsNames)));
             return GetWorkflowAssociationPropertiesEventDataXmlFromValues(installedProductNames, workflowParameterInfos, workflowParamValues);
         }
 
@@ -101,7 +101,7 @@ namespace My
             // The stored value holds one entry per schedule time, joined by GetDelimiter(1)
             // ("<;>"); each entry is status and time joined by GetDelimiter(2) ("<;;>"). A null
             // field becomes "", which splits into one entry with empty parts.
-            string[] runStatusesWithTimes = ToString(spListItemTask["runStatusesWithTimes"]).Split(new string[] { GetDelimiter(1) }, StringSplitOptions.None);
+            string[] runStatusesWithTimes = ToString(spListItemTask[Consts.ListTasks.mColumnRunStatusesWithTimes]).Split(new string[] { GetDelimiter(1) }, StringSplitOptions.None);
 
             ValuesGroup<LogEvent?, DateTime?>[] retVal = runStatusesWithTimes.Select(it =>
             {
@@ -153,12 +153,12 @@ namespace My
             {
                 new ValuesGroup<string, object>()
                 {
-                    mVal1 = "runStatusesWithTimes",
+                    mVal1 = Consts.ListTasks.mColumnRunStatusesWithTimes,
                     mVal2 = ArrayToString(update.Select(it => ToString(it.mVal1) + GetDelimiter(2) + (!it.mVal2.HasValue ? ToString(it.mVal2) : ToString(it.mVal2.Value.Ticks))).ToArray(), GetDelimiter(1))
                 },
                 new ValuesGroup<string, object>()
                 {
-                    mVal1 = "runStatusLinkToLog",
+                    mVal1 = Consts.ListTasks.mColumnRunStatusLinkToLog,
                     mVal2 = new SPFieldUrlValue() { Url = logUrl, Description = eventDescription }
                 }
             });
@@ -174,7 +174,7 @@ namespace My
         /// </summary>
         public static KeyValuePair<DateTime, bool>[] GetScheduleTimes(SPListItem spListItemTask)
         {
-            string[] rslt = ConvertFromScheduleDateTimes(ToString(spListItemTask["triggersList"]));
+            string[] rslt = ConvertFromScheduleDateTimes(ToString(spListItemTask[Consts.ListTasks.mColumnTriggersList]));
 
             if (rslt.Length == 0)
             {
@@ -396,13 +396,13 @@ namespace My
         {
             Dictionary<string, string> pageParams = GetPageParams(page.Request);
 
-            if (pageParams.Keys.Contains("__EVENTARGUMENT"))
+            if (pageParams.Keys.Contains(Consts.mPostBackEventArgument))
             {
                 string senderParentId = null;
                 string eventArgument = null;
                 string[] args = null;
-                bool ConvertedFromClientControlEventArg = ConvertFromClientControlEventArg(pageParams["__EVENTARGUMENT"], out senderParentId, out eventArgument, out args);
-                if (ConvertedFromClientControlEventArg && senderParentId == "Ribbon")
+                bool ConvertedFromClientControlEventArg = ConvertFromClientControlEventArg(pageParams[Consts.mPostBackEventArgument], out senderParentId, out eventArgument, out args);
+                if (ConvertedFromClientControlEventArg && senderParentId == Consts.mSenderRibbon)
                 {
                     if (args.Length == 1)
                     {
@@ -508,7 +508,7 @@ namespace My
 
         public static ListDialogType GetListDialogType(HttpRequest httpRequest, out bool isLinkToItemClicked)
         {
-            return GetListDialogType(httpRequest, out isLinkToItemClicked, "URL");
+            return GetListDialogType(httpRequest, out isLinkToItemClicked, Consts.PageParametersNames.mListItemUrl);
         }
 
         public static ListDialogType GetListDialogType(HttpRequest httpRequest, out bool isLinkToItemClicked, string parameterUrlName)
@@ -543,7 +543,7 @@ namespace My
 
         public static void SetListItemDialogTitle(object thisClass, Page page, ListDialogType listDialogType)
         {
-            string dialogTitle = Consts.mListDialogTitles.Keys.Contains(listDialogType) ? Consts.mListDialogTitles[listDialogType] : "HarePoint Workflow Scheduler";
+            string dialogTitle = Consts.mListDialogTitles.Keys.Contains(listDialogType) ? Consts.mListDialogTitles[listDialogType] : Consts.mApplicationTitle;
 
             JavaScriptBuilder.SetStartupScript(thisClass, page, JavaScriptBuilder.CodeSetTitleSharepointListDialog(dialogTitle));
         }
@@ -551,7 +551,7 @@ namespace My
 
         public static int GetListDialogItemId(HttpRequest httpRequest)
         {
-            string idNameFull = "ID";
+            string idNameFull = Consts.PageParametersNames.mListItemPopUpListItemId;
 
             // Missing or non-numeric ID gives -1, so callers need no separate parse check.
             if (httpRequest.Params.AllKeys.ToList().Contains(idNameFull) == false)

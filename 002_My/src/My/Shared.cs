@@ -33,13 +33,13 @@ namespace My
         /// <returns></returns>
         public static string ConvertToScheduleDateTimes(string[] dateScheduleStrings)
         {
-            return ArrayToString(dateScheduleStrings, "<;>");
+            return ArrayToString(dateScheduleStrings, Consts.mDelimiterL1);
         }
 
         public static string[] ConvertFromScheduleDateTimes(string spListItemFieldTimes)
         {
             // An empty input yields one empty entry, not an empty array.
-            return spListItemFieldTimes.Split(new[] { "<;>" }, StringSplitOptions.None);
+            return spListItemFieldTimes.Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.None);
         }
 
         /// <summary>
@@ -53,12 +53,12 @@ namespace My
         {
             // Null values become empty so there are always three parts. Base64 output has no '<'
             // or ';', so the query cannot add a "<;>" separator.
-            return listItemsType + "<;>" + (spListItemGuid ?? "") + "<;>" + ConvertToBase64(camlQuery ?? "");
+            return listItemsType + Consts.mDelimiterL1 + (spListItemGuid ?? "") + Consts.mDelimiterL1 + ConvertToBase64(camlQuery ?? "");
         }
 
         public static void ConvertToSelectedItems(string spListItemSelectedItems, out ListItemsType? listItemsType, out string spSelectedListItemGuid, out string camlQuery)
         {
-            var arr = spListItemSelectedItems.Split(new[] { "<;>" }, StringSplitOptions.None);
+            var arr = spListItemSelectedItems.Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.None);
             // Any other part count yields all nulls rather than a partial result.
             if (arr.Length != 3)
             {
@@ -87,7 +87,7 @@ namespace My
             // Parts that do not parse as int are dropped before counting, so the result is
             // accepted when exactly two parts parse, whatever else is present.
             var ints = spListItemWorkflowInProgressInfo
-                .Split(new[] { "<;>" }, StringSplitOptions.None)
+                .Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.None)
                 .Select(it => new { val = it, tryVal = TryParse<int>(it) })
                 .Where(e => e.tryVal.HasValue)
                 .Select(e => e.tryVal.Value)
@@ -104,7 +104,7 @@ namespace My
 
         public static string ConvertToWorkflowInProgressInfo(int inProgressStepIndex, int scheduleTimeIndex)
         {
-            return inProgressStepIndex + "<;>" + scheduleTimeIndex;
+            return inProgressStepIndex + Consts.mDelimiterL1 + scheduleTimeIndex;
         }
 
         public static string ConvertFromBase64(string base64String)
@@ -128,7 +128,7 @@ namespace My
             // "<;;>" does not contain "<;>", so these strings can sit inside a "<;>"-joined
             // schedule list without being split apart. Ticks are culture-independent, but
             // DateTimeKind is not stored.
-            return dateTime.Ticks + "<;;>" + isLastDay;
+            return dateTime.Ticks + Consts.mDelimiterL2 + isLastDay;
         }
 
         public static void ConvertFromDateScheduleString(string dateScheduleString, out DateTime? dateTime, out bool? isLastDay)
@@ -136,7 +136,7 @@ namespace My
             dateTime = null;
             isLastDay = null;
             
-            var ints = dateScheduleString.Split(new[] { "<;;>" }, StringSplitOptions.None);
+            var ints = dateScheduleString.Split(new[] { Consts.mDelimiterL2 }, StringSplitOptions.None);
             if (ints.Length != 2)
             {
                 return;
@@ -162,7 +162,7 @@ namespace My
         /// <returns></returns>
         public static DateTime?[] ConvertFromDateTimesLastRun(string spListItemLastRunValue)
         {
-            var stringArrayTimeTicks = spListItemLastRunValue.Split(new [] { "<;>" }, StringSplitOptions.None);
+            var stringArrayTimeTicks = spListItemLastRunValue.Split(new [] { Consts.mDelimiterL1 }, StringSplitOptions.None);
 
             return stringArrayTimeTicks
                 .Select(it =>
@@ -184,7 +184,7 @@ namespace My
         public static string ConvertToDateTimesLastRun(DateTime?[] dateTimes)
         {
             // Null is written as an empty string, which reads back as null.
-            return ArrayToString(dateTimes.Select(it => it != null ? ((DateTime)it).Ticks.ToString() : "").ToArray(), "<;>");
+            return ArrayToString(dateTimes.Select(it => it != null ? ((DateTime)it).Ticks.ToString() : "").ToArray(), Consts.mDelimiterL1);
         }
         
         /// <summary>
@@ -233,13 +233,13 @@ namespace My
         public static string ConvertFromSiteUrls(string[] siteUrls)
         {
             // Duplicate URLs are stored once.
-            return ArrayToString(siteUrls.Distinct().ToArray(), "<;>");
+            return ArrayToString(siteUrls.Distinct().ToArray(), Consts.mDelimiterL1);
         }
 
         public static string[] ConvertToSiteUrls(string propertyValueSiteUrls)
         {
             // An empty input yields one empty entry, not an empty array.
-            return propertyValueSiteUrls.Split(new[] { "<;>" }, StringSplitOptions.None);
+            return propertyValueSiteUrls.Split(new[] { Consts.mDelimiterL1 }, StringSplitOptions.None);
         }
 
         /// <summary>
