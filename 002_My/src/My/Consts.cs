@@ -70,7 +70,7 @@ namespace My
             };
 
         public static readonly System.Reflection.BindingFlags mBindingFlagsAll =
-            (System.Reflection.BindingFlags)System.Enum.GetValues(typeof(System.Reflection.BindingFlags)).Cast<System.Reflection.BindingFlags>().Aggregate((it1, it2) => it1 | it2);
+            System.Enum.GetValues(typeof(System.Reflection.BindingFlags)).Cast<System.Reflection.BindingFlags>().Aggregate((it1, it2) => it1 | it2);
 
         public static class JobScheduler
         {

@@ -238,9 +238,7 @@ namespace My
                 // Results of all queries are intersected by item ID. Items come from the later
                 // query's array and in its order. Example: query results {1,2,3} and {3,2,5} give
                 // {3,2}.
-                var joined = spListItemsThis.Join(spItems, it1 => it1.ID, it2 => it2.ID, (it1, it2) => it1).ToArray();
-
-                spItems = joined;
+                spItems = spListItemsThis.Join(spItems, it1 => it1.ID, it2 => it2.ID, (it1, it2) => it1).ToArray();
             }
 
             return spItems;

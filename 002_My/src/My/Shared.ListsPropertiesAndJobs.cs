@@ -145,9 +145,7 @@ namespace My
 		public static string GetCountWordEnd(int number)
 		{
 			// Only 1, 2 and 3 get special suffixes, so 11 gives "st" and 21 gives "th".
-			var text1 = number;
-
-			switch (text1)
+			switch (number)
 			{
 				case 1:
 					return "st";
@@ -370,7 +368,7 @@ namespace My
 					var webId = spWeb.ID;
 					// TryUpdate returns the exception instead of throwing it, so it is rethrown
 					// here to reach the shared catch and log.
-					var exception__ = Threading.TryUpdate(delegate
+					var updateException = Threading.TryUpdate(delegate
 					{
 						using (var tmpSite = GetSite(siteId))
 						{
@@ -388,8 +386,8 @@ namespace My
 							}
 						}
 					});
-					if (exception__ != null)
-						throw exception__;
+					if (updateException != null)
+						throw updateException;
 				}
 				catch (Exception exception2)
 				{

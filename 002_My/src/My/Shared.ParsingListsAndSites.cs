@@ -357,8 +357,7 @@ namespace My
 
             //remove parts from start of absoluteUrlParts that there are in webAbsoluteUrlParts
             string[] webRelativeUrlParts = absoluteUrlParts.Skip(webAbsoluteUrlParts.Length).ToArray();
-            string webRelativeUrl = "/" + ArrayToString(webRelativeUrlParts, "/");
-            return webRelativeUrl;
+            return "/" + ArrayToString(webRelativeUrlParts, "/");
         }
 
         #endregion

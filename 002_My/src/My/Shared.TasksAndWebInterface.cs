@@ -39,9 +39,7 @@ namespace My
 
                 // The web qualifies only when its feature is active and the tasks list for this
                 // level exists.
-                bool retVal = ((listsLevel == ListsLevel.Site ? IsFeatureActivated(spWebTaskLogsProperties.Site, featureGuid) : IsFeatureActivated(spWebTaskLogsProperties, featureGuid)) && !(GetTasksList(spWebTaskLogsProperties, listsLevel) == null));
-
-                return retVal;
+                return ((listsLevel == ListsLevel.Site ? IsFeatureActivated(spWebTaskLogsProperties.Site, featureGuid) : IsFeatureActivated(spWebTaskLogsProperties, featureGuid)) && !(GetTasksList(spWebTaskLogsProperties, listsLevel) == null));
             }
             catch (Exception e)
             {
@@ -85,11 +83,10 @@ namespace My
         {
             // The sort is descending and nulls sort last, so this returns the status with the
             // latest time; an empty schedule gives null.
-            var runStatus = GetRunStatusesWithTimes(spListItemTask)
+            return GetRunStatusesWithTimes(spListItemTask)
                 .OrderByDescending(it => it.mVal2)
                 .Select(it => it.mVal1)
                 .FirstOrDefault();
-            return runStatus;
         }
 
 
@@ -181,7 +178,7 @@ namespace My
                 return new KeyValuePair<DateTime, bool>[0];
             }
 
-            KeyValuePair<DateTime, bool>[] retVal = rslt.Select(it => new
+            return rslt.Select(it => new
             {
                 it,
                 pair = new Func<KeyValuePair<DateTime, bool>?>(() =>
@@ -200,8 +197,6 @@ namespace My
                     return new KeyValuePair<DateTime, bool>(dt.Value, isEnabled.Value);
                 }).Invoke()
             }).Where(e => e.pair.HasValue).Select(e => e.pair.Value).ToArray();
-
-            return retVal;
         }
 
 
@@ -237,7 +232,7 @@ namespace My
         {
             // Level n gives "<" plus n semicolons plus ">"; zero or negative levels give the level
             // 1 delimiter "<;>".
-            return ("<" + new string(";".ToCharArray()[0], level <= 0 ? 1 : level) + ">");
+            return ("<" + new string(';', level <= 0 ? 1 : level) + ">");
         }
         /// <summary>
         /// Преобразовать string[] в string по разделителю
@@ -401,8 +396,8 @@ namespace My
                 string senderParentId = null;
                 string eventArgument = null;
                 string[] args = null;
-                bool ConvertedFromClientControlEventArg = ConvertFromClientControlEventArg(pageParams[Consts.mPostBackEventArgument], out senderParentId, out eventArgument, out args);
-                if (ConvertedFromClientControlEventArg && senderParentId == Consts.mSenderRibbon)
+                bool isConverted = ConvertFromClientControlEventArg(pageParams[Consts.mPostBackEventArgument], out senderParentId, out eventArgument, out args);
+                if (isConverted && senderParentId == Consts.mSenderRibbon)
                 {
                     if (args.Length == 1)
                     {
@@ -472,7 +467,7 @@ namespace My
         {
             Control[] childs = GetChilds(new Control[] { control });
 
-            var bCLC = childs.Select(it => new
+            var controlsWithCausesValidation = childs.Select(it => new
             {
                 it,
                 property = it.GetType().GetProperty("CausesValidation")
@@ -484,7 +479,7 @@ namespace My
 
             // Turning validation off on every child lets buttons and links post back from the
             // context menu even when validators would fail.
-            Array.ForEach(bCLC, pair => pair.property.SetValue(pair.it, false, null));
+            Array.ForEach(controlsWithCausesValidation, pair => pair.property.SetValue(pair.it, false, null));
         }
 
 
@@ -593,14 +588,11 @@ namespace My
                 return ret;
             };
             // A bare token without "=" has a null key; it names no parameter and is skipped.
-            var retVal = httpRequest.Params.AllKeys.Where(key => key != null).Select(key => new
+            return httpRequest.Params.AllKeys.Where(key => key != null).Select(key => new
             {
                 key,
                 val = httpRequest.Params[key]
-            }).ToDictionary(p => funcReplace(p.key), el => (string)ToString(el.val));
-
-
-            return retVal;
+            }).ToDictionary(p => funcReplace(p.key), el => ToString(el.val));
 
         }
 

@@ -273,8 +273,7 @@ namespace My
                         if (xmlNodeDefault != null)
                         {
                             var defaultCollection = xmlNodeDefault.ChildNodes.Cast<XmlNode>().Select(it5 => it5.Value);
-                            var defaultValue = defaultCollection.FirstOrDefault();
-                            return defaultValue;
+                            return defaultCollection.FirstOrDefault();
                         }
                         else
                         {

@@ -25,14 +25,13 @@ namespace My
             WorkflowAssociationInfo[] workflowInfosSameId = Shared.GetWorkFlowInfos(spWeb, false);
             WorkflowAssociationInfo[] workflowInfosAllLatestVersions = Shared.GetWorkFlowInfos(spWeb);
             WorkflowAssociationInfo workflowInfoPrevious = workflowInfosSameId.SingleOrDefault(it => it.mSPWorkflowAssociation.Id == workflowAssociationGuid);
-            WorkflowAssociationInfo workflowInfoLatest = workflowInfoPrevious == null
+            return workflowInfoPrevious == null
                                                              ? null
                                                              : workflowInfosAllLatestVersions.SingleOrDefault(
                                                                    it =>
                                                                    it.mSPWorkflowAssociation.BaseId ==
                                                                    workflowInfoPrevious.mSPWorkflowAssociation.BaseId &&
                                                                    WorkflowAssociationInfo.EqualsWithoutAssociation(it, workflowInfoPrevious));
-            return workflowInfoLatest;
         }
 
         public static SPList GetList(SPWeb spWeb, Guid listGuid)
@@ -360,9 +359,7 @@ namespace My
         #region convert DateTime to Date in current Time Zone
         public static DateTime GetWebTime(SPWeb spWeb)
         {
-            var ret = spWeb.RegionalSettings.TimeZone.UTCToLocalTime(DateTime.UtcNow);
-
-            return ret;
+            return spWeb.RegionalSettings.TimeZone.UTCToLocalTime(DateTime.UtcNow);
         }
         #endregion
 

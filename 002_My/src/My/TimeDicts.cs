@@ -130,11 +130,11 @@ namespace My
             // Reversing stays one-to-one because month names are distinct.
             mMonthsRev = mMonths.ToDictionary(p => p.Value, el => el.Key);
 
-            var xxx = new object[24].Select((it2, ind2) => ind2);
+            var hourIndexes = new object[24].Select((it2, ind2) => ind2);
             // In 12-hour mode keys look like "01 PM" for 13 and "12 AM" for 0. The AM/PM
             // designator keeps all 24 keys distinct; if it is empty in the culture, ToDictionary
             // throws on duplicate keys.
-            mHours = xxx.Select(ind => new { hour = ind, str = new DateTime(DateTime.Now.Year, 1, 1, ind, 0, 0).ToString(mHour12 ? "hh tt" : "HH") }).ToDictionary(p => p.str, el => el.hour);
+            mHours = hourIndexes.Select(ind => new { hour = ind, str = new DateTime(DateTime.Now.Year, 1, 1, ind, 0, 0).ToString(mHour12 ? "hh tt" : "HH") }).ToDictionary(p => p.str, el => el.hour);
             mHoursRev = mHours.ToDictionary(p => p.Value, el => el.Key);
 
             // Keys are two-digit strings, e.g. "05" maps to 5.

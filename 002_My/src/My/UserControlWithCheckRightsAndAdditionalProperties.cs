@@ -21,10 +21,10 @@ namespace My
 
         protected override void OnLoad(EventArgs e)
         {
-            Boolean mRightsSufficientSite = (mListsLevel == ListsLevel.Site) && mSPWebCurrent.IsRootWeb && mSPWebCurrent.CurrentUser.IsSiteAdmin;
-            Boolean mRightsSufficientWeb = (mListsLevel == ListsLevel.Web);
+            Boolean rightsSufficientSite = (mListsLevel == ListsLevel.Site) && mSPWebCurrent.IsRootWeb && mSPWebCurrent.CurrentUser.IsSiteAdmin;
+            Boolean rightsSufficientWeb = (mListsLevel == ListsLevel.Web);
 
-            if (mRightsSufficientSite || mRightsSufficientWeb)
+            if (rightsSufficientSite || rightsSufficientWeb)
             {
                 base.OnLoad(e);
             }
@@ -36,17 +36,15 @@ namespace My
 
         public static ListsLevel GetListsLevel(string urlAbsolute)
         {
-            String mUrlNow = urlAbsolute.Split(new String[] { "?" }, StringSplitOptions.None).First();
+            String urlNow = urlAbsolute.Split(new String[] { "?" }, StringSplitOptions.None).First();
 
-            String[] mSplitted = mUrlNow.Split(new String[] { "/" }, StringSplitOptions.None);
+            String[] splitted = urlNow.Split(new String[] { "/" }, StringSplitOptions.None);
 
-            String[] parts = mSplitted.Select(it => it.Split(new String[] { ".aspx" }, StringSplitOptions.None).First().ToLower()).ToArray();
+            String[] parts = splitted.Select(it => it.Split(new String[] { ".aspx" }, StringSplitOptions.None).First().ToLower()).ToArray();
 
             String last = parts[parts.Length - (parts.Contains("_layouts") ? 1 : 2)];
 
-            ListsLevel mListLevel = Enum.GetValues(typeof(ListsLevel)).Cast<ListsLevel>().ToArray().Single(it => last.EndsWith(it.ToString().ToLower()));
-
-            return mListLevel;
+            return Enum.GetValues(typeof(ListsLevel)).Cast<ListsLevel>().ToArray().Single(it => last.EndsWith(it.ToString().ToLower()));
         }
     }
 }
