@@ -1,4 +1,4 @@
-<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="UserControl_NewItem.ascx.cs" Inherits="NorraNo.ControlTemplates.NorraNo.UserControlNewItem, NorraNo" %>
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="UserControlNewItem.ascx.cs" Inherits="NorraNo.ControlTemplates.NorraNo.UserControlNewItem, NorraNo" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <%@ Register TagPrefix="wssuc" TagName="InputFormSection" Src="~/_controltemplates/InputFormSection.ascx" %>
 <%@ Register TagPrefix="wssuc" TagName="InputFormControl" Src="~/_controltemplates/InputFormControl.ascx" %>
