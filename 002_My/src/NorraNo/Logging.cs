@@ -69,7 +69,7 @@ namespace NorraNo
 			// value are left out and never deleted.
 			SPListItem[] items = (
 				from it in Shared.GetListItems(Shared.GetList(web, ListLogs.mTitle(listsLevel)))
-				let tmp = it["Created"]
+				let tmp = it[mListColumnItemCreated]
 				where tmp != null
 				let dateTime = (DateTime)tmp
 				orderby dateTime descending
@@ -80,7 +80,7 @@ namespace NorraNo
 			// oldest, are removed. Zero days or a zero maximum removes every item.
 			SPListItem[] itemsToDelete = (
 				from pair in items.Select((SPListItem it2, int ind2) => new { it2, ind2 })
-				let dateTime = (DateTime)pair.it2["Created"]
+				let dateTime = (DateTime)pair.it2[mListColumnItemCreated]
 				where now - dateTime >= timeSpan || pair.ind2 + 1 > maximumLines
 				select pair.it2).ToArray();
 			My.Threading.List.ItemsDelete(itemsToDelete);

@@ -61,7 +61,7 @@ namespace NorraNo
                 // unset and the next tick repeats the cleanup.
                 if (!mFirstExecuted[listsLevel].Keys.Contains(spWebID) || !mFirstExecuted[listsLevel][spWebID])
                 {
-                    My.Shared.ListPropertiesSetProperty(spWebTaskLogsProperties, listsLevel, "timerStartedApplicationVersion", My.Consts.ApplicationVersion.ToString());
+                    My.Shared.ListPropertiesSetProperty(spWebTaskLogsProperties, listsLevel, My.Consts.ListProperties.mValueTimerStartedApplicationVersion, My.Consts.ApplicationVersion.ToString());
 
                     My.Shared.LogOSWriteInformation(
                         "Timer job first started. " + Environment.NewLine +
@@ -91,7 +91,7 @@ namespace NorraNo
                             Logging.AppendLine(
                                 spWebTaskLogsProperties,
                                 listsLevel,
-                                My.Shared.ToString(spListItemTask["Title"]),
+                                My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnTaskName]),
                                 My.LogEventObject.Task,
                                 My.LogEvent.Error,
                                 My.Shared.GetLogUrl(spWebTaskLogsProperties, listsLevel),
@@ -100,7 +100,7 @@ namespace NorraNo
                     }));
                 }
 
-                foreach (var spListItemTask in My.Shared.GetListItems(spListHarePointWorkflowScheduler).Select(it => new { taskName = My.Shared.ToString(it["Title"]), spListItem = it }).ToArray())
+                foreach (var spListItemTask in My.Shared.GetListItems(spListHarePointWorkflowScheduler).Select(it => new { taskName = My.Shared.ToString(it[My.Consts.ListTasks.mColumnTaskName]), spListItem = it }).ToArray())
                 {
                     var taskName = spListItemTask.taskName;
                     
@@ -113,7 +113,7 @@ namespace NorraNo
                     {
                         int? inProgressStepIndexParam;
                         int? scheduleTimeIndex;
-                        My.Shared.ConvertFromWorkflowInProgressInfo(My.Shared.ToString(spListItem["workflowInProgressInfo"]), out inProgressStepIndexParam, out scheduleTimeIndex);
+                        My.Shared.ConvertFromWorkflowInProgressInfo(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnWorkflowInProgressInfo]), out inProgressStepIndexParam, out scheduleTimeIndex);
                         // Both the step index and the schedule slot are needed to resume. If
                         // either is missing, the task falls through to the normal schedule check.
                         if (inProgressStepIndexParam.HasValue && scheduleTimeIndex.HasValue)
@@ -155,7 +155,7 @@ namespace NorraNo
 
             var spListHarePointWorkflowSchedulerItem = My.Shared.GetTaskListItem(spWebTaskLogsProperties, listsLevel, taskName);
 
-            var enabledBool = (bool)spListHarePointWorkflowSchedulerItem["enabled"];
+            var enabledBool = (bool)spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnEnabled];
             if (!enabledBool)
             {
                 return false;
@@ -167,14 +167,14 @@ namespace NorraNo
                 return false;
             }
 
-            var triggersType = (My.Periodicity?)My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem["triggersType"]));
+            var triggersType = (My.Periodicity?)My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnTriggersType]));
             if (!triggersType.HasValue)
             {
                 return false;
             }
             var periodicity = triggersType.Value;
 
-            var datesTimesRunsLast = My.Shared.ConvertFromDateTimesLastRun(My.Shared.ToString(spListHarePointWorkflowSchedulerItem["lastRuns"]));
+            var datesTimesRunsLast = My.Shared.ConvertFromDateTimesLastRun(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnLastRuns]));
             // If the stored last-run list does not line up with the schedule slots, all last runs
             // are treated as unknown. This happens, for example, after slots are added or removed:
             // with 3 stored last runs and 2 slots, both slots start with no last run.
@@ -183,11 +183,11 @@ namespace NorraNo
                 datesTimesRunsLast = new DateTime?[scheduleTimes.Length];
             }
 
-            var dt = My.Shared.TryParse<Int32>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem["recurs"]));
+            var dt = My.Shared.TryParse<Int32>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnRecurs]));
             // A missing or unparsable recurrence value counts as every 1 period.
             var timeInrement = !dt.HasValue ? 1 : dt.Value;
 
-            var dateTimeCreated = (DateTime)spListHarePointWorkflowSchedulerItem["createdTime"];
+            var dateTimeCreated = (DateTime)spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnCreatedTime];
             var dateTimeNow = DateTime.Now;
             var daysInMonthNow = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetDaysInMonth(dateTimeNow.Year, dateTimeNow.Month);
             for (int scheduleTimeIndexTmp = 0; scheduleTimeIndexTmp < scheduleTimes.Length; scheduleTimeIndexTmp++)
@@ -377,8 +377,8 @@ namespace NorraNo
                         int spTasksLastMessagesStackSizeTmp; int logSizeTmp;
                         My.Shared.GetSettingsLogs(spWebTaskLogsProperties, listsLevel, out logLevel, out spTasksLastMessagesStackSizeTmp, out logSizeTmp);
 
-                        spWorkflowAssociationGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["workFlowGuid"]));
-                        spListGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["listGuid"]));
+                        spWorkflowAssociationGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWfGuid]));
+                        spListGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnListGuid]));
                         IEnumerable<My.WorkflowAssociationInfo> workflowAssociationInfos;
                         try
                         {
@@ -391,10 +391,10 @@ namespace NorraNo
                         // A task without a stored association GUID never matches, and it then
                         // fails below unless a latest version is found.
                         workflowAssociationInfo = workflowAssociationInfos.SingleOrDefault(it => spWorkflowAssociationGuid.HasValue && (it.mSPWorkflowAssociation.Id == (spWorkflowAssociationGuid ?? Guid.Empty)));
-                        var alwaysRunLastVersion = ((bool?)spListItemTask["alwaysRunLastVersion"]) ?? true;
-                        runParallel = ((bool?)spListItemTask["runParallel"]) ?? false;
-                        maxWorkflowsCountInParallel = My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(spWebTaskLogsProperties, listsLevel, "workflowsCountInParallel")) ?? 100;
-                        delayBetweenRunningWorkflows = My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(spWebTaskLogsProperties, listsLevel, "delayBetweenRunningWorkflows")) ?? 1000;
+                        var alwaysRunLastVersion = ((bool?)spListItemTask[My.Consts.ListTasks.mColumnAlwaysRunLastVersion]) ?? true;
+                        runParallel = ((bool?)spListItemTask[My.Consts.ListTasks.mColumnRunParallel]) ?? false;
+                        maxWorkflowsCountInParallel = My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(spWebTaskLogsProperties, listsLevel, My.Consts.ListProperties.mValueWorkflowsCountInParallel)) ?? 100;
+                        delayBetweenRunningWorkflows = My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(spWebTaskLogsProperties, listsLevel, My.Consts.ListProperties.mValueDelayBetweenRunningWorkflows)) ?? 1000;
                         // If the stored association is gone, for example because a newer version
                         // of the workflow replaced it, the latest version is looked up when
                         // alwaysRunLastVersion is set or the field is empty.
@@ -411,7 +411,7 @@ namespace NorraNo
                         var contentType = workflowAssociationInfo.mSPContentType;
                         list = workflowAssociationInfo.mSPList;
 
-                        viewGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["listViewGuid"]));
+                        viewGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnListViewGuid]));
                         // A view GUID that is set but not found is an error. With no view GUID,
                         // the view stays null.
                         view = list == null ? null : list.Views.Cast<SPView>().Where(it => viewGuid.HasValue && (it.ID == viewGuid.Value)).FirstOrDefault();
@@ -424,7 +424,7 @@ namespace NorraNo
                         }
 
                         My.ListItemsType? listItemsType;
-                        My.Shared.ConvertToSelectedItems(My.Shared.ToString(spListItemTask["listItems"]), out listItemsType, out spSelectedListItemGuid, out listItemsQuery);
+                        My.Shared.ConvertToSelectedItems(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnListItems]), out listItemsType, out spSelectedListItemGuid, out listItemsQuery);
                         if (!listItemsType.HasValue)
                         {
                             throw new Exception("ListItemsType=null");
@@ -442,7 +442,7 @@ namespace NorraNo
                             }
                         }
 
-                        eventData = My.Shared.ToString(spListItemTask["eventData"]);
+                        eventData = My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnEventData]);
                     }
                     catch (Exception exception)
                     {
@@ -615,7 +615,7 @@ namespace NorraNo
                     // still end as Completed, with the errors logged by each workflow.
                     if (threadExceptionCount > 0 && threadExceptionCount == spListItemIds.Count)
                     {
-                        throw new Exception("Workflow error." + Environment.NewLine + "Last exception:" + Environment.NewLine + My.Shared.ExceptionGetMessageWithStack(threadExceptionLatest));
+                        throw new Exception(My.Consts.Descriptions.mWorkflowError + Environment.NewLine + "Last exception:" + Environment.NewLine + My.Shared.ExceptionGetMessageWithStack(threadExceptionLatest));
                     }
                     spWorkflowLast = (spWorkflows.Where(it => !(it == null)).LastOrDefault());
 
@@ -627,7 +627,7 @@ namespace NorraNo
                         var dateTimeNow = DateTime.Now;
 
                         var scheduleTimes = My.Shared.GetScheduleTimes(spListItemTask);
-                        var datesTimesRunsLast = My.Shared.ConvertFromDateTimesLastRun(My.Shared.ToString(spListItemTask["lastRuns"]));
+                        var datesTimesRunsLast = My.Shared.ConvertFromDateTimesLastRun(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnLastRuns]));
                         if (datesTimesRunsLast.Length != scheduleTimes.Length)
                         {
                             datesTimesRunsLast = new DateTime?[scheduleTimes.Length];
@@ -639,7 +639,7 @@ namespace NorraNo
                         }
                         try
                         {
-                            My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = "lastRuns", mVal2 = My.Shared.ConvertToDateTimesLastRun(datesTimesRunsLast) } });
+                            My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnLastRuns, mVal2 = My.Shared.ConvertToDateTimesLastRun(datesTimesRunsLast) } });
                         }
                         catch { }
 
@@ -677,7 +677,7 @@ namespace NorraNo
                         {
                             // Progress info is cleared after success, failure and a skipped run,
                             // so a later first start does not resume this run.
-                            My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = "workflowInProgressInfo", mVal2 = null } });
+                            My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnWorkflowInProgressInfo, mVal2 = null } });
                         }
                     }
                     catch (Exception exception)
@@ -753,11 +753,11 @@ namespace NorraNo
                     return;
                 }
 
-                var userString = My.Shared.ToString(spListItemTask["userToRun"]);
+                var userString = My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnUserToRun]);
 
                 // The "webGuid" field holds the ID of the web whose workflows are run.
-                var spListGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask["webGuid"])) ?? Guid.Empty;
-                var spWebName = My.Shared.ToString(spListItemTask["webName"]);
+                var spListGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWebGuid])) ?? Guid.Empty;
+                var spWebName = My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWebName]);
                 try
                 {
                     spWebWorkflowExecute = My.Shared.GetWeb(spSite, spListGuid);
@@ -975,7 +975,7 @@ namespace NorraNo
                     {
                         // This saves the current item index and schedule slot, so that after a
                         // restart the task resumes from this item.
-                        My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = "workflowInProgressInfo", mVal2 = My.Shared.ConvertToWorkflowInProgressInfo(inProgressStepIndex, scheduleTimeIndex.Value) } });
+                        My.Threading.List.ItemUpdate(ref spListItemTask, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnWorkflowInProgressInfo, mVal2 = My.Shared.ConvertToWorkflowInProgressInfo(inProgressStepIndex, scheduleTimeIndex.Value) } });
                     }
                     catch
                     {
@@ -1041,7 +1041,7 @@ namespace NorraNo
                         "taskName=" + taskName + Environment.NewLine +
                         "listsLevel=" + listsLevel + Environment.NewLine,
                         spWebWorkflowExecute, exceptionTmp);
-                    throw new Exception("Sharepoint Workflow Manager error." + Environment.NewLine + exceptionTmp.StackTrace + Environment.NewLine);
+                    throw new Exception(My.Consts.Descriptions.mWorkflowManagerError + Environment.NewLine + exceptionTmp.StackTrace + Environment.NewLine);
                 }
                 finally
                 {

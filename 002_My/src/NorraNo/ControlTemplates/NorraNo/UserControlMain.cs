@@ -74,19 +74,19 @@ namespace NorraNo.ControlTemplates.NorraNo
                 // Scheduling counts as started only when the stored version matches the running
                 // application version; any other value, including none stored, shows the restart
                 // warning.
-                var timerStartedApplicationVersion = My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, "timerStartedApplicationVersion");
+                var timerStartedApplicationVersion = My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, My.Consts.ListProperties.mValueTimerStartedApplicationVersion);
                 var jobCountDisabled = (from it in My.Shared.GetJobs(mSPWebApplicationCurrent) where it.IsDisabled select it).Count();
                 // The restart warning takes precedence, so the disabled-job warning only shows
                 // when the versions match.
                 if (timerStartedApplicationVersion != My.Consts.ApplicationVersion.ToString())
                 {
                     tblWarning.Visible = true;
-                    lblWarning.Text = "The scheduling has not been started. You need to restart SharePoint Timer service.";
+                    lblWarning.Text = My.Consts.Descriptions.mTimerNotStarted;
                 }
                 else if (jobCountDisabled > 0)
                 {
                     tblWarning.Visible = true;
-                    lblWarning.Text = "Scheduling disabled. Please turn on HarePoint Workflow Scheduler job definition in Central Administration.";
+                    lblWarning.Text = My.Consts.Descriptions.mJobsDisabled;
                 }
             }
             // The level list is filled only while empty, so items kept in view state across
@@ -108,11 +108,11 @@ namespace NorraNo.ControlTemplates.NorraNo
             // A custom menu action from the tasks list comes back through this page; it needs a
             // referrer from this site, so a link on another site does not run it, plus
             // CustomAction and Source, and always ends in a redirect to the tasks list.
-            if (Request.UrlReferrer != null && Request.UrlReferrer.Authority == Request.Url.Authority && pageParams.Keys.Contains("CustomAction") && pageParams.Keys.Contains("Source"))
+            if (Request.UrlReferrer != null && Request.UrlReferrer.Authority == Request.Url.Authority && pageParams.Keys.Contains(My.Consts.PageParametersNames.mMenuParamAction) && pageParams.Keys.Contains(My.Consts.PageParametersNames.mMenuParamSourceUrl))
             {
-                var listsLevel = GetListsLevel(pageParams["Source"]);
-                var returnOptions = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams["CustomAction"]);
-                var itemId = My.Shared.TryParse<int>(pageParams["ItemId"]);
+                var listsLevel = GetListsLevel(pageParams[My.Consts.PageParametersNames.mMenuParamSourceUrl]);
+                var returnOptions = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams[My.Consts.PageParametersNames.mMenuParamAction]);
+                var itemId = My.Shared.TryParse<int>(pageParams[My.Consts.PageParametersNames.mMenuParamListItemId]);
                 // A missing or unparsable ItemId skips the action, but the redirect still happens.
                 SPListItem listItem = itemId == null ? null : My.Shared.GetTaskListItem(mSPWebCurrent, listsLevel, itemId.Value);
                 if (listItem != null)
@@ -120,13 +120,13 @@ namespace NorraNo.ControlTemplates.NorraNo
                     switch (returnOptions)
                     {
                         case My.ListTasksMenuItems.Run_now:
-                            SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString<object>(listItem["Title"]), null, null);
+                            SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString<object>(listItem[My.Consts.ListTasks.mColumnTaskName]), null, null);
                             break;
                         case My.ListTasksMenuItems.Enable:
                         case My.ListTasksMenuItems.Disable:
                             // Enable and Disable share one path; the stored flag is true only for
                             // Enable.
-                            My.Threading.List.ItemUpdate(ref listItem, new[] { new My.ValuesGroup<string, object> { mVal1 = "enabled", mVal2 = returnOptions == My.ListTasksMenuItems.Enable } });
+                            My.Threading.List.ItemUpdate(ref listItem, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnEnabled, mVal2 = returnOptions == My.ListTasksMenuItems.Enable } });
                             // The item's menu entries are rebuilt after the flag changes.
                             My.Shared.ListTasksItemMenuItemsRecreate(mSPSiteCurrent, mSPWebCurrent, listsLevel, listItem);
                             break;
@@ -159,12 +159,12 @@ namespace NorraNo.ControlTemplates.NorraNo
                 // out of range.
                 if (string.IsNullOrEmpty(it.textBox.Text))
                 {
-                    it.label.Text = "Enter value.";
+                    it.label.Text = My.Consts.Descriptions.mEnteredValueNotEntered;
                     return;
                 }
                 if (it.valueParsed == null || it.valueParsed < it.min || it.valueParsed > it.max)
                 {
-                    it.label.Text = "Enter valid number.";
+                    it.label.Text = My.Consts.Descriptions.mEnteredValueNotValid;
                     return;
                 }
                 // A field that passes has its earlier error message cleared.
@@ -177,8 +177,8 @@ namespace NorraNo.ControlTemplates.NorraNo
                 values[0].valueParsed, values[1].valueParsed
                 );
             // The raw text is stored here; it already passed the range check above.
-            My.Shared.ListPropertiesSetProperty(mSPWebCurrent, mListsLevel, "workflowsCountInParallel", txtWorkflowsCountInParallel.Text);
-            My.Shared.ListPropertiesSetProperty(mSPWebCurrent, mListsLevel, "delayBetweenRunningWorkflows", txtDelayBetweenRunningWorkflows.Text);
+            My.Shared.ListPropertiesSetProperty(mSPWebCurrent, mListsLevel, My.Consts.ListProperties.mValueWorkflowsCountInParallel, txtWorkflowsCountInParallel.Text);
+            My.Shared.ListPropertiesSetProperty(mSPWebCurrent, mListsLevel, My.Consts.ListProperties.mValueDelayBetweenRunningWorkflows, txtDelayBetweenRunningWorkflows.Text);
             // Saving ends the same way as cancelling, by reloading the page.
             btnCancel_Click(null, null);
         }
@@ -213,8 +213,8 @@ namespace NorraNo.ControlTemplates.NorraNo
             txtMaximumLines.Text = My.Shared.ToString(maximumLines);
             // When no value is stored or it does not parse, 100 parallel workflows and a 1000
             // delay are shown, and Save would store them.
-            txtWorkflowsCountInParallel.Text = My.Shared.ToString(My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, "workflowsCountInParallel")) ?? 100);
-            txtDelayBetweenRunningWorkflows.Text = My.Shared.ToString(My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, "delayBetweenRunningWorkflows")) ?? 1000);
+            txtWorkflowsCountInParallel.Text = My.Shared.ToString(My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, My.Consts.ListProperties.mValueWorkflowsCountInParallel)) ?? 100);
+            txtDelayBetweenRunningWorkflows.Text = My.Shared.ToString(My.Shared.TryParse<int>(My.Shared.ListPropertiesGetProperty(mSPWebCurrent, mListsLevel, My.Consts.ListProperties.mValueDelayBetweenRunningWorkflows)) ?? 1000);
         }
 
     }

@@ -1036,7 +1036,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             SPListItem taskListItem = My.Shared.GetTaskListItem(this.mSPWebCurrent, this.mListsLevel, My.Shared.GetListDialogItemId(this.Request));
             // Name captured at load time. btnSave_Click looks up the existing item by this name,
             // not by the name being edited.
-            this.mTaskNameOpened = taskListItem == null ? "" : My.Shared.ToString(taskListItem["Title"]);
+            this.mTaskNameOpened = taskListItem == null ? "" : My.Shared.ToString(taskListItem[My.Consts.ListTasks.mColumnTaskName]);
 
             bool formLoadFailed = false;
             if (!this.IsPostBack)
@@ -1047,7 +1047,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 {
                     // Redirects to the tasks list EditForm.aspx and carries over only ID,
                     // ContentTypeId and IsDlg when they are present.
-                    string uRLRelative = My.Shared.GetWebRelativeUrl(this.mSPWebCurrent) + My.Consts.ListTasks.mPath(this.mListsLevel) + "/EditForm.aspx?" + My.Shared.ArrayToString(new[] { "ID", "ContentTypeId", "IsDlg" }.Where(it => pageParams.Keys.Contains(it)).Select(it => it + "=" + pageParams[it]).ToArray(), "&");
+                    string uRLRelative = My.Shared.GetWebRelativeUrl(this.mSPWebCurrent) + My.Consts.ListTasks.mPath(this.mListsLevel) + "/EditForm.aspx?" + My.Shared.ArrayToString(new[] { My.Consts.PageParametersNames.mListItemPopUpListItemId, My.Consts.mListItemColumnContentTypeId, My.Consts.PageParametersNames.mListItemPopUpIsDialogMode }.Where(it => pageParams.Keys.Contains(it)).Select(it => it + "=" + pageParams[it]).ToArray(), "&");
                     SPUtility.Redirect(uRLRelative, SPRedirectFlags.Default, this.Context);
                     return;
                 }
@@ -1076,7 +1076,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     this.SetViewState(this.mListDialogType);
                     if (this.mListDialogType == My.ListDialogType.New)
                     {
-                        string[] taskItems = My.Shared.GetListItems(tasksList).Select(it => My.Shared.ToString(it["Title"])).ToArray();
+                        string[] taskItems = My.Shared.GetListItems(tasksList).Select(it => My.Shared.ToString(it[My.Consts.ListTasks.mColumnTaskName])).ToArray();
                         int incrementalTaskName = 1;
                         string newTaskName;
                         // Picks the first free default name "task1", "task2", …. Example: with
@@ -1135,11 +1135,11 @@ namespace NorraNo.ControlTemplates.NorraNo
                 // taskListItem exists for view and edit.
                 if (this.tblUserInfo.Visible = this.mListDialogType == My.ListDialogType.Disp || this.mListDialogType == My.ListDialogType.Edit)
                 {
-                    this.lblCreatedAt.Text = ((DateTime)taskListItem["Created"]).ToString();
-                    this.pnlUserCreated.Controls.Add(new Microsoft.SharePoint.WebControls.UserField { ControlMode = Microsoft.SharePoint.WebControls.SPControlMode.Display, ListId = tasksList.ID, ItemId = taskListItem.ID, FieldName = "Author" });
+                    this.lblCreatedAt.Text = ((DateTime)taskListItem[My.Consts.mListColumnItemCreated]).ToString();
+                    this.pnlUserCreated.Controls.Add(new Microsoft.SharePoint.WebControls.UserField { ControlMode = Microsoft.SharePoint.WebControls.SPControlMode.Display, ListId = tasksList.ID, ItemId = taskListItem.ID, FieldName = My.Consts.mListColumnItemCreatedBy });
 
-                    this.lblModifiedAt.Text = ((DateTime)taskListItem["Modified"]).ToString();
-                    this.pnlUserModified.Controls.Add(new Microsoft.SharePoint.WebControls.UserField { ControlMode = Microsoft.SharePoint.WebControls.SPControlMode.Display, ListId = tasksList.ID, ItemId = taskListItem.ID, FieldName = "Editor" });
+                    this.lblModifiedAt.Text = ((DateTime)taskListItem[My.Consts.mListColumnItemModified]).ToString();
+                    this.pnlUserModified.Controls.Add(new Microsoft.SharePoint.WebControls.UserField { ControlMode = Microsoft.SharePoint.WebControls.SPControlMode.Display, ListId = tasksList.ID, ItemId = taskListItem.ID, FieldName = My.Consts.mListColumnItemModifiedBy });
                 }
             }
 
@@ -1157,7 +1157,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
             // Client-side template for posting the field-insert event. The client replaces {0}
             // with the caret position.
-            this.hidBtnFieldInsertTemplate.Value = JavaScriptBuilder.CodeDoPostBack(My.Shared.ConvertToClientControlEventArg("__Page", this.btnFieldInsert.ID, new[] { "{0}" }));
+            this.hidBtnFieldInsertTemplate.Value = JavaScriptBuilder.CodeDoPostBack(My.Shared.ConvertToClientControlEventArg(My.Consts.mSenderPage, this.btnFieldInsert.ID, new[] { "{0}" }));
 
             string dialogTitle = "";
             switch (this.mListDialogType)
@@ -1179,13 +1179,13 @@ namespace NorraNo.ControlTemplates.NorraNo
 
             JavaScriptBuilder.SetStartupScript(this, this.Page, JavaScriptBuilder.CodeSetRibbonEvents(new[] { "Ribbon.ListForm.Edit.Commit.Publish" }));
 
-            if (pageParams.Keys.Contains("__EVENTARGUMENT"))
+            if (pageParams.Keys.Contains(My.Consts.mPostBackEventArgument))
             {
                 string[] eventParameters;
                 string eventTarget, eventArgument;
-                if (My.Shared.ConvertFromClientControlEventArg(pageParams["__EVENTARGUMENT"], out eventTarget, out eventArgument, out eventParameters))
+                if (My.Shared.ConvertFromClientControlEventArg(pageParams[My.Consts.mPostBackEventArgument], out eventTarget, out eventArgument, out eventParameters))
                 {
-                    if (eventTarget == "Ribbon" && eventParameters.Length == 1)
+                    if (eventTarget == My.Consts.mSenderRibbon && eventParameters.Length == 1)
                     {
                         // The ribbon first posts with parameter False. The server answers by
                         // posting the same event again with True, and handles it only on that
@@ -1203,11 +1203,11 @@ namespace NorraNo.ControlTemplates.NorraNo
                                 break;
                         }
                     }
-                    else if (eventTarget == "__Page" && eventParameters.Length == 1 && eventArgument == this.btnFieldInsert.ID)
+                    else if (eventTarget == My.Consts.mSenderPage && eventParameters.Length == 1 && eventArgument == this.btnFieldInsert.ID)
                     {
                         this.btnFieldInsert_Click(My.Shared.TryParse<int>(eventParameters[0]));
                     }
-                    else if (eventTarget == "__Page" && eventParameters.Length == 1 && eventArgument == this.btnListItemOneSelect.ID)
+                    else if (eventTarget == My.Consts.mSenderPage && eventParameters.Length == 1 && eventArgument == this.btnListItemOneSelect.ID)
                     {
                         // The item chosen in the PageListItems dialog.
                         this.mSelectedListItemId = My.Shared.TryParse<int>(eventParameters[0]);
@@ -1483,15 +1483,15 @@ namespace NorraNo.ControlTemplates.NorraNo
         /// </summary>
         private bool LoadFromSpListItem(SPListItem spListItem)
         {
-            this.txtTaskName.Text = (string)spListItem["Title"];
+            this.txtTaskName.Text = (string)spListItem[My.Consts.ListTasks.mColumnTaskName];
             // Casts straight from the item. A null "enabled" value would throw.
-            this.chkTaskEnabled.Checked = (bool)spListItem["enabled"];
+            this.chkTaskEnabled.Checked = (bool)spListItem[My.Consts.ListTasks.mColumnEnabled];
 
             SPSite spSite0 = this.mSPSiteCurrent;
-            Guid? webGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem["webGuid"]));
+            Guid? webGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnWebGuid]));
             this.mSelectedWeb = My.Shared.GetWeb(spSite0, webGuid ?? System.Guid.Empty);
 
-            Guid? workflowGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem["workFlowGuid"]));
+            Guid? workflowGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnWfGuid]));
             string workflowAssociationName = workflowGuid == null
                                                  ? null
                                                  : this.mWorkflowAssociationInfos.Where(
@@ -1507,13 +1507,13 @@ namespace NorraNo.ControlTemplates.NorraNo
                 this.mSelectedWorkflowAssociationName = workflowAssociationName;
             }
 
-            bool? alwaysRunLatest = (bool?)spListItem["alwaysRunLastVersion"];
+            bool? alwaysRunLatest = (bool?)spListItem[My.Consts.ListTasks.mColumnAlwaysRunLastVersion];
             // Missing values default to run-latest on and parallel off.
             this.mAlwaysRunLastVersion = alwaysRunLatest ?? true;
-            bool? runParallel = (bool?)spListItem["runParallel"];
+            bool? runParallel = (bool?)spListItem[My.Consts.ListTasks.mColumnRunParallel];
             this.mRunParallel = runParallel ?? false;
 
-            Guid? listGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem["listGuid"]));
+            Guid? listGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnListGuid]));
             string mListName =
                 this.mWorkflowAssociationInfos.Where(it => it.mSPList != null && it.mSPList.ID == listGuid).Select(
                     it => it.mSPList.Title).FirstOrDefault();
@@ -1528,7 +1528,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             {
                 this.mSelectedListName = mListName;
 
-                Guid? listViewGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem["listViewGuid"]));
+                Guid? listViewGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnListViewGuid]));
                 if (this.mSelectedList != null && !this.mSelectedList.Views.Cast<SPView>().Select(it => (Guid?)it.ID).Contains(listViewGuid))
                 {
                     this.lblCmbListViewsError.Text = "Can't find view.";
@@ -1542,7 +1542,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
                 ListItemsType? listItemsTypeRead;
                 string listItemsDataRead, listItemsDataByQuery;
-                My.Shared.ConvertToSelectedItems(My.Shared.ToString(spListItem["listItems"]), out listItemsTypeRead, out listItemsDataRead, out listItemsDataByQuery);
+                My.Shared.ConvertToSelectedItems(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnListItems]), out listItemsTypeRead, out listItemsDataRead, out listItemsDataByQuery);
                 // A value that can't be read falls back to the enum's default member.
                 ListItemsType listItemsType = listItemsTypeRead ?? default(My.ListItemsType);
                 this.mListItemsType = listItemsType;
@@ -1572,26 +1572,26 @@ namespace NorraNo.ControlTemplates.NorraNo
 
             if (!string.IsNullOrEmpty(workflowAssociationName))
             {
-                this.mTxtEventDataText = My.Shared.ToString(spListItem["eventData"]);
+                this.mTxtEventDataText = My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnEventData]);
                 // Format "name<;;>value" joined by "<;>", where the value may be "part<;;;>part".
                 // With one part, mVal1 is "". This must match LoadToSpListItem. Duplicate names
                 // throw in ToDictionary.
-                this.mWorkflowParamValues = My.Shared.ToString(spListItem["eventDataParamValues"]).Split(new[] { "<;>" }, StringSplitOptions.None)
-                    .Select(it => it.Split(new[] { "<;;>" }, StringSplitOptions.None))
+                this.mWorkflowParamValues = My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnEventDataParamValues]).Split(new[] { My.Consts.mDelimiterL1 }, StringSplitOptions.None)
+                    .Select(it => it.Split(new[] { My.Consts.mDelimiterL2 }, StringSplitOptions.None))
                     .Where(pair => pair.Length == 2 && !string.IsNullOrEmpty(pair[0]))
-                    .Select(pair => new { paramName = pair[0], valueParts = pair[1].Split(new[] { "<;;;>" }, StringSplitOptions.None) })
+                    .Select(pair => new { paramName = pair[0], valueParts = pair[1].Split(new[] { My.Consts.mDelimiterL3 }, StringSplitOptions.None) })
                     .ToDictionary(p => p.paramName, el => new ValuesGroup<string, string> { mVal1 = el.valueParts.Length == 2 ? el.valueParts[0] : "", mVal2 = el.valueParts.Length == 2 ? el.valueParts[1] : el.valueParts[0] });
             }
 
             // Assumes triggersType always parses. .Value throws otherwise.
-            My.Periodicity mPeriodicity = My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListItem["triggersType"])).Value;
+            My.Periodicity mPeriodicity = My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnTriggersType])).Value;
             // Setting the periodicity clears times, so it must come before they are reloaded.
             this.mSelectedPeriodicity = mPeriodicity;
-            this.txtRecurTimes.Text = My.Shared.ToString(spListItem["recurs"]);
+            this.txtRecurTimes.Text = My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnRecurs]);
 
             this.DeleteTimes();
 
-            string[] startTimesStr = My.Shared.ConvertFromScheduleDateTimes(My.Shared.ToString(spListItem["triggersList"]));
+            string[] startTimesStr = My.Shared.ConvertFromScheduleDateTimes(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnTriggersList]));
             this.lstTimes.Items.AddRange(startTimesStr.Select(it => GetListItem(mPeriodicity, it)).ToArray());
 
             // Every stored time becomes a date, but the day checkboxes match only by weekday
@@ -1615,7 +1615,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 this.crlDateTime.SelectedDate = sdt.Value;
             }
 
-            this.CrlPeopleEditorCommaSeparatedAccounts = My.Shared.ToString(spListItem["userToRun"]);
+            this.CrlPeopleEditorCommaSeparatedAccounts = My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnUserToRun]);
 
             return true;
         }
@@ -1628,36 +1628,36 @@ namespace NorraNo.ControlTemplates.NorraNo
         {
             Dictionary<string, object> loadParamValues = new Dictionary<string, object>();
             My.WorkflowAssociationInfo selectedWorkflowInfo = this.mSelectedWorkflowInfo;
-            loadParamValues["Title"] = this.txtTaskName.Text;
-            loadParamValues["enabled"] = this.chkTaskEnabled.Checked;
-            loadParamValues["webGuid"] = this.mSelectedWeb.ID;
-            loadParamValues["webName"] = this.mSelectedWeb.Title;
-            loadParamValues["workFlowGuid"] = selectedWorkflowInfo.mSPWorkflowAssociation.Id;
-            loadParamValues["listGuid"] = selectedWorkflowInfo.mSPList == null ? "" : My.Shared.ToString(selectedWorkflowInfo.mSPList.ID);
-            loadParamValues["workFlowName"] = selectedWorkflowInfo.mSPWorkflowAssociation.Name;
-            loadParamValues["alwaysRunLastVersion"] = this.mAlwaysRunLastVersion;
-            loadParamValues["runParallel"] = this.mRunParallel;
-            loadParamValues["listName"] = selectedWorkflowInfo.mSPList == null ? "" : selectedWorkflowInfo.mSPList.Title;
+            loadParamValues[My.Consts.ListTasks.mColumnTaskName] = this.txtTaskName.Text;
+            loadParamValues[My.Consts.ListTasks.mColumnEnabled] = this.chkTaskEnabled.Checked;
+            loadParamValues[My.Consts.ListTasks.mColumnWebGuid] = this.mSelectedWeb.ID;
+            loadParamValues[My.Consts.ListTasks.mColumnWebName] = this.mSelectedWeb.Title;
+            loadParamValues[My.Consts.ListTasks.mColumnWfGuid] = selectedWorkflowInfo.mSPWorkflowAssociation.Id;
+            loadParamValues[My.Consts.ListTasks.mColumnListGuid] = selectedWorkflowInfo.mSPList == null ? "" : My.Shared.ToString(selectedWorkflowInfo.mSPList.ID);
+            loadParamValues[My.Consts.ListTasks.mColumnWfName] = selectedWorkflowInfo.mSPWorkflowAssociation.Name;
+            loadParamValues[My.Consts.ListTasks.mColumnAlwaysRunLastVersion] = this.mAlwaysRunLastVersion;
+            loadParamValues[My.Consts.ListTasks.mColumnRunParallel] = this.mRunParallel;
+            loadParamValues[My.Consts.ListTasks.mColumnListName] = selectedWorkflowInfo.mSPList == null ? "" : selectedWorkflowInfo.mSPList.Title;
             // Any state other than All or One is saved as CamlQuery.
-            loadParamValues["listItems"] = Shared.ConvertFromSelectedItems(this.rbnListItemsAll.Checked ? My.ListItemsType.All : this.rbnListItemsOne.Checked ? My.ListItemsType.One : My.ListItemsType.CamlQuery, My.Shared.ToString(this.mSelectedListItemId), this.txtListItemsByQuery.Text);
-            loadParamValues["listViewGuid"] = this.mSelectedListView == null ? "" : this.mSelectedListView.ID.ToString();
+            loadParamValues[My.Consts.ListTasks.mColumnListItems] = Shared.ConvertFromSelectedItems(this.rbnListItemsAll.Checked ? My.ListItemsType.All : this.rbnListItemsOne.Checked ? My.ListItemsType.One : My.ListItemsType.CamlQuery, My.Shared.ToString(this.mSelectedListItemId), this.txtListItemsByQuery.Text);
+            loadParamValues[My.Consts.ListTasks.mColumnListViewGuid] = this.mSelectedListView == null ? "" : this.mSelectedListView.ID.ToString();
             var selectedDateTimes = this.SelectedDateTimes;
             My.Periodicity mSelectedPeriodicity = this.mSelectedPeriodicity;
-            loadParamValues["triggersType"] = mSelectedPeriodicity.ToString();
+            loadParamValues[My.Consts.ListTasks.mColumnTriggersType] = mSelectedPeriodicity.ToString();
 
             string triggersDescriptionLoad = this.PeriodicityDescription;
-            loadParamValues["triggersDescription"] = triggersDescriptionLoad;
-            loadParamValues["recurs"] = this.txtRecurTimes.Text;
-            loadParamValues["triggersList"] = My.Shared.ConvertToScheduleDateTimes(selectedDateTimes.Select(it => it.mVal1).ToArray());
-            loadParamValues["eventData"] = this.mTxtEventDataText;
+            loadParamValues[My.Consts.ListTasks.mColumnTriggersDescription] = triggersDescriptionLoad;
+            loadParamValues[My.Consts.ListTasks.mColumnRecurs] = this.txtRecurTimes.Text;
+            loadParamValues[My.Consts.ListTasks.mColumnTriggersList] = My.Shared.ConvertToScheduleDateTimes(selectedDateTimes.Select(it => it.mVal1).ToArray());
+            loadParamValues[My.Consts.ListTasks.mColumnEventData] = this.mTxtEventDataText;
             // Encoding that LoadFromSpListItem splits back. An empty mVal1 is written as one part.
-            loadParamValues["eventDataParamValues"] = My.Shared.ArrayToString(this.mWorkflowParamValues.Select(it => My.Shared.ArrayToString(new[] { it.Key, My.Shared.ArrayToString(string.IsNullOrEmpty(it.Value.mVal1) ? new[] { it.Value.mVal2 } : new[] { it.Value.mVal1, it.Value.mVal2 }, "<;;;>") }, "<;;>")).ToArray(), "<;>");
-            loadParamValues["userToRun"] = this.CrlPeopleEditorCommaSeparatedAccounts;
+            loadParamValues[My.Consts.ListTasks.mColumnEventDataParamValues] = My.Shared.ArrayToString(this.mWorkflowParamValues.Select(it => My.Shared.ArrayToString(new[] { it.Key, My.Shared.ArrayToString(string.IsNullOrEmpty(it.Value.mVal1) ? new[] { it.Value.mVal2 } : new[] { it.Value.mVal1, it.Value.mVal2 }, My.Consts.mDelimiterL3) }, My.Consts.mDelimiterL2)).ToArray(), My.Consts.mDelimiterL1);
+            loadParamValues[My.Consts.ListTasks.mColumnUserToRun] = this.CrlPeopleEditorCommaSeparatedAccounts;
             // createdTime is set on every save, and the run history fields are reset to null.
             // Editing a task therefore also clears them.
-            loadParamValues["createdTime"] = DateTime.Now;
-            loadParamValues["lastRuns"] = null;
-            loadParamValues["runStatusLinkToLog"] = null;
+            loadParamValues[My.Consts.ListTasks.mColumnCreatedTime] = DateTime.Now;
+            loadParamValues[My.Consts.ListTasks.mColumnLastRuns] = null;
+            loadParamValues[My.Consts.ListTasks.mColumnRunStatusLinkToLog] = null;
 
             return loadParamValues.Select(it => new ValuesGroup<string, object> { mVal1 = it.Key, mVal2 = it.Value }).ToArray();
         }

@@ -32,7 +32,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         {
             get
             {
-                return UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)["StaticVariablesGuid"]).Current;
+                return UserControlNewItem.mStaticVariables.GetVariables(My.Shared.GetPageParams(Request)[My.Consts.PageParametersNames.mStaticVariablesGuid]).Current;
             }
         }
 
@@ -247,7 +247,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
                     // "[today]" is a token stored in place of a date. Any other value selects the
                     // explicit-date option.
-                    if (workflowParameterValue.mVal2 == "[today]")
+                    if (workflowParameterValue.mVal2 == My.Consts.mWorkflowParametersCstToday)
                     {
                         tmp1.Checked = true;
                     }
@@ -267,7 +267,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                     {
                         mVal1 = "",
-                        mVal2 = tmp1.Checked ? "[today]" : SPUtility.CreateISO8601DateTimeFromSystemDateTime(tmp3.SelectedDate)
+                        mVal2 = tmp1.Checked ? My.Consts.mWorkflowParametersCstToday : SPUtility.CreateISO8601DateTimeFromSystemDateTime(tmp3.SelectedDate)
                     };
                 }
 

@@ -107,7 +107,7 @@ namespace NorraNo.Features.InstallerSite
                     // A job counts as outdated when it is missing, has no "version" property, has
                     // one that doesn't parse, or has one that differs from the current application
                     // version. Outdated jobs are recreated.
-                    Func<SPJobDefinition, bool> funcIsOutdatedJobInstance = it => it == null || !it.Properties.Keys.Cast<object>().Contains("version") || Shared.TryParseClass<Version>(Shared.ToString(it.Properties["version"])) == null || Shared.TryParseClass<Version>(Shared.ToString(it.Properties["version"])) != Consts.ApplicationVersion;
+                    Func<SPJobDefinition, bool> funcIsOutdatedJobInstance = it => it == null || !it.Properties.Keys.Cast<object>().Contains(Consts.JobScheduler.mPropertyVersion) || Shared.TryParseClass<Version>(Shared.ToString(it.Properties[Consts.JobScheduler.mPropertyVersion])) == null || Shared.TryParseClass<Version>(Shared.ToString(it.Properties[Consts.JobScheduler.mPropertyVersion])) != Consts.ApplicationVersion;
                     var pairs =
                     new[]
                     {
@@ -132,7 +132,7 @@ namespace NorraNo.Features.InstallerSite
                             spJob = pair.funcCreate();
                             // Stamps the version so the next activation can tell whether this job
                             // is current.
-                            spJob.Properties["version"] = Consts.ApplicationVersion.ToString();
+                            spJob.Properties[Consts.JobScheduler.mPropertyVersion] = Consts.ApplicationVersion.ToString();
                             spJob.Schedule = pair.schedule;
                             spJob.Update();
                         }

@@ -71,7 +71,7 @@ namespace NorraNo.Features.InstallerWeb
                 // Prefix match ignores case, so "NorraNo.webpart" and "norranoX.dwp" are both
                 // removed. Errors are logged, not rethrown, so activation or deactivation still
                 // completes.
-                My.Threading.List.ItemsDelete(My.Shared.GetListItems(My.Shared.GetListByUrl(spWeb, "_catalogs/wp")).Where(it => it.Name.ToLower().StartsWith("NorraNo".ToLower())).ToArray());
+                My.Threading.List.ItemsDelete(My.Shared.GetListItems(My.Shared.GetListByUrl(spWeb, "_catalogs/wp")).Where(it => it.Name.ToLower().StartsWith(My.Consts.mApplicationName.ToLower())).ToArray());
             }
             catch (Exception ex)
             {
