@@ -13,9 +13,7 @@ namespace NorraNo
 		{
 			// Both the date and the ticks columns take this one value, so they always agree.
 			DateTime now = DateTime.Now;
-			SPList list = Enumerable.FirstOrDefault<SPList>(Enumerable.Where<SPList>(Shared.GetLists(spWeb), (SPList it) => {
-				return it.Title == ListLogs.mTitle(listsLevel);
-			}));
+			SPList list = Shared.GetLists(spWeb).Where(it => it.Title == ListLogs.mTitle(listsLevel)).FirstOrDefault();
 			// With no list of that title, nothing is logged and null is returned.
 			if (list != null)
 			{
@@ -59,7 +57,7 @@ namespace NorraNo
 		{
 			SPSite site;
 			SPWeb web;
-			Shared.GetSiteAndWeb(siteGuid, new Guid?(webGuid), out site, out web);
+			Shared.GetSiteAndWeb(siteGuid, webGuid, out site, out web);
 			LogLevel logLevel;
 			int days;
 			int maximumLines;

@@ -69,7 +69,7 @@ namespace NorraNo
                         spWebTaskLogsProperties);
 
                     var spListItems = My.Shared.GetListItems(spListHarePointWorkflowScheduler);
-                    Array.ForEach(spListItems, (Action<SPListItem>)((spListItemTask) =>
+                    Array.ForEach(spListItems, spListItemTask =>
                     {
                         var runStatusesWithTimes = My.Shared.GetRunStatusesWithTimes(spListItemTask);
                         for (int i = 0; i < runStatusesWithTimes.Length; i++)
@@ -95,9 +95,9 @@ namespace NorraNo
                                 My.LogEventObject.Task,
                                 My.LogEvent.Error,
                                 My.Shared.GetLogUrl(spWebTaskLogsProperties, listsLevel),
-                                (string)"SharePoint Timer error occured.");
+                                "SharePoint Timer error occured.");
                         }
-                    }));
+                    });
                 }
 
                 foreach (var spListItemTask in My.Shared.GetListItems(spListHarePointWorkflowScheduler).Select(it => new { taskName = My.Shared.ToString(it[My.Consts.ListTasks.mColumnTaskName]), spListItem = it }).ToArray())
@@ -167,7 +167,7 @@ namespace NorraNo
                 return false;
             }
 
-            var triggersType = (My.Periodicity?)My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnTriggersType]));
+            var triggersType = My.Shared.TryParse<My.Periodicity>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnTriggersType]));
             if (!triggersType.HasValue)
             {
                 return false;
@@ -183,9 +183,9 @@ namespace NorraNo
                 datesTimesRunsLast = new DateTime?[scheduleTimes.Length];
             }
 
-            var dt = My.Shared.TryParse<Int32>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnRecurs]));
+            var recurs = My.Shared.TryParse<Int32>(My.Shared.ToString(spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnRecurs]));
             // A missing or unparsable recurrence value counts as every 1 period.
-            var timeInrement = !dt.HasValue ? 1 : dt.Value;
+            var timeInrement = !recurs.HasValue ? 1 : recurs.Value;
 
             var dateTimeCreated = (DateTime)spListHarePointWorkflowSchedulerItem[My.Consts.ListTasks.mColumnCreatedTime];
             var dateTimeNow = DateTime.Now;
@@ -451,7 +451,7 @@ namespace NorraNo
 
                     var spWorkflowAssociationId = workflowAssociationInfo.mSPWorkflowAssociation.Id;
 
-                    var spListItemIds = new List<SPListItem>();
+                    var spListItems = new List<SPListItem>();
                     try
                     {
                         switch (workflowAssociationInfo.mWorkflowType)
@@ -459,7 +459,7 @@ namespace NorraNo
                             case My.WorkflowType.Site:
                                 // A site workflow has no list item. The single null entry makes
                                 // exactly one workflow run.
-                                spListItemIds.Add(null);
+                                spListItems.Add(null);
                                 break;
                             case My.WorkflowType.List:
                             case My.WorkflowType.ContentType:
@@ -477,7 +477,7 @@ namespace NorraNo
                                             listItems = My.Shared.GetListItems(list, view, new SPQuery { Query = listItemsQuery });
                                             break;
                                     }
-                                    spListItemIds.AddRange(listItems);
+                                    spListItems.AddRange(listItems);
                                 }
                                 break;
                             default:
@@ -526,20 +526,20 @@ namespace NorraNo
 						throw new Exception("Set start status. "+exception.Message);
                     }
 
-                    var spWorkflows = new SPWorkflow[spListItemIds.Count];
-                    var exceptions = new Exception[spListItemIds.Count];
+                    var spWorkflows = new SPWorkflow[spListItems.Count];
+                    var exceptions = new Exception[spListItems.Count];
                     SPWorkflow spWorkflowLast = null;
-                    var threads = new Thread[spListItemIds.Count];
+                    var threads = new Thread[spListItems.Count];
                     try
                     {
-                        for (int workflowIndex = 0; workflowIndex < spListItemIds.Count; workflowIndex++)
+                        for (int workflowIndex = 0; workflowIndex < spListItems.Count; workflowIndex++)
                         {
                             // When resuming, items before the saved step index get no thread and
                             // are not run again. This relies on the item order matching the
                             // earlier run.
                             if (workflowIndex >= startStepIndex)
                             {
-                                var spListItemId = spListItemIds[workflowIndex] == null ? (int?)null : spListItemIds[workflowIndex].ID;
+                                var spListItemId = spListItems[workflowIndex] == null ? (int?)null : spListItems[workflowIndex].ID;
                                 threads[workflowIndex] = new System.Threading.Thread((param1) =>
                                 {
                                     var paramParsed = (My.ValuesGroup<int, Boolean>)(param1);
@@ -547,10 +547,10 @@ namespace NorraNo
                                     // Only the first thread of each parallel batch, or every
                                     // thread when running one at a time, records its index as
                                     // progress info. This is the index a restart resumes from.
-                                    var stopExecutionTime = paramParsed.mVal2;
+                                    var writeProgressStepIndex = paramParsed.mVal2;
                                     SPWorkflow spWorkflow = null;
                                     Exception exceptionTmp = null;
-                                    Int_StartWorkflow(siteGuid, webTaskLogsPropertiesGuid, listsLevel, taskName, spWorkflowAssociationId, spListItemId, eventData, scheduleTimeIndex, workflowIndexSub, stopExecutionTime, spListItemLogTaskStarted.ID, logLevel, out spWorkflow, pageLogsUrl, out exceptionTmp);
+                                    Int_StartWorkflow(siteGuid, webTaskLogsPropertiesGuid, listsLevel, taskName, spWorkflowAssociationId, spListItemId, eventData, scheduleTimeIndex, workflowIndexSub, writeProgressStepIndex, spListItemLogTaskStarted.ID, logLevel, out spWorkflow, pageLogsUrl, out exceptionTmp);
                                     spWorkflows[workflowIndexSub] = spWorkflow;
                                     exceptions[workflowIndexSub] = exceptionTmp;
                                     My.SiteAndWebDispose.Dispose();
@@ -613,7 +613,7 @@ namespace NorraNo
                     var threadExceptionLatest = exceptions.Where(it => !(it == null)).LastOrDefault();
                     // The task fails only when every item's workflow failed. Partial failures
                     // still end as Completed, with the errors logged by each workflow.
-                    if (threadExceptionCount > 0 && threadExceptionCount == spListItemIds.Count)
+                    if (threadExceptionCount > 0 && threadExceptionCount == spListItems.Count)
                     {
                         throw new Exception(My.Consts.Descriptions.mWorkflowError + Environment.NewLine + "Last exception:" + Environment.NewLine + My.Shared.ExceptionGetMessageWithStack(threadExceptionLatest));
                     }
@@ -756,11 +756,11 @@ namespace NorraNo
                 var userString = My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnUserToRun]);
 
                 // The "webGuid" field holds the ID of the web whose workflows are run.
-                var spListGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWebGuid])) ?? Guid.Empty;
+                var spWebWorkflowExecuteGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWebGuid])) ?? Guid.Empty;
                 var spWebName = My.Shared.ToString(spListItemTask[My.Consts.ListTasks.mColumnWebName]);
                 try
                 {
-                    spWebWorkflowExecute = My.Shared.GetWeb(spSite, spListGuid);
+                    spWebWorkflowExecute = My.Shared.GetWeb(spSite, spWebWorkflowExecuteGuid);
                     spWebWorkflowExecute.AllowUnsafeUpdates = true;
                 }
                 catch (Exception exception)
@@ -798,7 +798,7 @@ namespace NorraNo
                 }
                 try
                 {
-                    spWebWorkflowExecute = My.Shared.GetWeb(spSite, spListGuid);
+                    spWebWorkflowExecute = My.Shared.GetWeb(spSite, spWebWorkflowExecuteGuid);
                     spWebWorkflowExecute.AllowUnsafeUpdates = true;
                 }
                 catch (Exception exception)
@@ -958,10 +958,10 @@ namespace NorraNo
                 }
                 if ((workflowAssociationInfo.mWorkflowType == My.WorkflowType.ContentType || workflowAssociationInfo.mWorkflowType == My.WorkflowType.List))
                 {
-                    var spListItemFirstColumnInView = My.Shared.GetShowedListFieldIds(spList);
-                    if (spListItemFirstColumnInView.Length > 0)
+                    var shownFieldIds = My.Shared.GetShowedListFieldIds(spList);
+                    if (shownFieldIds.Length > 0)
                     {
-                        var fieldId0 = spListItemFirstColumnInView[0];
+                        var fieldId0 = shownFieldIds[0];
                         spTitle = spTitle + "List item with field \"" + spList.Fields[fieldId0].Title + "\"=\"" + spListItem[fieldId0].ToString() + "\".";
                     }
                 }
@@ -1083,8 +1083,7 @@ namespace NorraNo
                     throw new Exception("Workflow error after start." + Environment.NewLine + "InternalState=" + spWorkflow.InternalState.ToString() + Environment.NewLine);
                 }
 
-                bool isLogLevelDetailed3 = (logLevel == My.LogLevel.Detailed);
-                if (isLogLevelDetailed3)
+                if (logLevel == My.LogLevel.Detailed)
                 {
                     Logging.AppendLine(spWebTaskLogsProperties, listsLevel, taskName, My.LogEventObject.Workflow, My.LogEvent.Completed, My.Shared.GetWorkflowStatusUrlAbsolute(spWorkflow), spTitle);
                 }
@@ -1094,8 +1093,7 @@ namespace NorraNo
                 try
                 {
                     exception = exception2;
-                    bool isLogLevelNormalOrDetailed2 = (logLevel == My.LogLevel.Detailed || logLevel == My.LogLevel.Normal);
-                    if (isLogLevelNormalOrDetailed2)
+                    if (logLevel == My.LogLevel.Detailed || logLevel == My.LogLevel.Normal)
                     {
                         Logging.AppendLine(spWebTaskLogsProperties, listsLevel, taskName, My.LogEventObject.Workflow, My.LogEvent.Error, My.Shared.GetWorkflowStatusUrlAbsolute(spWorkflow), spTitle + Environment.NewLine + My.Shared.ExceptionGetMessageWithStack(exception));
                     }

@@ -31,9 +31,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         {
             if (String.IsNullOrEmpty(crlPeopleEditor.ErrorMessage) && cmbAssignmentType.SelectedItem != null)
             {
-                ListItem mListItemAssignment = GetListItemAssignment(Shared.ConvertAccountEntitiesToXmlAccountsInfo(crlPeopleEditor.ResolvedEntities.Cast<PickerEntity>().ToArray()), cmbAssignmentType.SelectedItem.Text, cmbAssignmentType.SelectedItem.Value);
-
-                lstAssignments.Items.Add(mListItemAssignment);
+                lstAssignments.Items.Add(GetListItemAssignment(Shared.ConvertAccountEntitiesToXmlAccountsInfo(crlPeopleEditor.ResolvedEntities.Cast<PickerEntity>().ToArray()), cmbAssignmentType.SelectedItem.Text, cmbAssignmentType.SelectedItem.Value));
             }
         }
 

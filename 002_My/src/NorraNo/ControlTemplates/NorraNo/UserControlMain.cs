@@ -111,13 +111,13 @@ namespace NorraNo.ControlTemplates.NorraNo
             if (Request.UrlReferrer != null && Request.UrlReferrer.Authority == Request.Url.Authority && pageParams.Keys.Contains(My.Consts.PageParametersNames.mMenuParamAction) && pageParams.Keys.Contains(My.Consts.PageParametersNames.mMenuParamSourceUrl))
             {
                 var listsLevel = GetListsLevel(pageParams[My.Consts.PageParametersNames.mMenuParamSourceUrl]);
-                var returnOptions = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams[My.Consts.PageParametersNames.mMenuParamAction]);
+                var customAction = My.Shared.TryParse<My.ListTasksMenuItems>(pageParams[My.Consts.PageParametersNames.mMenuParamAction]);
                 var itemId = My.Shared.TryParse<int>(pageParams[My.Consts.PageParametersNames.mMenuParamListItemId]);
                 // A missing or unparsable ItemId skips the action, but the redirect still happens.
                 SPListItem listItem = itemId == null ? null : My.Shared.GetTaskListItem(mSPWebCurrent, listsLevel, itemId.Value);
                 if (listItem != null)
                 {
-                    switch (returnOptions)
+                    switch (customAction)
                     {
                         case My.ListTasksMenuItems.Run_now:
                             SPJobNorraNo.RunTask(mSPSiteCurrent.ID, mSPWebCurrent.ID, listsLevel, My.Shared.ToString<object>(listItem[My.Consts.ListTasks.mColumnTaskName]), null, null);
@@ -126,7 +126,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                         case My.ListTasksMenuItems.Disable:
                             // Enable and Disable share one path; the stored flag is true only for
                             // Enable.
-                            My.Threading.List.ItemUpdate(ref listItem, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnEnabled, mVal2 = returnOptions == My.ListTasksMenuItems.Enable } });
+                            My.Threading.List.ItemUpdate(ref listItem, new[] { new My.ValuesGroup<string, object> { mVal1 = My.Consts.ListTasks.mColumnEnabled, mVal2 = customAction == My.ListTasksMenuItems.Enable } });
                             // The item's menu entries are rebuilt after the flag changes.
                             My.Shared.ListTasksItemMenuItemsRecreate(mSPSiteCurrent, mSPWebCurrent, listsLevel, listItem);
                             break;
@@ -191,7 +191,7 @@ namespace NorraNo.ControlTemplates.NorraNo
         void RefreshSettings()
         {
             {
-                var items = My.Shared.GetTasksList(mSPWebCurrent, mListsLevel);
+                var tasksList = My.Shared.GetTasksList(mSPWebCurrent, mListsLevel);
                 // A null action counts every task for the total; each other label counts the tasks
                 // whose last run status equals its event.
                 var statuses = new[] { new { label = lblTasksInfoTotal, workflowAction = (My.LogEvent?)null }, new { label = lblTasksInfoStarted, workflowAction = (My.LogEvent?)My.LogEvent.Started },
@@ -200,7 +200,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 for (var i = 0; i < statuses.Length; i++)
                 {
                     var it = statuses[i];
-                    it.label.Text = (from listItem in My.Shared.GetListItems(items) where it.workflowAction == null || My.Shared.GetRunStatusLast(listItem) == it.workflowAction select listItem).Count().ToString();
+                    it.label.Text = (from listItem in My.Shared.GetListItems(tasksList) where it.workflowAction == null || My.Shared.GetRunStatusLast(listItem) == it.workflowAction select listItem).Count().ToString();
                 }
             }
             My.LogLevel logLevel;

@@ -618,10 +618,10 @@ namespace NorraNo.ControlTemplates.NorraNo
                     UserControlNewItem.mStaticVariables.GetVariables(this.ViewState).Int_SelectedListItemId = null;
                 }
 
-                var conrolFieldType = (mSelectedList == null ? new Guid[0] : My.Shared.GetShowedListFieldIds(mSelectedList));
+                var shownFieldIds = (mSelectedList == null ? new Guid[0] : My.Shared.GetShowedListFieldIds(mSelectedList));
                 // Shows the value of the first displayed field of the list, HTML-encoded. It falls
                 // back to the numeric ID when the list has no such field.
-                this.lblListItemOne.Text = listItem == null ? "" : (conrolFieldType.Length == 0 ? listItem.ID.ToString() : System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(listItem[conrolFieldType[0]])));
+                this.lblListItemOne.Text = listItem == null ? "" : (shownFieldIds.Length == 0 ? listItem.ID.ToString() : System.Web.HttpUtility.HtmlEncode(My.Shared.ToString(listItem[shownFieldIds[0]])));
             }
         }
 
@@ -868,7 +868,7 @@ namespace NorraNo.ControlTemplates.NorraNo
 
                 string result = "";
 
-                string sibling = "every" + (recurTimes > 1 ? " " + recurTimes : "") + " " + GetCmbPeriodicityText(periodicityVar).ToLower() + (recurTimes > 1 ? "s" : "");
+                string everyPeriodText = "every" + (recurTimes > 1 ? " " + recurTimes : "") + " " + GetCmbPeriodicityText(periodicityVar).ToLower() + (recurTimes > 1 ? "s" : "");
                 switch (periodicityVar)
                 {
                     case My.Periodicity.One_time:
@@ -883,7 +883,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     case My.Periodicity.Minute:
                         // Minute gives only "Every …" with the first letter capitalised, since it
                         // has no start times to list.
-                        result = sibling.Substring(0, 1).ToUpper() + sibling.Substring(1, sibling.Length - 1);
+                        result = everyPeriodText.Substring(0, 1).ToUpper() + everyPeriodText.Substring(1, everyPeriodText.Length - 1);
                         break;
 
                     default:
@@ -897,7 +897,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                                      ", ") + (periodsSelectedLocal.Length > 5 ? " etc." : "")
                                  +
                                  (periodicityVar == My.Periodicity.Hour ? " minute" + (periodsSelectedLocal.Length > 1 ? "s" : "") : periodicityVar == My.Periodicity.Week ? " in " + My.TimeDicts.GetTimeString(periodsSelectedLocal.Last().mVal2.Hour, periodsSelectedLocal.Last().mVal2.Minute) : "")
-                                 + " " + sibling;
+                                 + " " + everyPeriodText;
                         break;
                 }
 
@@ -1147,10 +1147,10 @@ namespace NorraNo.ControlTemplates.NorraNo
             // Assumes the control sits directly in a web part inside the SPWebPartManager. Every
             // other web part on the page is hidden.
             var wpm = (Microsoft.SharePoint.WebPartPages.SPWebPartManager)(webPart.Parent);
-            System.Web.UI.WebControls.WebParts.WebPart[] marked_wp_arr = wpm.WebParts.Cast<System.Web.UI.WebControls.WebParts.WebPart>().ToArray();
-            for (int ind = 0; ind < marked_wp_arr.Length; ind++)
+            System.Web.UI.WebControls.WebParts.WebPart[] webParts = wpm.WebParts.Cast<System.Web.UI.WebControls.WebParts.WebPart>().ToArray();
+            for (int ind = 0; ind < webParts.Length; ind++)
             {
-                marked_wp_arr[ind].Hidden = !(marked_wp_arr[ind] == webPart);
+                webParts[ind].Hidden = !(webParts[ind] == webPart);
             }
 
             My.Shared.WebPartFixStyles(this, this.mSPWebCurrent);
@@ -1318,7 +1318,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     DateTime[] selectedDaysOfWeek = this.mSelectedDaysOfWeek;
                     // Every chosen day uses the hour and minute from the picker, with seconds set
                     // to 0.
-                    Array.ForEach(selectedDaysOfWeek, (dayNameSelected) => this.AddTime(new DateTime(dayNameSelected.Year, dayNameSelected.Month, dayNameSelected.Day, this.crlDateTime.SelectedDate.Hour, this.crlDateTime.SelectedDate.Minute, 0), this.crlDateTime.IsLastDaySelected));
+                    Array.ForEach(selectedDaysOfWeek, daySelected => this.AddTime(new DateTime(daySelected.Year, daySelected.Month, daySelected.Day, this.crlDateTime.SelectedDate.Hour, this.crlDateTime.SelectedDate.Minute, 0), this.crlDateTime.IsLastDaySelected));
                     break;
             }
 
@@ -1487,9 +1487,8 @@ namespace NorraNo.ControlTemplates.NorraNo
             // Casts straight from the item. A null "enabled" value would throw.
             this.chkTaskEnabled.Checked = (bool)spListItem[My.Consts.ListTasks.mColumnEnabled];
 
-            SPSite spSite0 = this.mSPSiteCurrent;
             Guid? webGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnWebGuid]));
-            this.mSelectedWeb = My.Shared.GetWeb(spSite0, webGuid ?? System.Guid.Empty);
+            this.mSelectedWeb = My.Shared.GetWeb(this.mSPSiteCurrent, webGuid ?? System.Guid.Empty);
 
             Guid? workflowGuid = My.Shared.TryParse<Guid>(My.Shared.ToString(spListItem[My.Consts.ListTasks.mColumnWfGuid]));
             string workflowAssociationName = workflowGuid == null
@@ -1642,11 +1641,9 @@ namespace NorraNo.ControlTemplates.NorraNo
             loadParamValues[My.Consts.ListTasks.mColumnListItems] = Shared.ConvertFromSelectedItems(this.rbnListItemsAll.Checked ? My.ListItemsType.All : this.rbnListItemsOne.Checked ? My.ListItemsType.One : My.ListItemsType.CamlQuery, My.Shared.ToString(this.mSelectedListItemId), this.txtListItemsByQuery.Text);
             loadParamValues[My.Consts.ListTasks.mColumnListViewGuid] = this.mSelectedListView == null ? "" : this.mSelectedListView.ID.ToString();
             var selectedDateTimes = this.SelectedDateTimes;
-            My.Periodicity mSelectedPeriodicity = this.mSelectedPeriodicity;
-            loadParamValues[My.Consts.ListTasks.mColumnTriggersType] = mSelectedPeriodicity.ToString();
+            loadParamValues[My.Consts.ListTasks.mColumnTriggersType] = this.mSelectedPeriodicity.ToString();
 
-            string triggersDescriptionLoad = this.PeriodicityDescription;
-            loadParamValues[My.Consts.ListTasks.mColumnTriggersDescription] = triggersDescriptionLoad;
+            loadParamValues[My.Consts.ListTasks.mColumnTriggersDescription] = this.PeriodicityDescription;
             loadParamValues[My.Consts.ListTasks.mColumnRecurs] = this.txtRecurTimes.Text;
             loadParamValues[My.Consts.ListTasks.mColumnTriggersList] = My.Shared.ConvertToScheduleDateTimes(selectedDateTimes.Select(it => it.mVal1).ToArray());
             loadParamValues[My.Consts.ListTasks.mColumnEventData] = this.mTxtEventDataText;
@@ -1678,9 +1675,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                 this.lstTimes.Items.Remove(removedListItems[ind]);
             }
 
-            ListItem listItem = GetListItem(this.mSelectedPeriodicity, dateSchedString);
-
-            this.lstTimes.Items.Add(listItem);
+            this.lstTimes.Items.Add(GetListItem(this.mSelectedPeriodicity, dateSchedString));
         }
 
         protected void btnDeleteTime_Click(object sender, System.EventArgs e)
@@ -1735,7 +1730,7 @@ namespace NorraNo.ControlTemplates.NorraNo
             CultureInfo ci = CultureInfo.CurrentCulture;
             string monthDayPattern;
             int indexD0, indexD1;
-            string p0;
+            string patternAfterDay;
             switch (periodicity)
             {
                 case My.Periodicity.Hour:
@@ -1756,8 +1751,8 @@ namespace NorraNo.ControlTemplates.NorraNo
                     // before the first "d" stays as is, and so does the text after the last "d".
                     indexD0 = monthDayPattern.IndexOf("d");
                     indexD1 = monthDayPattern.LastIndexOf("d");
-                    p0 = monthDayPattern.Substring(indexD1 + 1, monthDayPattern.Length - indexD1 - 1);
-                    text = ((b ? (indexD0 == 0 ? "" : d.ToString(monthDayPattern.Substring(0, indexD0))) + (indexD0 == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (p0 == "" ? "" : d.ToString(p0)) : d.ToString(monthDayPattern)) + " " + My.TimeDicts.GetTimeString(d.Hour, d.Minute));
+                    patternAfterDay = monthDayPattern.Substring(indexD1 + 1, monthDayPattern.Length - indexD1 - 1);
+                    text = ((b ? (indexD0 == 0 ? "" : d.ToString(monthDayPattern.Substring(0, indexD0))) + (indexD0 == 0 ? mLastDayName : mLastDayName.ToLower()) + " day" + (patternAfterDay == "" ? "" : d.ToString(patternAfterDay)) : d.ToString(monthDayPattern)) + " " + My.TimeDicts.GetTimeString(d.Hour, d.Minute));
                     break;
             }
 
@@ -1766,10 +1761,9 @@ namespace NorraNo.ControlTemplates.NorraNo
 
         private static ListItem GetListItem(My.Periodicity periodicity, string dateScheduleString)
         {
-            string text = GetListItemTextFromScheduleString(periodicity, dateScheduleString);
             return new ListItem
             {
-                Text = text,
+                Text = GetListItemTextFromScheduleString(periodicity, dateScheduleString),
                 Value = dateScheduleString
             };
         }

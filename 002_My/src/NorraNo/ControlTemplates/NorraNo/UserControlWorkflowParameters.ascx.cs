@@ -82,8 +82,6 @@ namespace NorraNo.ControlTemplates.NorraNo
                     {
                         case "Choice":
 
-                            var ind2 = -1;
-
                             var tmp4 = new DropDownList();
                             // The blank first item lets the list represent "no choice". The getter
                             // below also returns an empty string when nothing is selected.
@@ -91,9 +89,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                             tmp4.Items.AddRange(workflowParameterChoices.Select(it => new ListItem { Text = it.mVal1, Value = it.mVal2 }).ToArray());
                             // FirstOrDefault yields null when no item's Value matches the stored
                             // value, so IndexOf returns -1 and no item is selected.
-                            ind2 = tmp4.Items.Cast<ListItem>().ToList().IndexOf(tmp4.Items.Cast<ListItem>().Where(it => it.Value == workflowParameterValue.mVal2).FirstOrDefault());
-
-                            tmp4.SelectedIndex = ind2;
+                            tmp4.SelectedIndex = tmp4.Items.Cast<ListItem>().ToList().IndexOf(tmp4.Items.Cast<ListItem>().Where(it => it.Value == workflowParameterValue.mVal2).FirstOrDefault());
               
                             lstControls = new[] { tmp4 };
                             mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string> { mVal1 = "", mVal2 = tmp4.SelectedItem == null ? "" : tmp4.SelectedItem.Value };
@@ -233,7 +229,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                         GroupName = "grp" + ind,
                         Text = "Today"
                     };
-                    var checkBox2 = new RadioButton
+                    var tmp2 = new RadioButton
                     {
                         ID = "rbnSelectedDate",
                         CssClass = "ms-input",
@@ -253,7 +249,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                     }
                     else
                     {
-                        checkBox2.Checked = true;
+                        tmp2.Checked = true;
                         // An unparsable stored date is ignored so the page still loads. The
                         // explicit-date option stays checked.
                         try
@@ -263,7 +259,7 @@ namespace NorraNo.ControlTemplates.NorraNo
                         catch { }
                     }
 
-                    lstControls = new Control[] { tmp1, checkBox2, tmp3 };
+                    lstControls = new Control[] { tmp1, tmp2, tmp3 };
                     mWorkflowParametersGetValues[ind] = () => new global::My.ValuesGroup<string, string>
                     {
                         mVal1 = "",
@@ -295,8 +291,8 @@ namespace NorraNo.ControlTemplates.NorraNo
             // share a name.
             this.UserControlNewItemCurrent.mWorkflowParamValues = mWorkflowParameterInfos.Select((p, ind2) => ind2)
                 .Select(ind => new { ind, workflowParameter = mWorkflowParameterInfos[ind] })
-                .Select(@as => new { @as, selectedValue = mWorkflowParametersGetValues[@as.ind]() })
-                .Select(by => new global::My.ValuesGroup<string, global::My.ValuesGroup<string, string>> { mVal1 = by.@as.workflowParameter.mName, mVal2 = by.selectedValue })
+                .Select(it => new { it, selectedValue = mWorkflowParametersGetValues[it.ind]() })
+                .Select(it2 => new global::My.ValuesGroup<string, global::My.ValuesGroup<string, string>> { mVal1 = it2.it.workflowParameter.mName, mVal2 = it2.selectedValue })
                 .ToDictionary(p => p.mVal1, el => el.mVal2);
             // The event data is built from the dictionary just assigned, so it must run after the
             // line above.
